@@ -23,7 +23,7 @@ public class BloodMoon : MonoBehaviour
 
     internal static int OmenLevel()
     {
-        if (Cfg.Mode.Value == HatiMode.Mepris)
+        if (Cfg.Mode.Value == SpawnMode.Watcher)
         {
             if (!HatiRuntime.KnownWatcherHere) return 0;
             var n = HatiRuntime.KnownVeille;

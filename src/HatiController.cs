@@ -87,7 +87,7 @@ namespace Hati
                 _nview.Register<int>("Hati_Bind", RPC_Bind);
                 _nview.Register("Hati_Flare", (long _) => { if (Look) Look.Flare(); });
             }
-            _stalkDuration = Kind == (int)WolfKind.Normal
+            _stalkDuration = Kind == (int)WolfKind.Hati
                 ? Cfg.StalkSeconds.Value * Random.Range(0.8f, 1.2f)
                 : Random.Range(6f, 9f);
         }
@@ -107,14 +107,14 @@ namespace Hati
         {
             ZDO z = Zdo;
             if (z == null) return;
-            if (Kind != (int)WolfKind.Normal) { fake = false; watch = false; }
+            if (Kind != (int)WolfKind.Hati) { fake = false; watch = false; }
             bool mana = Mana;
             int idx = Mathf.Max(0, tier);
             z.Set(K.Tier, tier, false);
             z.Set(K.Fake, fake);
             z.Set(K.Grudge, grudge, false);
             z.Set(K.Players, players, false);
-            z.Set(K.SpawnDay, Kind == (int)WolfKind.Normal ? Clock.NightId : Clock.DayNumber);
+            z.Set(K.SpawnDay, Kind == (int)WolfKind.Hati ? Clock.NightId : Clock.DayNumber);
             z.Set(K.Forced, forced);
             z.Set(K.Mark, mark ?? "");
             z.Set(K.Stance, 0, false);
@@ -173,7 +173,7 @@ namespace Hati
         // his other aspect is the reverse.
         private void UpdateResistances()
         {
-            if (!_character || Kind == (int)WolfKind.Normal) return;
+            if (!_character || Kind == (int)WolfKind.Hati) return;
             int want = Fire ? 1 : 2;
             if (want == _resFor) return;
             _resFor = want;
@@ -482,7 +482,7 @@ namespace Hati
         // After a while with nobody near him, he hands back to the watching post.
         private bool TryReturnToWatch()
         {
-            if (Cfg.Mode.Value != Cfg.HuntMode.WithinRange) return false;
+            if (Cfg.Mode.Value != SpawnMode.Watcher) return false;
             if (Eclipse || AggroRadius <= 0f) return false;
             float d;
             if (ClosestPlayer(transform.position, 110f, out d)) { _awayTime = 0f; return false; }
@@ -558,7 +558,7 @@ namespace Hati
         private Player FocusTarget()
         {
             Player aiTarget = _ai.m_targetCreature as Player;
-            if (Kind == (int)WolfKind.Normal)
+            if (Kind == (int)WolfKind.Hati)
             {
                 if (!aiTarget || aiTarget.IsDead())
                 {
@@ -634,11 +634,11 @@ namespace Hati
                 StartHowl(false);
                 return;
             }
-            if (Cfg.BaseBehaviour.Value == Cfg.BaseBehavior.Perimeter) Perimeter.Apply(_character, _ai);
+            if (Cfg.BaseBehaviour.Value == BaseMode.Perimeter) Perimeter.Apply(_character, _ai);
             else SetAI(true);
             Player target = FocusTarget();
             if (Combat && target
-                && (Cfg.BaseBehaviour.Value != Cfg.BaseBehavior.Perimeter
+                && (Cfg.BaseBehaviour.Value != BaseMode.Perimeter
                     || !Geo.InBase(target.transform.position, 0f)))
                 Combat.Think(target);
         }

@@ -157,11 +157,7 @@ namespace Hati
             look.Kind = kind;
             HatiIdles.Apply(prefab);
             var renderers = prefab.GetComponentsInChildren<Renderer>(true);
-            foreach (var r in renderers)
-            {
-                if (!(r is ParticleSystemRenderer))
-                    r.sharedMaterials = r.sharedMaterials.Select(m => Tinted(m, tint)).ToArray();
-            }
+            Paint.Tint(prefab, tint);
             var bones = prefab.GetComponentsInChildren<Transform>(true);
             if (Cfg.VerboseLog.Value && !shadow)
                 Log.Info("Os du loup : " + string.Join(", ", bones.Select(b => b.name)));
@@ -176,7 +172,7 @@ namespace Hati
             // Floors keep later offsets sane on a tiny or flat mesh.
             float height = Mathf.Max(0.2f, box.size.y);
             float length = Mathf.Max(0.4f, box.size.z);
-            // The loop above has already replaced this with a tinted copy. Changing its texture
+            // Paint.Tint above has already replaced this with a tinted copy. Changing its texture
             // and color below affects only this prefab.
             var baseMat = smr ? smr.sharedMaterial : null;
             float scale = Cfg.Scale.Value;
@@ -280,7 +276,7 @@ namespace Hati
             bones.FirstOrDefault(t => t.name.ToLowerInvariant() == key)
             ?? bones.FirstOrDefault(t => t.name.ToLowerInvariant().Contains(key) && !t.name.ToLowerInvariant().Contains("end"));
 
-        private static Material Tinted(Material m, Color tint)
+        internal static Material Tinted(Material m, Color tint)
         {
             if (!m)
                 return m;
@@ -1654,6 +1650,8 @@ namespace Hati
             // Remet en place les os réorientés lors de l'image précédente avant de calculer les nouvelles
             // poses (sinon chaque pose s'empile sur la précédente)
             RestoreBonePoses();
+            // Un mouvement est fini 4 s après son départ (le souffle, le plus long, l'est avant).
+            if (Time.time - _poseStart > 4f) _poseMove = Move.None;
             float howl = HowlWeight();
             float wind = WindupWeight();
             if (ApplyProcedural(howl, wind))

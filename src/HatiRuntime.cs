@@ -236,7 +236,7 @@ public class HatiRuntime : MonoBehaviour
             _watchRetryAt = 0;
             // Hurlements lointains : annonce du danger, aucune position.
             if (_state.Veille >= 1)
-                for (var h = UnityEngine.Random.Range(1, 4), i = 0; i < h; i++)
+                for (int h = UnityEngine.Random.Range(1, 4), i = 0; i < h; i++)
                     _howlOmens.Add(UnityEngine.Random.Range(0.05f, 0.95f));
 
             Log.Info($"Nuit {_night} : Veille {_state.Veille}, palier T{tier}, poste à {PostDistance(_state.Veille):0} m, " +
@@ -255,7 +255,7 @@ public class HatiRuntime : MonoBehaviour
         if (!_attackPlanned && _state.Veille >= Cfg.OmenMinVeille.Value && UnityEngine.Random.value * 100f < Cfg.OmenChance.Value)
             _omenAt = UnityEngine.Random.Range(0.1f, 0.8f);
         if (_state.Veille >= 1)
-            for (var h = UnityEngine.Random.Range(1, 4), i = 0; i < h; i++)
+            for (int h = UnityEngine.Random.Range(1, 4), i = 0; i < h; i++)
                 _howlOmens.Add(UnityEngine.Random.Range(0.05f, 0.95f));
 
         Log.Info($"Nuit {_night} : Veille {_state.Veille}, palier T{tier}, chance {chance:0.#} %, tirage {roll:0.#} -> " +
@@ -500,7 +500,7 @@ public class HatiRuntime : MonoBehaviour
         {
             var phase = (Phase)z.GetInt(K.Phase, 0);
             if (z.GetBool(K.Fake, false)) continue;
-            if (phase != Phase.Post && phase != Phase.Watch) continue;
+            if (phase != Phase.Away && phase != Phase.Watch) continue;
             var pos = z.GetPosition();
             if (online.Any(o => Geo.FlatDistance(o.Pos, pos) < 120f)) continue;
             ZDOMan.instance.DestroyZDO(z);

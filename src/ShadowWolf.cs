@@ -285,7 +285,7 @@ public class ShadowWolf : MonoBehaviour
     {
         // Set first so Update does nothing more before the destroy takes effect.
         _leaving = true;
-        HatiFx.SendFx(1, transform.position);
+        HatiFx.SendFx(1, transform.position, 1.2f);
         ZNetScene.instance.Destroy(gameObject);
     }
 }
