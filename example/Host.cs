@@ -70,6 +70,7 @@ namespace Example
             var p = go.AddComponent<Player>();
             p.m_playerName = name;
             p.m_health = 100f;
+            p.m_playerID = 1;
             pos.y = ZoneSystem.instance.GetGroundHeight(pos);
             go.transform.position = pos;
             go.SetActive(true);
@@ -82,14 +83,24 @@ namespace Example
             for (float t = 0f; t < seconds; t += FrameTime) Engine.Frame(FrameTime);
         }
 
-        // One line typed into the game's console.
+        // One line typed into the game's console: the mod's commands, else the host's.
         public static void Run(string line)
         {
             line = line.Trim();
             if (line.Length == 0 || line.StartsWith("#")) return;
             HostOutput.Write("> " + line);
+            var a = line.Split(new[] { ' ', '\t' }, System.StringSplitOptions.RemoveEmptyEntries);
             if (!CommandManager.Instance.TryRunCommand(line))
-                HostOutput.Write("Commande inconnue : " + line);
+            {
+                try
+                {
+                    if (!HostCommands.TryRun(a[0].ToLowerInvariant(), a)) HostOutput.Write("Commande inconnue : " + a[0]);
+                }
+                catch (System.Exception e) when (e is System.FormatException || e is System.IndexOutOfRangeException || e is System.ArgumentException)
+                {
+                    HostOutput.Write("Usage : " + a[0] + " — " + e.Message);
+                }
+            }
             Engine.Frame(FrameTime);
         }
     }

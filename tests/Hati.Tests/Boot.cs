@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Example;
 using Xunit;
@@ -24,6 +25,32 @@ namespace Hati.Tests
             System.Console.SetOut(new StringWriter(Printed));
             Host.Boot();
             BootLog = Printed.ToString();
+        }
+
+        /// <summary>
+        /// Boots once, then clears what earlier tests left: creatures, pieces, trees and items in
+        /// the world, joined players, the local player's items, effects and health, the forced time;
+        /// the world is brought back to a morning, with the local player at the centre.
+        /// </summary>
+        internal static void Fresh()
+        {
+            Up();
+            foreach (var go in UnityEngine.Object.FindObjectsByType<UnityEngine.GameObject>(UnityEngine.FindObjectsSortMode.None))
+                if (go.transform.parent == null && go.GetComponent<ZNetView>() && go != Player.m_localPlayer.gameObject)
+                    UnityEngine.Object.Destroy(go);
+            ZNet.instance.m_peers.Clear();
+            var p = Player.m_localPlayer;
+            foreach (var item in p.GetInventory().GetAllItems().ToArray()) if (item.m_equipped) p.UnequipItem(item, false);
+            p.GetInventory().GetAllItems().Clear();
+            foreach (var se in p.GetSEMan().GetStatusEffects().ToArray()) p.GetSEMan().RemoveStatusEffect(se.NameHash());
+            p.transform.position = new UnityEngine.Vector3(0f, ZoneSystem.instance.GetGroundHeight(UnityEngine.Vector3.zero), 0f);
+            p.SetHealth(p.GetMaxHealth());
+            p.SetSleeping(false);
+            EnvMan.instance.m_debugTimeOfDay = false;
+            double len = EnvMan.instance.m_dayLengthSec;
+            ZNet.instance.SetNetTime(len * (System.Math.Floor(ZNet.instance.GetTimeSeconds() / len) + 1.3));
+            FireSnuff.TorchLockUntil = 0f;
+            Host.Frames(0.2f);
         }
 
         /// <summary>Plays console lines as the start does and returns what they printed.</summary>

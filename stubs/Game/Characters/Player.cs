@@ -61,6 +61,18 @@ public partial class Player : Humanoid
         UpdateDodge(dt);
     }
 
+    // The use key: the local player uses the fire nearest his hand, within reach.
+    private void Update()
+    {
+        if (m_localPlayer != this || IsDead() || !Input.GetKeyDown(KeyCode.E)) return;
+        Fireplace near = null;
+        foreach (Fireplace f in FindObjectsByType<Fireplace>(FindObjectsSortMode.None))
+            if (Vector3.Distance(f.transform.position, transform.position) <= 3f
+                && (!near || Vector3.Distance(f.transform.position, transform.position) < Vector3.Distance(near.transform.position, transform.position)))
+                near = f;
+        if (near) near.Interact(this, false, false);
+    }
+
     public static List<Player> GetAllPlayers() => s_players;
 
     public static void GetPlayersInRange(Vector3 point, float range, List<Player> players)

@@ -1,0 +1,213 @@
+// The host's console commands: what a tester's hands and eyes do in the game (time, moving,
+// spawning, items, crafting, blows, keys, beds, global keys, joined players, and a look at the screen).
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using UnityEngine;
+
+namespace Example
+{
+    public static class HostCommands
+    {
+        private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+        private static long _nextPeer = 100;
+
+        private static float F(string s) => float.Parse(s, Inv);
+        private static void Say(string text) => HostOutput.Write(text);
+        private static Player Local => Player.m_localPlayer;
+
+        // A leading word that names a player picks that player; else the local one.
+        private static Player Who(string[] a, ref int i)
+        {
+            if (a.Length > i)
+            {
+                string name = a[i];
+                var p = Player.GetAllPlayers().FirstOrDefault(x => x && string.Equals(x.GetPlayerName(), name, StringComparison.OrdinalIgnoreCase));
+                if (p) { i++; return p; }
+            }
+            return Local;
+        }
+
+        public static bool TryRun(string cmd, string[] a)
+        {
+            int i = 1;
+            switch (cmd)
+            {
+                case "wait":
+                    Host.Frames(F(a[1]));
+                    Say($"Temps : jour {Hati.Clock.DayNumber}, heure {EnvMan.instance.GetDayFraction():0.000}");
+                    return true;
+                case "skiptime":
+                    ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + F(a[1]));
+                    Say($"Temps : jour {Hati.Clock.DayNumber}, heure {EnvMan.instance.GetDayFraction():0.000}");
+                    return true;
+                case "tod":
+                    float tod = F(a[1]);
+                    EnvMan.instance.m_debugTimeOfDay = tod >= 0f;
+                    EnvMan.instance.m_debugTime = Mathf.Clamp01(tod);
+                    Say(tod >= 0f ? $"Heure forcée : {tod:0.###}" : "Heure libre");
+                    return true;
+                case "goto":
+                {
+                    var p = Who(a, ref i);
+                    var pos = new Vector3(F(a[i]), 0f, F(a[i + 1]));
+                    pos.y = ZoneSystem.instance.GetGroundHeight(pos);
+                    p.transform.position = pos;
+                    Say($"{p.GetPlayerName()} en {Pos(pos)}");
+                    return true;
+                }
+                case "spawn": Spawn(a[1], a.Length > 2 ? int.Parse(a[2]) : 1); return true;
+                case "give":
+                {
+                    var item = Local.GetInventory().AddItem(a[1], a.Length > 2 ? int.Parse(a[2]) : 1);
+                    Say(item != null ? $"Reçu : {a[1]} ×{(a.Length > 2 ? a[2] : "1")}" : "Objet inconnu : " + a[1]);
+                    return true;
+                }
+                case "use":
+                {
+                    var item = Find(Local, a[1]);
+                    if (item == null) { Say("Pas dans l'inventaire : " + a[1]); return true; }
+                    Local.UseItem(null, item, true);
+                    Say($"Utilisé : {a[1]}{(item.m_equipped ? " (équipé)" : "")}");
+                    return true;
+                }
+                case "craft":
+                    Say(InventoryGui.instance.Craft(Local, a[1]) ? "Fabriqué : " + a[1] : "Fabrication impossible : " + a[1]);
+                    return true;
+                case "hit": Hit(Who(a, ref i), a, i); return true;
+                case "key":
+                    Input.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), a[1], true));
+                    return true;
+                case "sleep": Sleep(Who(a, ref i)); return true;
+                case "setkey":
+                    ZoneSystem.instance.SetGlobalKey(a[1]);
+                    Say("Clé globale : " + a[1]);
+                    return true;
+                case "join": Join(a[1], a.Length > 3 ? new Vector3(F(a[2]), 0f, F(a[3])) : Local.transform.position + new Vector3(3f, 0f, 0f)); return true;
+                case "look": Look(); return true;
+            }
+            return false;
+        }
+
+        private static ItemDrop.ItemData Find(Humanoid h, string name)
+        {
+            return h.GetInventory().GetAllItems().Where(x => x.m_dropPrefab && x.m_dropPrefab.name == name || x.m_shared.m_name == name)
+                .OrderBy(x => x.m_equipped).FirstOrDefault();
+        }
+
+        private static void Spawn(string name, int amount)
+        {
+            var prefab = ZNetScene.instance.GetPrefab(name) ?? (ObjectDB.instance.GetItemPrefab(name));
+            if (!prefab) { Say("Prefab inconnu : " + name); return; }
+            var t = Local.transform;
+            for (int n = 0; n < amount; n++)
+            {
+                var pos = t.position + t.forward * 4f + t.right * (2f * n);
+                pos.y = ZoneSystem.instance.GetGroundHeight(pos);
+                var go = UnityEngine.Object.Instantiate(prefab, pos, Quaternion.LookRotation(-t.forward));
+                // A piece spawned by the tester is one he built.
+                var piece = go.GetComponent<Piece>();
+                if (piece) piece.SetCreator(Local.GetPlayerID());
+                Say($"Apparu : {name} en {Pos(pos)}");
+            }
+        }
+
+        private static void Hit(Player p, string[] a, int i)
+        {
+            string name = a[i];
+            float damage = F(a[i + 1]);
+            string type = a.Length > i + 2 ? a[i + 2].ToLowerInvariant() : "slash";
+            var target = Character.GetAllCharacters().Where(c => c && !c.IsPlayer() && Utils.GetPrefabName(c.gameObject) == name)
+                .OrderBy(c => Vector3.Distance(c.transform.position, p.transform.position)).FirstOrDefault();
+            if (!target) { Say("Aucune créature : " + name); return; }
+            var hit = new HitData();
+            var field = typeof(HitData.DamageTypes).GetField("m_" + type);
+            if (field == null) throw new ArgumentException("type de dégâts inconnu : " + type);
+            object box = hit.m_damage;
+            field.SetValue(box, damage);
+            hit.m_damage = (HitData.DamageTypes)box;
+            hit.m_point = target.transform.position + Vector3.up;
+            hit.m_dir = (target.transform.position - p.transform.position).normalized;
+            hit.SetAttacker(p);
+            target.Damage(hit);
+            Say($"{p.GetPlayerName()} frappe {name} : {target.GetHealth():0}/{target.GetMaxHealth():0}");
+        }
+
+        private static void Sleep(Player p)
+        {
+            p.SetSleeping(true);
+            Say(p.GetPlayerName() + " se couche.");
+            for (float t = 0f; t < 20f && p.InBed(); t += Host.FrameTime) Engine.Frame(Host.FrameTime);
+            Say(p.InBed() ? p.GetPlayerName() + " reste couché (les autres veillent)." : $"Réveil : jour {Hati.Clock.DayNumber}, heure {EnvMan.instance.GetDayFraction():0.000}");
+        }
+
+        private static void Join(string name, Vector3 pos)
+        {
+            pos.y = ZoneSystem.instance.GetGroundHeight(pos);
+            var go = new GameObject("Player");
+            go.SetActive(false);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<Rigidbody>();
+            go.AddComponent<CapsuleCollider>();
+            var p = go.AddComponent<Player>();
+            p.m_playerName = name;
+            p.m_health = 100f;
+            long uid = _nextPeer++;
+            p.m_playerID = uid;
+            go.transform.position = pos;
+            go.SetActive(true);
+            go.GetComponent<ZNetView>().GetZDO().SetOwner(uid);
+            ZNet.instance.m_peers.Add(new ZNetPeer { m_uid = uid, m_playerName = name, m_characterID = p.GetZDOID(), m_refPos = pos });
+            Say($"{name} rejoint la partie en {Pos(pos)}");
+        }
+
+        private static string Pos(Vector3 p) => string.Format(Inv, "({0:0.0}, {1:0.0}, {2:0.0})", p.x, p.y, p.z);
+        private static string Col(Color c) => string.Format(Inv, "RGBA({0:0.00}, {1:0.00}, {2:0.00}, {3:0.00})", c.r, c.g, c.b, c.a);
+
+        // What the screen shows now.
+        private static void Look()
+        {
+            var p = Local;
+            var env = EnvMan.instance.GetCurrentEnvironment();
+            var sb = new StringBuilder();
+            sb.AppendLine($"Écran : jour {Hati.Clock.DayNumber}, heure {EnvMan.instance.GetDayFraction():0.000}{(Hati.Clock.Forced ? " (forcée)" : "")}, environnement {(env != null ? env.m_name : "-")}");
+            sb.AppendLine($"  brume {Col(RenderSettings.fogColor)} densité {RenderSettings.fogDensity:0.0000}, ambiance {Col(RenderSettings.ambientLight)}");
+            foreach (var go in UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsSortMode.None))
+            {
+                if (go.transform.parent != null || go.GetComponent<Player>() == p) continue;
+                var parts = new List<string>();
+                foreach (var r in go.GetComponentsInChildren<Renderer>())
+                    if (r.enabled && !(r is ParticleSystemRenderer))
+                        parts.Add($"rendu {r.name}{(r.sharedMaterial && r.sharedMaterial.HasProperty("_Color") ? " " + Col(r.sharedMaterial.color) : "")}");
+                foreach (var l in go.GetComponentsInChildren<Light>())
+                    if (l.enabled) parts.Add($"lumière {l.name} {Col(l.color)} ×{l.intensity:0.##}");
+                foreach (var ps in go.GetComponentsInChildren<ParticleSystem>())
+                    if (ps.isPlaying && ps.particleCount > 0) parts.Add($"particules {ps.name} ({ps.particleCount}) {Col(ps.main.startColor.color)}");
+                foreach (var img in go.GetComponentsInChildren<UnityEngine.UI.Image>())
+                    if (img.enabled && img.color.a > 0.001f) parts.Add($"image {img.name} {Col(img.color)}");
+                bool screen = go.GetComponent<Canvas>();
+                if (parts.Count == 0 || !screen && Vector3.Distance(go.transform.position, p.transform.position) > 150f) continue;
+                var c = go.GetComponent<Character>();
+                string life = c ? $" PV {c.GetHealth():0}/{c.GetMaxHealth():0}" : "";
+                var fire = go.GetComponent<Fireplace>();
+                if (fire) life += fire.IsBurning() ? " (allumé)" : " (éteint) « " + Localization.instance.Localize(fire.GetHoverText()) + " »";
+                sb.AppendLine($"  {go.name}{(screen ? " (écran)" : " " + Pos(go.transform.position))}{life} : " + string.Join(" ; ", Summarise(parts)));
+            }
+            sb.AppendLine($"  HUD {p.GetPlayerName()} : PV {p.GetHealth():0}/{p.GetMaxHealth():0}, endurance {p.GetStamina():0}/{p.GetMaxStamina():0}");
+            foreach (var se in p.GetSEMan().GetStatusEffects())
+                sb.AppendLine($"    effet {Localization.instance.Localize(se.m_name)} ({se.name}){(se.GetRemainingTime() > 0f ? $" {se.GetRemainingTime():0} s" : "")}");
+            foreach (var item in p.GetInventory().GetAllItems())
+                sb.AppendLine($"    {(item.m_equipped ? "équipé" : "sac")} {(item.m_dropPrefab ? item.m_dropPrefab.name : item.m_shared.m_name)} ×{item.m_stack} q{item.m_quality}");
+            Say(sb.ToString().TrimEnd());
+        }
+
+        // Many parts of one kind are told as a count.
+        private static IEnumerable<string> Summarise(List<string> parts)
+        {
+            foreach (var g in parts.GroupBy(x => x))
+                yield return g.Count() > 1 ? $"{g.Key} ×{g.Count()}" : g.Key;
+        }
+    }
+}
