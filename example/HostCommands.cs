@@ -164,6 +164,7 @@ namespace Example
         }
 
         private static string Pos(Vector3 p) => string.Format(Inv, "({0:0.0}, {1:0.0}, {2:0.0})", p.x, p.y, p.z);
+        private static string Dir(Vector3 d) => string.Format(Inv, "({0:0.00}, {1:0.00}, {2:0.00})", d.x, d.y, d.z);
         private static string Col(Color c) => string.Format(Inv, "RGBA({0:0.00}, {1:0.00}, {2:0.00}, {3:0.00})", c.r, c.g, c.b, c.a);
 
         // What the screen shows now.
@@ -180,20 +181,24 @@ namespace Example
                 var parts = new List<string>();
                 foreach (var r in go.GetComponentsInChildren<Renderer>())
                     if (r.enabled && !(r is ParticleSystemRenderer))
-                        parts.Add($"rendu {r.name}{(r.sharedMaterial && r.sharedMaterial.HasProperty("_Color") ? " " + Col(r.sharedMaterial.color) : "")}");
+                        parts.Add($"rendu {r.name}{(r is SpriteRenderer sr ? " " + Col(sr.color) : r.sharedMaterial && r.sharedMaterial.HasProperty("_Color") ? " " + Col(r.sharedMaterial.color) : "")}");
                 foreach (var l in go.GetComponentsInChildren<Light>())
                     if (l.enabled) parts.Add($"lumière {l.name} {Col(l.color)} ×{l.intensity:0.##}");
                 foreach (var ps in go.GetComponentsInChildren<ParticleSystem>())
-                    if (ps.isPlaying && ps.particleCount > 0) parts.Add($"particules {ps.name} ({ps.particleCount}) {Col(ps.main.startColor.color)}");
+                    if (ps.isPlaying && ps.particleCount > 0) parts.Add($"particules {ps.name} ({ps.particleCount}) {Col(ps.main.startColor.color)}"
+                        // A jet (a cone narrower than 20°) is seen going one way.
+                        + (ps.shape.shapeType == ParticleSystemShapeType.Cone && ps.shape.angle < 20f ? " vers " + Dir(ps.transform.forward) : ""));
                 foreach (var img in go.GetComponentsInChildren<UnityEngine.UI.Image>())
                     if (img.enabled && img.color.a > 0.001f) parts.Add($"image {img.name} {Col(img.color)}");
                 bool screen = go.GetComponent<Canvas>();
-                if (parts.Count == 0 || !screen && Vector3.Distance(go.transform.position, p.transform.position) > 150f) continue;
+                // The world's root carries the mod's effects that go with the player (hunt mist, moon): never too far.
+                bool around = go == Host.World;
+                if (parts.Count == 0 || !screen && !around && Vector3.Distance(go.transform.position, p.transform.position) > 150f) continue;
                 var c = go.GetComponent<Character>();
                 string life = c ? $" PV {c.GetHealth():0}/{c.GetMaxHealth():0}" : "";
                 var fire = go.GetComponent<Fireplace>();
                 if (fire) life += fire.IsBurning() ? " (allumé)" : " (éteint) « " + Localization.instance.Localize(fire.GetHoverText()) + " »";
-                sb.AppendLine($"  {go.name}{(screen ? " (écran)" : " " + Pos(go.transform.position))}{life} : " + string.Join(" ; ", Summarise(parts)));
+                sb.AppendLine($"  {go.name}{(screen ? " (écran)" : around ? " (autour du joueur)" : " " + Pos(go.transform.position))}{life} : " + string.Join(" ; ", Summarise(parts)));
             }
             sb.AppendLine($"  HUD {p.GetPlayerName()} : PV {p.GetHealth():0}/{p.GetMaxHealth():0}, endurance {p.GetStamina():0}/{p.GetMaxStamina():0}");
             foreach (var se in p.GetSEMan().GetStatusEffects())

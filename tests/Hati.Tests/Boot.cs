@@ -37,7 +37,7 @@ namespace Hati.Tests
             Up();
             foreach (var go in UnityEngine.Object.FindObjectsByType<UnityEngine.GameObject>(UnityEngine.FindObjectsSortMode.None))
                 if (go.transform.parent == null && go.GetComponent<ZNetView>() && go != Player.m_localPlayer.gameObject)
-                    UnityEngine.Object.Destroy(go);
+                    ZNetScene.instance.Destroy(go);
             ZNet.instance.m_peers.Clear();
             var p = Player.m_localPlayer;
             foreach (var item in p.GetInventory().GetAllItems().ToArray()) if (item.m_equipped) p.UnequipItem(item, false);

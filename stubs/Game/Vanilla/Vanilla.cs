@@ -33,6 +33,7 @@ public static partial class Vanilla
             BuildPieces();
             BuildItems();
             BuildWolf();
+            BuildBosses();
         }
         ZNetScene scene = ZNetScene.instance;
         if (scene)
