@@ -62,6 +62,14 @@ namespace Example
 
         public static Player SpawnLocalPlayer(string name, Vector3 pos)
         {
+            var p = SpawnPlayer(name, 1, pos);
+            p.SetLocalPlayer();
+            return p;
+        }
+
+        // A player standing on the ground, fed (100 health).
+        public static Player SpawnPlayer(string name, long id, Vector3 pos)
+        {
             var go = new GameObject("Player");
             go.SetActive(false);
             go.AddComponent<ZNetView>();
@@ -70,11 +78,10 @@ namespace Example
             var p = go.AddComponent<Player>();
             p.m_playerName = name;
             p.m_health = 100f;
-            p.m_playerID = 1;
+            p.m_playerID = id;
             pos.y = ZoneSystem.instance.GetGroundHeight(pos);
             go.transform.position = pos;
             go.SetActive(true);
-            p.SetLocalPlayer();
             return p;
         }
 

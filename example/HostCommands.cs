@@ -145,22 +145,11 @@ namespace Example
 
         private static void Join(string name, Vector3 pos)
         {
-            pos.y = ZoneSystem.instance.GetGroundHeight(pos);
-            var go = new GameObject("Player");
-            go.SetActive(false);
-            go.AddComponent<ZNetView>();
-            go.AddComponent<Rigidbody>();
-            go.AddComponent<CapsuleCollider>();
-            var p = go.AddComponent<Player>();
-            p.m_playerName = name;
-            p.m_health = 100f;
             long uid = _nextPeer++;
-            p.m_playerID = uid;
-            go.transform.position = pos;
-            go.SetActive(true);
-            go.GetComponent<ZNetView>().GetZDO().SetOwner(uid);
-            ZNet.instance.m_peers.Add(new ZNetPeer { m_uid = uid, m_playerName = name, m_characterID = p.GetZDOID(), m_refPos = pos });
-            Say($"{name} rejoint la partie en {Pos(pos)}");
+            var p = Host.SpawnPlayer(name, uid, pos);
+            p.GetComponent<ZNetView>().GetZDO().SetOwner(uid);
+            ZNet.instance.m_peers.Add(new ZNetPeer { m_uid = uid, m_playerName = name, m_characterID = p.GetZDOID(), m_refPos = p.transform.position });
+            Say($"{name} rejoint la partie en {Pos(p.transform.position)}");
         }
 
         private static string Pos(Vector3 p) => string.Format(Inv, "({0:0.0}, {1:0.0}, {2:0.0})", p.x, p.y, p.z);
@@ -174,14 +163,17 @@ namespace Example
             var env = EnvMan.instance.GetCurrentEnvironment();
             var sb = new StringBuilder();
             sb.AppendLine($"Écran : jour {Hati.Clock.DayNumber}, heure {EnvMan.instance.GetDayFraction():0.000}{(Hati.Clock.Forced ? " (forcée)" : "")}, environnement {(env != null ? env.m_name : "-")}");
-            sb.AppendLine($"  brume {Col(RenderSettings.fogColor)} densité {RenderSettings.fogDensity:0.0000}, ambiance {Col(RenderSettings.ambientLight)}");
+            var shafts = Camera.main ? Camera.main.GetComponent<SunShafts>() : null;
+            sb.AppendLine($"  brume {Col(RenderSettings.fogColor)} densité {RenderSettings.fogDensity:0.0000}, ambiance {Col(RenderSettings.ambientLight)}"
+                + (shafts && shafts.enabled ? $", rayons du soleil {Col(shafts.sunColor)}" : "")
+                + $", musique {(MusicMan.instance && MusicMan.instance.m_currentMusic != "" ? MusicMan.instance.m_currentMusic : "aucune")}");
             foreach (var go in UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsSortMode.None))
             {
                 if (go.transform.parent != null || go.GetComponent<Player>() == p) continue;
                 var parts = new List<string>();
                 foreach (var r in go.GetComponentsInChildren<Renderer>())
                     if (r.enabled && !(r is ParticleSystemRenderer))
-                        parts.Add($"rendu {r.name}{(r is SpriteRenderer sr ? " " + Col(sr.color) : r.sharedMaterial && r.sharedMaterial.HasProperty("_Color") ? " " + Col(r.sharedMaterial.color) : "")}");
+                        parts.Add($"rendu {r.name}{(r is SpriteRenderer sr ? " " + Col(sr.color) : r is LineRenderer lr ? Line(lr) : r.sharedMaterial && r.sharedMaterial.HasProperty("_Color") ? " " + Col(r.sharedMaterial.color) : "")}");
                 foreach (var l in go.GetComponentsInChildren<Light>())
                     if (l.enabled) parts.Add($"lumière {l.name} {Col(l.color)} ×{l.intensity:0.##}");
                 foreach (var ps in go.GetComponentsInChildren<ParticleSystem>())
@@ -195,17 +187,76 @@ namespace Example
                 bool around = go == Host.World;
                 if (parts.Count == 0 || !screen && !around && Vector3.Distance(go.transform.position, p.transform.position) > 150f) continue;
                 var c = go.GetComponent<Character>();
-                string life = c ? $" PV {c.GetHealth():0}/{c.GetMaxHealth():0}" : "";
+                string life = c ? $" PV {c.GetHealth():0}/{c.GetMaxHealth():0}{Bones(go)}" : "";
+                var drop = go.GetComponent<ItemDrop>();
+                if (drop) life += " ×" + drop.m_itemData.m_stack;
                 var fire = go.GetComponent<Fireplace>();
                 if (fire) life += fire.IsBurning() ? " (allumé)" : " (éteint) « " + Localization.instance.Localize(fire.GetHoverText()) + " »";
                 sb.AppendLine($"  {go.name}{(screen ? " (écran)" : around ? " (autour du joueur)" : " " + Pos(go.transform.position))}{life} : " + string.Join(" ; ", Summarise(parts)));
             }
-            sb.AppendLine($"  HUD {p.GetPlayerName()} : PV {p.GetHealth():0}/{p.GetMaxHealth():0}, endurance {p.GetStamina():0}/{p.GetMaxStamina():0}");
+            sb.AppendLine($"  HUD {p.GetPlayerName()} : PV {p.GetHealth():0}/{p.GetMaxHealth():0}, endurance {p.GetStamina():0}/{p.GetMaxStamina():0}, carte {Pos(p.transform.position)}");
+            // The lights the player carries light the screen around him.
+            foreach (var l in p.GetComponentsInChildren<Light>())
+                if (l.enabled) sb.AppendLine($"    lumière {l.name} {Col(l.color)} ×{l.intensity:0.##}");
             foreach (var se in p.GetSEMan().GetStatusEffects())
-                sb.AppendLine($"    effet {Localization.instance.Localize(se.m_name)} ({se.name}){(se.GetRemainingTime() > 0f ? $" {se.GetRemainingTime():0} s" : "")}");
+                sb.AppendLine($"    effet {Localization.instance.Localize(se.m_name)} ({se.name}){(se.GetRemainingTime() > 0f ? $" {se.GetRemainingTime():0} s" : "")}{Stats(se)}");
             foreach (var item in p.GetInventory().GetAllItems())
-                sb.AppendLine($"    {(item.m_equipped ? "équipé" : "sac")} {(item.m_dropPrefab ? item.m_dropPrefab.name : item.m_shared.m_name)} ×{item.m_stack} q{item.m_quality}");
+                sb.AppendLine($"    {(item.m_equipped ? "équipé" : "sac")} {(item.m_dropPrefab ? item.m_dropPrefab.name : item.m_shared.m_name)} ×{item.m_stack} q{item.m_quality}{(item.m_equipped ? Gear(item) : "")}");
             Say(sb.ToString().TrimEnd());
+        }
+
+        // What an effect's tooltip lists: speed, stamina regeneration, skill.
+        private static string Stats(StatusEffect se)
+        {
+            var parts = new List<string>();
+            if (se is SE_Stats s)
+            {
+                if (s.m_speedModifier != 0f) parts.Add($"vitesse {s.m_speedModifier * 100f:+0.#;-0.#} %");
+                if (s.m_staminaRegenMultiplier != 1f) parts.Add($"récupération d'endurance ×{s.m_staminaRegenMultiplier:0.##}");
+                if (s.m_skillLevel != Skills.SkillType.None && s.m_skillLevelModifier != 0f) parts.Add($"{s.m_skillLevel} {s.m_skillLevelModifier:+0.#;-0.#}");
+            }
+            return parts.Count > 0 ? " : " + string.Join(", ", parts) : "";
+        }
+
+        // What a worn item's tooltip lists: its armour and resistances.
+        private static string Gear(ItemDrop.ItemData item)
+        {
+            var parts = new List<string>();
+            if (item.GetArmor() > 0f) parts.Add($"armure {item.GetArmor():0.#}");
+            foreach (var m in item.m_shared.m_damageModifiers)
+                if (m.m_modifier != HitData.DamageModifier.Normal) parts.Add($"{m.m_type} {m.m_modifier}");
+            return parts.Count > 0 ? " : " + string.Join(", ", parts) : "";
+        }
+
+        // The skeleton as drawn: how many bones stand off the prefab's rest pose, and by how much at most.
+        private static string Bones(GameObject go)
+        {
+            var anim = go.GetComponentInChildren<Animator>(true);
+            var prefab = ZNetScene.instance.GetPrefab(Utils.GetPrefabName(go));
+            var rest = prefab ? prefab.GetComponentInChildren<Animator>(true) : null;
+            if (!anim || !rest) return "";
+            int n = 0, off = 0;
+            float max = 0f;
+            foreach (var t in anim.GetComponentsInChildren<Transform>(true))
+            {
+                string path = t.name;
+                for (var u = t.parent; u != anim.transform && t != anim.transform; u = u.parent) path = u.name + "/" + path;
+                var r = t == anim.transform ? rest.transform : rest.transform.Find(path);
+                if (!r) continue;
+                n++;
+                float a = Quaternion.Angle(t.localRotation, r.localRotation);
+                if (a > 0.5f || Vector3.Distance(t.localPosition, r.localPosition) > 0.001f) off++;
+                max = Mathf.Max(max, a);
+            }
+            return string.Format(Inv, ", os hors du repos {0}/{1} (jusqu'à {2:0}°)", off, n, max);
+        }
+
+        // A line is seen in its colour; a closed one (a ring on the ground) across its width.
+        private static string Line(LineRenderer lr)
+        {
+            float lo = float.MaxValue, hi = float.MinValue;
+            for (int i = 0; i < lr.positionCount; i++) { lo = Mathf.Min(lo, lr.GetPosition(i).x); hi = Mathf.Max(hi, lr.GetPosition(i).x); }
+            return " " + Col(lr.startColor) + (lr.loop && lr.positionCount > 2 ? string.Format(Inv, " anneau Ø {0:0.0} m", hi - lo) : "");
         }
 
         // Many parts of one kind are told as a count.

@@ -81,7 +81,8 @@ namespace UnityEngine
             if (p.y < g)
             {
                 p.y = g;
-                if (linearVelocity.y < 0f) linearVelocity = new Vector3(linearVelocity.x, 0f, linearVelocity.z);
+                // On the ground, friction stops the slide (a character gives its speed again each step).
+                linearVelocity = new Vector3(0f, Mathf.Max(0f, linearVelocity.y), 0f);
             }
             transform.position = p;
         }

@@ -51,6 +51,8 @@ namespace Hati.Tests
             ZNet.instance.SetNetTime(len * (System.Math.Floor(ZNet.instance.GetTimeSeconds() / len) + 1.3));
             FireSnuff.TorchLockUntil = 0f;
             Host.Frames(0.2f);
+            // Each test draws the same dice, whatever ran before it.
+            UnityEngine.Random.InitState(7);
         }
 
         /// <summary>Plays console lines as the start does and returns what they printed.</summary>

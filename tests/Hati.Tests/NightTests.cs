@@ -130,15 +130,15 @@ namespace Hati.Tests
         public void WatcherIsPostedNearThePlayerAtNightAndHuntsWhenProvoked()
         {
             string saved = Begin();
-            float chance = Cfg.AttackBase.Value;
+            float chance = Cfg.AttackBase.Value, max = Cfg.AttackMax.Value;
             try
             {
-                Cfg.AttackBase.Value = 100f;
-                var printed = Boot.Play("hati_veille 3", "tod 0.76", "wait 1.1");
+                Cfg.AttackBase.Value = Cfg.AttackMax.Value = 100f;
+                Boot.Play("hati_veille 3", "tod 0.76", "wait 1.1");
                 Assert.Empty(HatiController.All);
                 Assert.Equal(0, BloodMoon.OmenLevel());
 
-                printed = Boot.Play("tod 0.81", "wait 1.1");
+                var printed = Boot.Play("tod 0.81", "wait 1.1");
                 var hati = HatiController.All.Single();
                 var me = Player.m_localPlayer.transform.position;
                 Assert.Equal(Phase.Watch, hati.CurrentPhase);
@@ -156,6 +156,7 @@ namespace Hati.Tests
             finally
             {
                 Cfg.AttackBase.Value = chance;
+                Cfg.AttackMax.Value = max;
                 End(saved);
             }
         }
@@ -194,14 +195,16 @@ namespace Hati.Tests
 
         // ---------------------------------------------------------------- job 4: random mode
 
-        private static void RandomNight(float step, System.Action play)
+        // Random mode, 100 % of chance per night of Veille, the arrival at 20 % of the night and no
+        // fake apparition drawn; the config is put back after.
+        private static void RandomNight(System.Action play)
         {
             var mode = Cfg.Mode.Value;
             float s = Cfg.ChanceStep.Value, cap = Cfg.ChanceCap.Value, w0 = Cfg.WindowStart.Value, w1 = Cfg.WindowEnd.Value, omen = Cfg.OmenChance.Value;
             try
             {
                 Cfg.Mode.Value = SpawnMode.Random;
-                Cfg.ChanceStep.Value = step;
+                Cfg.ChanceStep.Value = 100f;
                 Cfg.ChanceCap.Value = 100f;
                 Cfg.WindowStart.Value = Cfg.WindowEnd.Value = 0.2f;
                 Cfg.OmenChance.Value = 0f;
@@ -221,7 +224,7 @@ namespace Hati.Tests
             string saved = Begin();
             try
             {
-                RandomNight(100f, () =>
+                RandomNight(() =>
                 {
                     var printed = Boot.Play("setkey defeated_eikthyr", "hati_veille 1", "tod 0.76", "wait 1.1");
                     Assert.Contains("palier T1, chance 100 %", printed);
@@ -251,7 +254,7 @@ namespace Hati.Tests
             string saved = Begin();
             try
             {
-                RandomNight(100f, () =>
+                RandomNight(() =>
                 {
                     var printed = Boot.Play("hati_veille 1", "tod 0.76", "wait 1.1", "tod 0.86", "wait 1.1");
                     Assert.Contains("(observation seule)", printed);
@@ -261,7 +264,7 @@ namespace Hati.Tests
                 });
                 End(saved);
                 saved = Begin();
-                RandomNight(100f, () =>
+                RandomNight(() =>
                 {
                     var printed = Boot.Play("hati_veille 0", "tod 0.76", "wait 1.1", "tod 0.86", "wait 1.1");
                     Assert.Contains("chance 0 %, tirage", printed);

@@ -152,6 +152,8 @@ public static class VanillaTrees
         Engine.MakeAsset(go);
         go.layer = LayerMask.NameToLayer("static_solid");
         go.AddComponent<ZNetView>();
+        // What shows of it: a plain model.
+        go.AddComponent<MeshRenderer>();
         scene.m_prefabs.Add(go);
         scene.m_namedPrefabs[name.GetStableHashCode()] = go;
         return go;

@@ -1,6 +1,6 @@
 // Stand-in for the game's environment (EnvMan, EnvSetup, EnvZone, MusicMan, RandEventSystem): time of day from the
-// network time, the environment in force (forced, zone or the default one) applied to fog, ambient light and the
-// sun or moon each frame, and the music of the hour.
+// network time, the environment in force (forced, zone or the default one) applied to fog, ambient light, the
+// sun or moon and the camera's sun shafts each frame, and the music of the hour.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -84,6 +84,9 @@ public partial class EnvMan : MonoBehaviour
         if (!m_dirLight) return;
         m_dirLight.color = env.m_sunColorNight * nightInt + env.m_sunColorMorning * morningInt + env.m_sunColorDay * dayInt + env.m_sunColorEvening * eveningInt;
         m_dirLight.intensity = Mathf.Lerp(env.m_lightIntensityNight, env.m_lightIntensityDay, light);
+        // The main camera's sun shafts take the colour of the sun or moon.
+        var shafts = Camera.main ? Camera.main.GetComponent<SunShafts>() : null;
+        if (shafts) shafts.sunColor = m_dirLight.color;
         // The sun rises in the east at 0.25 and sets in the west at 0.75; by night the light is the moon, opposite.
         float a = (GetDayFraction() - 0.25f) * 2f * Mathf.PI;
         Vector3 sun = new Vector3(Mathf.Cos(a), Mathf.Sin(a), 0.3f).normalized;
