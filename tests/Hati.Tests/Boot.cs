@@ -23,6 +23,8 @@ namespace Hati.Tests
         {
             if (Host.Plugin) return;
             System.Console.SetOut(new StringWriter(Printed));
+            // Each run starts from a new config and world state, as on a clean checkout.
+            BepInEx.Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "hati-tests-" + Guid.NewGuid().ToString("N"));
             Host.Boot();
             BootLog = Printed.ToString();
         }
@@ -50,7 +52,8 @@ namespace Hati.Tests
             double len = EnvMan.instance.m_dayLengthSec;
             ZNet.instance.SetNetTime(len * (System.Math.Floor(ZNet.instance.GetTimeSeconds() / len) + 1.3));
             FireSnuff.TorchLockUntil = 0f;
-            Host.Frames(0.2f);
+            // Past one server tick of the runtime, so a night begun earlier is judged here.
+            Host.Frames(1.1f);
             // Each test draws the same dice, whatever ran before it.
             UnityEngine.Random.InitState(7);
         }

@@ -179,10 +179,9 @@ namespace Hati.Tests
             string saved = Begin();
             try
             {
-                Boot.Play("hati_mana", "wait 0.5");
+                Boot.Play("hati_mana", "wait 0.5", "hati_hunt", "wait 0.5");
                 var mana = HatiController.All.Single(h => h.Mana);
                 var body = mana.GetComponent<Character>();
-                Wait(10);
                 Assert.Equal(Phase.Hunt, mana.CurrentPhase);
                 Assert.False(mana.FireStance);
                 Assert.Contains("(Weak)", Boot.Play("hit Hati_Managarmr 10 fire"));

@@ -13,6 +13,9 @@ namespace Hati.Tests
         private static StatusEffect Effect(string name) => Me.GetSEMan().GetStatusEffect(name.GetStableHashCode());
         private static Light EyeLight() => Me.GetComponentsInChildren<Light>().FirstOrDefault(l => l.name == "Hati_EyeLight");
 
+        // A night begun here is judged at its dawn here, not in the next test (the dawn sets the Veille and the grudge).
+        private static void Dawn() => Boot.Play("tod 0.5", "wait 1.1");
+
         // The three T0 pieces, worn; the last one is left in the bag when told.
         private static void Wear(bool legs = true)
         {
@@ -33,7 +36,10 @@ namespace Hati.Tests
             Assert.False(EyeLight() && EyeLight().enabled);
 
             Boot.Play("tod 0.9", "wait 0.2");
-            Assert.True(EyeLight().enabled);
+            bool litByNight = EyeLight() && EyeLight().enabled;
+            Dawn();
+            Assert.True(litByNight);
+            Assert.False(EyeLight().enabled);
         }
 
         [Fact]
@@ -102,10 +108,10 @@ namespace Hati.Tests
 
             Boot.Play("use HatiLegs_T0", "tod 0.9", "wait 0.2");
             var set = (SE_Stats)Effect("SE_HatiSet");
-            Assert.Equal(Cfg.SetSpeedNight.Value / 100f, set.m_speedModifier, 4);
-            Assert.Equal(1f + Cfg.SetStaminaRegenNight.Value / 100f, set.m_staminaRegenMultiplier, 4);
-
-            Boot.Play("tod 0.5", "wait 0.2");
+            float speed = set.m_speedModifier, regen = set.m_staminaRegenMultiplier;
+            Dawn();
+            Assert.Equal(Cfg.SetSpeedNight.Value / 100f, speed, 4);
+            Assert.Equal(1f + Cfg.SetStaminaRegenNight.Value / 100f, regen, 4);
             Assert.Equal(Cfg.SetSpeedDay.Value / 100f, set.m_speedModifier, 4);
             Assert.Equal(1f, set.m_staminaRegenMultiplier, 4);
         }
@@ -129,9 +135,12 @@ namespace Hati.Tests
 
             // A second press within the cooldown is refused: no move, no stamina.
             string shown = Boot.Play($"key {Cfg.StepKey.Value}", "wait 0.3");
+            Vector3 after = Me.transform.position;
+            float left = Me.GetStamina();
+            Dawn();
             Assert.Contains(Localization.instance.Localize("$hati_step_cd", Cfg.StepCooldownNight.Value.ToString("0")), shown);
-            Assert.True(Vector3.Distance(to, Me.transform.position) < 0.01f);
-            Assert.Equal(stamina - Cfg.StepStamina.Value, Me.GetStamina(), 1);
+            Assert.True(Vector3.Distance(to, after) < 0.01f);
+            Assert.Equal(stamina - Cfg.StepStamina.Value, left, 1);
         }
 
         [Fact]
