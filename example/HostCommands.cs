@@ -194,6 +194,10 @@ namespace Example
                 if (fire) life += fire.IsBurning() ? " (allumé)" : " (éteint) « " + Localization.instance.Localize(fire.GetHoverText()) + " »";
                 sb.AppendLine($"  {go.name}{(screen ? " (écran)" : around ? " (autour du joueur)" : " " + Pos(go.transform.position))}{life} : " + string.Join(" ; ", Summarise(parts)));
             }
+            // The other players in sight, with the health bar over their heads.
+            foreach (var o in Player.GetAllPlayers())
+                if (o && o != p && Vector3.Distance(o.transform.position, p.transform.position) <= 150f)
+                    sb.AppendLine($"  joueur {o.GetPlayerName()} {Pos(o.transform.position)} PV {o.GetHealth():0}/{o.GetMaxHealth():0}{(o.IsDead() ? " (mort)" : "")}");
             sb.AppendLine($"  HUD {p.GetPlayerName()} : PV {p.GetHealth():0}/{p.GetMaxHealth():0}, endurance {p.GetStamina():0}/{p.GetMaxStamina():0}, carte {Pos(p.transform.position)}");
             // The lights the player carries light the screen around him.
             foreach (var l in p.GetComponentsInChildren<Light>())

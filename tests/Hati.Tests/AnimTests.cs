@@ -9,46 +9,19 @@ namespace Hati.Tests
     {
         // ---- a small wolf skeleton standing on y = 0, facing +z, 1 unit tall at the back ----
 
-        // name, parent, world position; legs are turned so that each bone's local forward (the
-        // hinge WolfRig reads) lies across the body, as on a real rig.
-        static readonly (string Name, string Parent, float X, float Y, float Z)[] Bones =
-        {
-            ("Wolf", null, 0f, 0f, 0f),
-            ("CG", "Wolf", 0f, 0.85f, 0f),
-            ("Pelvis", "CG", 0f, 0.85f, -0.4f),
-            ("Spine", "Pelvis", 0f, 0.87f, -0.2f),
-            ("Spine1", "Spine", 0f, 0.88f, 0.05f),
-            ("Spine2", "Spine1", 0f, 0.88f, 0.3f),
-            ("Neck", "Spine2", 0f, 0.92f, 0.5f),
-            ("Head", "Neck", 0f, 1.02f, 0.8f),
-            ("Jaw", "Head", 0f, 0.97f, 0.9f),
-            ("Tongue", "Jaw", 0f, 0.97f, 1.0f),
-            ("L Ear", "Head", -0.06f, 1.12f, 0.8f),
-            ("R Ear", "Head", 0.06f, 1.12f, 0.8f),
-            ("L Cheek", "Head", -0.06f, 0.99f, 0.95f),
-            ("R Cheek", "Head", 0.06f, 0.99f, 0.95f),
-            ("L Clavicle", "Spine2", -0.1f, 0.82f, 0.38f),
-            ("L UpperArm", "L Clavicle", -0.14f, 0.72f, 0.42f),
-            ("L Forearm", "L UpperArm", -0.14f, 0.42f, 0.36f),
-            ("L Hand", "L Forearm", -0.14f, 0.08f, 0.42f),
-            ("R Clavicle", "Spine2", 0.1f, 0.82f, 0.38f),
-            ("R UpperArm", "R Clavicle", 0.14f, 0.72f, 0.42f),
-            ("R Forearm", "R UpperArm", 0.14f, 0.42f, 0.36f),
-            ("R Hand", "R Forearm", 0.14f, 0.08f, 0.42f),
-            ("L Thigh", "Pelvis", -0.14f, 0.8f, -0.5f),
-            ("L Calf", "L Thigh", -0.14f, 0.52f, -0.38f),
-            ("L HorseLink", "L Calf", -0.14f, 0.3f, -0.6f),
-            ("L Foot", "L HorseLink", -0.14f, 0.07f, -0.55f),
-            ("R Thigh", "Pelvis", 0.14f, 0.8f, -0.5f),
-            ("R Calf", "R Thigh", 0.14f, 0.52f, -0.38f),
-            ("R HorseLink", "R Calf", 0.14f, 0.3f, -0.6f),
-            ("R Foot", "R HorseLink", 0.14f, 0.07f, -0.55f),
-            ("Tail", "Pelvis", 0f, 0.85f, -0.55f),
-            ("Tail1", "Tail", 0f, 0.8f, -0.75f),
-            ("Tail2", "Tail1", 0f, 0.72f, -0.95f),
-            ("Tail3", "Tail2", 0f, 0.62f, -1.12f),
-        };
+        // name, parent, world position: the stand-in wolf's skeleton under a root "Wolf" at the
+        // origin.
+        static readonly List<(string Name, string Parent, float X, float Y, float Z)> Bones = Skeleton();
 
+        static List<(string Name, string Parent, float X, float Y, float Z)> Skeleton()
+        {
+            var list = new List<(string Name, string Parent, float X, float Y, float Z)> { ("Wolf", null, 0f, 0f, 0f) };
+            foreach (var b in Vanilla.WolfBones()) list.Add((b.Name, b.Parent ?? "Wolf", b.X, b.Y, b.Z));
+            return list;
+        }
+
+        // Legs are turned so that each bone's local forward (the hinge WolfRig reads) lies across
+        // the body, as on a real rig.
         static Q WorldRot(string name, int i)
         {
             bool leg = name.StartsWith("L ") || name.StartsWith("R ");

@@ -19,6 +19,20 @@ namespace Hati.Tests
         private static readonly StringBuilder Printed = new StringBuilder();
         internal static string BootLog;
 
+        /// <summary>The world state that the server's runtime holds and saves.</summary>
+        private static readonly System.Reflection.FieldInfo StateField =
+            typeof(HatiRuntime).GetField("_state", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        internal static HatiState State => (HatiState)StateField.GetValue(HatiRuntime.Instance);
+
+        /// <summary>Puts back a world state taken with JsonUtility.ToJson(State), in memory and on disk.</summary>
+        internal static void RestoreState(string saved)
+        {
+            var s = UnityEngine.JsonUtility.FromJson<HatiState>(saved);
+            s.Path = State.Path;
+            StateField.SetValue(HatiRuntime.Instance, s);
+            s.Save();
+        }
+
         internal static void Up()
         {
             if (Host.Plugin) return;
@@ -46,6 +60,7 @@ namespace Hati.Tests
             p.GetInventory().GetAllItems().Clear();
             foreach (var se in p.GetSEMan().GetStatusEffects().ToArray()) p.GetSEMan().RemoveStatusEffect(se.NameHash());
             p.transform.position = new UnityEngine.Vector3(0f, ZoneSystem.instance.GetGroundHeight(UnityEngine.Vector3.zero), 0f);
+            p.m_dead = false;
             p.SetHealth(p.GetMaxHealth());
             p.SetSleeping(false);
             EnvMan.instance.m_debugTimeOfDay = false;
@@ -56,6 +71,18 @@ namespace Hati.Tests
             Host.Frames(1.1f);
             // Each test draws the same dice, whatever ran before it.
             UnityEngine.Random.InitState(7);
+        }
+
+        /// <summary>
+        /// Removes the wolves' world records, which outlive their objects and would refuse the
+        /// next spawn, and forgets the player's last death.
+        /// </summary>
+        internal static void ClearWolves()
+        {
+            var wolves = HatiSpawner.Wolves().Select(w => w.name.GetStableHashCode()).ToList();
+            foreach (var z in ZDOMan.instance.m_objectsByID.Values.Where(z => wolves.Contains(z.m_prefab)).ToList())
+                ZDOMan.instance.DestroyZDO(z);
+            HatiRuntime.LastDeath = -9999f;
         }
 
         /// <summary>Plays console lines as the start does and returns what they printed.</summary>

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using Example;
 using UnityEngine;
 using Xunit;
@@ -13,8 +12,7 @@ namespace Hati.Tests
     /// </summary>
     public class ChainTests
     {
-        private static readonly FieldInfo StateField = typeof(HatiRuntime).GetField("_state", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static HatiState State => (HatiState)StateField.GetValue(HatiRuntime.Instance);
+        private static HatiState State => Boot.State;
         private static Player Me => Player.m_localPlayer;
         private static string Env => EnvMan.instance.GetCurrentEnvironment().m_name;
 
@@ -30,20 +28,12 @@ namespace Hati.Tests
         private static Character Alive(string prefab) =>
             Character.GetAllCharacters().FirstOrDefault(c => c && !c.IsDead() && Utils.GetPrefabName(c.gameObject) == prefab);
 
-        // Boot.Fresh destroys wolves but not their ZDOs, which would refuse the next one.
-        private static void ClearWolves()
-        {
-            var wolves = HatiSpawner.Wolves().Select(w => w.name.GetStableHashCode()).ToList();
-            foreach (var z in ZDOMan.instance.m_objectsByID.Values.Where(z => wolves.Contains(z.m_prefab)).ToList())
-                ZDOMan.instance.DestroyZDO(z);
-            HatiRuntime.LastDeath = -9999f;
-        }
 
         // A morning with no wolf, no chain under way; returns the world state to put back.
         private static string Begin()
         {
             Boot.Fresh();
-            ClearWolves();
+            Boot.ClearWolves();
             var saved = JsonUtility.ToJson(State);
             Boot.Play("hati_chain 0", "hati_unlock");
             return saved;
@@ -55,11 +45,8 @@ namespace Hati.Tests
             Boot.Play("hati_chain 0");
             Boot.Fresh();
             Host.Frames(1.1f);
-            ClearWolves();
-            var s = JsonUtility.FromJson<HatiState>(saved);
-            s.Path = State.Path;
-            StateField.SetValue(HatiRuntime.Instance, s);
-            s.Save();
+            Boot.ClearWolves();
+            Boot.RestoreState(saved);
         }
 
         [Fact]

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using Example;
 using UnityEngine;
 using Xunit;
@@ -8,17 +7,13 @@ namespace Hati.Tests
 {
     public class CommandTests
     {
-        private static HatiState State =>
-            (HatiState)typeof(HatiRuntime).GetField("_state", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(HatiRuntime.Instance);
+        private static HatiState State => Boot.State;
 
         private static float Flat(Vector3 a, Vector3 b) => Vector3.Distance(new Vector3(a.x, 0f, a.z), new Vector3(b.x, 0f, b.z));
 
-        // Boot.Fresh destroys wolves but not their ZDOs, which would refuse the next spawn.
         private static void ClearWolves()
         {
-            var wolves = HatiSpawner.Wolves().Select(w => w.name.GetStableHashCode()).ToList();
-            foreach (var z in ZDOMan.instance.m_objectsByID.Values.Where(z => wolves.Contains(z.m_prefab)).ToList())
-                ZDOMan.instance.DestroyZDO(z);
+            Boot.ClearWolves();
             Boot.Play("hati_unlock");
         }
 

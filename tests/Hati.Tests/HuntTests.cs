@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -13,39 +12,34 @@ namespace Hati.Tests
     /// </summary>
     public class HuntTests
     {
-        private static readonly FieldInfo StateField = typeof(HatiRuntime).GetField("_state", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static HatiState State => (HatiState)StateField.GetValue(HatiRuntime.Instance);
+        private static HatiState State => Boot.State;
         private static Player Me => Player.m_localPlayer;
         private static string Say(string token) => Localization.instance.Localize(token);
         private static string At(Vector3 p) => System.FormattableString.Invariant($"{p.x} {p.z}");
 
-        // Boot.Fresh destroys wolves but not their ZDOs, which would refuse the next one.
-        private static void ClearWolves()
-        {
-            var wolves = HatiSpawner.Wolves().Select(w => w.name.GetStableHashCode()).ToList();
-            foreach (var z in ZDOMan.instance.m_objectsByID.Values.Where(z => wolves.Contains(z.m_prefab)).ToList())
-                ZDOMan.instance.DestroyZDO(z);
-            HatiRuntime.LastDeath = -9999f;
-        }
 
-        // A fresh morning with no wolf; returns the world state to put back.
+        private static float _max;
+
+        // A fresh morning with no wolf, the player tough enough to stand the whole fight; returns
+        // the world state to put back.
         private static string Begin()
         {
             Boot.Fresh();
-            ClearWolves();
+            Boot.ClearWolves();
+            _max = Me.GetMaxHealth();
+            Me.SetMaxHealth(100000f);
+            Me.SetHealth(100000f);
             return JsonUtility.ToJson(State);
         }
 
-        // Back to a morning with the world state as it was; a fallen player stands up again.
+        // Back to a morning with the player and the world state as they were.
         private static void End(string saved)
         {
             Me.m_dead = false;
+            Me.SetMaxHealth(_max);
             Boot.Fresh();
-            ClearWolves();
-            var s = JsonUtility.FromJson<HatiState>(saved);
-            s.Path = State.Path;
-            StateField.SetValue(HatiRuntime.Instance, s);
-            s.Save();
+            Boot.ClearWolves();
+            Boot.RestoreState(saved);
         }
 
         private static Player Join(string name, Vector3 at)
@@ -242,13 +236,11 @@ namespace Hati.Tests
         public void AtDawnAFightingHatiStaysForTheOvertimeThenFlees()
         {
             string saved = Begin();
-            float over = Cfg.OvertimeSeconds.Value, chant = Cfg.MinHuntSeconds.Value, max = Me.GetMaxHealth();
+            float over = Cfg.OvertimeSeconds.Value, chant = Cfg.MinHuntSeconds.Value;
             try
             {
                 Cfg.OvertimeSeconds.Value = 10f;
                 Cfg.MinHuntSeconds.Value = 0f;
-                Me.SetMaxHealth(100000f);
-                Me.SetHealth(100000f);
                 // The watcher posted at nightfall, made to hunt; the night goes by awake.
                 Boot.Play("hati_unlock", "skiptime 620", "wait 1.1", "hati_hunt");
                 var hati = HatiController.All.Single();
@@ -271,7 +263,6 @@ namespace Hati.Tests
             {
                 Cfg.OvertimeSeconds.Value = over;
                 Cfg.MinHuntSeconds.Value = chant;
-                Me.SetMaxHealth(max);
                 End(saved);
             }
         }

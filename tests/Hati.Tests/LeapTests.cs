@@ -14,9 +14,7 @@ namespace Hati.Tests
         private static HatiController Stalker()
         {
             Boot.Fresh();
-            var wolves = HatiSpawner.Wolves().Select(w => w.name.GetStableHashCode()).ToList();
-            foreach (var z in ZDOMan.instance.m_objectsByID.Values.Where(z => wolves.Contains(z.m_prefab)).ToList())
-                ZDOMan.instance.DestroyZDO(z);
+            Boot.ClearWolves();
             Boot.Play("hati_unlock", "hati_spawn", "wait 1");
             return HatiController.All.Single(h => h && !h.Look.IsShadow);
         }

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using Example;
 using UnityEngine;
 using Xunit;
@@ -13,8 +12,7 @@ namespace Hati.Tests
     /// </summary>
     public class NightTests
     {
-        private static readonly FieldInfo StateField = typeof(HatiRuntime).GetField("_state", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static HatiState State => (HatiState)StateField.GetValue(HatiRuntime.Instance);
+        private static HatiState State => Boot.State;
         private static string Say(string token) => Localization.instance.Localize(token);
         private static float Flat(Vector3 a, Vector3 b) => Vector3.Distance(new Vector3(a.x, 0f, a.z), new Vector3(b.x, 0f, b.z));
 
@@ -22,20 +20,12 @@ namespace Hati.Tests
         // that the mod takes for a sleep.
         private static readonly string[] AwakeNight = Enumerable.Repeat(new[] { "skiptime 100", "wait 1.1" }, 6).SelectMany(x => x).ToArray();
 
-        // Boot.Fresh destroys wolves but not their ZDOs, which would refuse the next one.
-        private static void ClearWolves()
-        {
-            var wolves = HatiSpawner.Wolves().Select(w => w.name.GetStableHashCode()).ToList();
-            foreach (var z in ZDOMan.instance.m_objectsByID.Values.Where(z => wolves.Contains(z.m_prefab)).ToList())
-                ZDOMan.instance.DestroyZDO(z);
-            HatiRuntime.LastDeath = -9999f;
-        }
 
         // A morning with no wolf and no recent death; returns the world state to put back.
         private static string Begin()
         {
             Boot.Fresh();
-            ClearWolves();
+            Boot.ClearWolves();
             return JsonUtility.ToJson(State);
         }
 
@@ -44,11 +34,8 @@ namespace Hati.Tests
         {
             Boot.Fresh();
             Host.Frames(1.1f);
-            ClearWolves();
-            var s = JsonUtility.FromJson<HatiState>(saved);
-            s.Path = State.Path;
-            StateField.SetValue(HatiRuntime.Instance, s);
-            s.Save();
+            Boot.ClearWolves();
+            Boot.RestoreState(saved);
         }
 
         // ---------------------------------------------------------------- job 2: the night cycle

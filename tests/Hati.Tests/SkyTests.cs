@@ -25,16 +25,14 @@ namespace Hati.Tests
             return r && t.gameObject.activeInHierarchy && r.color.a > 0.01f ? r : null;
         }
 
-        // Boot.Fresh destroys wolves but not their ZDOs, which would refuse the next spawn.
         private static void ClearWolves()
         {
-            var wolves = HatiSpawner.Wolves().Select(w => w.name.GetStableHashCode()).ToList();
-            foreach (var z in ZDOMan.instance.m_objectsByID.Values.Where(z => wolves.Contains(z.m_prefab)).ToList())
-                ZDOMan.instance.DestroyZDO(z);
+            Boot.ClearWolves();
             Boot.Play("hati_unlock");
         }
 
         // A wolf called by the admin order ("hati_spawn", "hati_skoll") at that hour, hunting, its sky up.
+        // By night, early, before the watcher's hour, so that no watcher is posted first.
         private static HatiController Hunting(string order, string tod)
         {
             Boot.Fresh();
@@ -67,7 +65,7 @@ namespace Hati.Tests
         {
             try
             {
-                Hunting("hati_spawn", "0.9");
+                Hunting("hati_spawn", "0.77");
                 Assert.Equal("Hati_BloodMoon", Sky);
                 Near(new Color(0.28f, 0.04f, 0.04f), RenderSettings.fogColor);
                 Near(new Color(0.95f, 0.28f, 0.18f), HatiSky.DirLight().color);
@@ -90,7 +88,7 @@ namespace Hati.Tests
         {
             try
             {
-                Hunting("hati_spawn", "0.9");
+                Hunting("hati_spawn", "0.77");
                 var dome = HatiRuntime.Instance.transform.Find("Hati_EclipseDome");
                 Assert.False(dome && dome.gameObject.activeSelf);
                 Boot.Play("hati_eclipse", "wait 4");
@@ -162,7 +160,7 @@ namespace Hati.Tests
                 Boot.Fresh();
                 Boot.Play("tod 0.9", "wait 0.2");
                 Assert.Equal("night", MusicMan.instance.m_currentMusic);
-                Hunting("hati_spawn", "0.9");
+                Hunting("hati_spawn", "0.77");
                 // No track is configured: the game's combat track is the hunt's.
                 Assert.Equal("combat", MusicMan.instance.m_currentMusic);
                 Boot.Play("hati_leave", "wait 1");
@@ -178,7 +176,7 @@ namespace Hati.Tests
             var shafts = Camera.main.GetComponent<SunShafts>();
             try
             {
-                Hunting("hati_spawn", "0.9");
+                Hunting("hati_spawn", "0.77");
                 Near(Color.black, shafts.sunColor);
                 // Shown: the next SetEnv gives them the moon's colour and the patch leaves it.
                 Boot.Play("hati_fx rayons", "wait 0.2");
@@ -202,7 +200,7 @@ namespace Hati.Tests
             try
             {
                 Cfg.ProceduralAnim.Value = true;
-                var hati = Hunting("hati_spawn", "0.9");
+                var hati = Hunting("hati_spawn", "0.77");
                 var bones = hati.GetComponentInChildren<Animator>(true).GetComponentsInChildren<Transform>(true);
                 var rest = HatiSpawner.HatiPrefab.GetComponentInChildren<Animator>(true).GetComponentsInChildren<Transform>(true);
                 float Off(string name) => Quaternion.Angle(bones.First(t => t.name == name).localRotation, rest.First(t => t.name == name).localRotation);

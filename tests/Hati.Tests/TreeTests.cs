@@ -15,7 +15,8 @@ namespace Hati.Tests
         private static HatiController Hunter(TreeMode mode, bool hunt = true)
         {
             Boot.Fresh();
-            string o = Boot.Play("tod 0.9", "hati_unlock", "hati_spawn", "wait 2");
+            // Early in the night, before the watcher's hour, so that the spawned Hati is the one found.
+            string o = Boot.Play("tod 0.77", "hati_unlock", "hati_spawn", "wait 2");
             if (hunt) o += Boot.Play("hati_hunt", "wait 0.2");
             HatiController hc = HatiController.All.FirstOrDefault(h => h && h.Zdo != null);
             Assert.True(hc, o);

@@ -29,12 +29,9 @@ namespace Hati.Tests
 
         private static Vector3 Ahead(float d) => Player.m_localPlayer.transform.position + new Vector3(d, 0f, 0f);
 
-        // Boot.Fresh destroys wolves but not their ZDOs, which would refuse the next spawn.
         private static void ClearWolves()
         {
-            var wolves = HatiSpawner.Wolves().Select(w => w.name.GetStableHashCode()).ToList();
-            foreach (var z in ZDOMan.instance.m_objectsByID.Values.Where(z => wolves.Contains(z.m_prefab)).ToList())
-                ZDOMan.instance.DestroyZDO(z);
+            Boot.ClearWolves();
             Boot.Play("hati_unlock");
         }
 

@@ -182,18 +182,17 @@ public static partial class Vanilla
         GameObject visual = Child(root, "Visual", Vector3.zero);
         var byName = new Dictionary<string, Transform>();
         var bones = new List<Transform>();
-        foreach (var row in BoneTable)
-            foreach (int side in Sides(row.Name))
-            {
-                var t = new GameObject(Side(row.Name, side)).transform;
-                t.SetParent(row.Parent == null ? visual.transform : byName[Side(row.Parent, side)], false);
-                // The root is at the origin, so its frame is the world's. Limb bones turn their
-                // forward across the body (the axis their joints bend about).
-                t.position = new Vector3(side < 0 ? -row.X : row.X, row.Y, row.Z);
-                t.rotation = t.name.StartsWith("L ") ? Quaternion.Euler(0f, -90f, 0f) : t.name.StartsWith("R ") ? Quaternion.Euler(0f, 90f, 0f) : Quaternion.identity;
-                byName[t.name] = t;
-                bones.Add(t);
-            }
+        foreach (var b in WolfBones())
+        {
+            var t = new GameObject(b.Name).transform;
+            t.SetParent(b.Parent == null ? visual.transform : byName[b.Parent], false);
+            // The root is at the origin, so its frame is the world's. Limb bones turn their
+            // forward across the body (the axis their joints bend about).
+            t.position = new Vector3(b.X, b.Y, b.Z);
+            t.rotation = t.name.StartsWith("L ") ? Quaternion.Euler(0f, -90f, 0f) : t.name.StartsWith("R ") ? Quaternion.Euler(0f, 90f, 0f) : Quaternion.identity;
+            byName[t.name] = t;
+            bones.Add(t);
+        }
         SkinnedMeshRenderer smr = Child(visual, "Body", Vector3.zero).AddComponent<SkinnedMeshRenderer>();
         smr.bones = bones.ToArray();
         smr.rootBone = byName["CG"];
@@ -201,6 +200,14 @@ public static partial class Vanilla
         smr.sharedMesh = mesh;
         smr.sharedMaterial = mat;
         return visual;
+    }
+
+    // The skeleton's bones, parent-first, with each "{s}" row made into its left and right bone.
+    public static IEnumerable<(string Name, string Parent, float X, float Y, float Z)> WolfBones()
+    {
+        foreach (var row in BoneTable)
+            foreach (int side in Sides(row.Name))
+                yield return (Side(row.Name, side), row.Parent == null ? null : Side(row.Parent, side), side < 0 ? -row.X : row.X, row.Y, row.Z);
     }
 
     static int[] Sides(string name) => name.Contains("{s}") ? new[] { -1, 1 } : new[] { 0 };
