@@ -64,15 +64,9 @@ namespace Hati
                 float d = p ? Vector3.Distance(p.transform.position, hc.transform.position) : 0f;
                 if (d < bestDist) { best = hc; bestDist = d; }
             }
-            if (!best) { Say("Aucun loup présent."); return; }
+            if (!best) { HatiRuntime.Reply("Aucun loup présent."); return; }
             best.Command(order);
-            Say($"Ordre « {word} » donné à {best.Title}{(p ? $" ({bestDist:0} m)" : "")}.");
-        }
-
-        private static void Say(string s)
-        {
-            if (Console.instance) Console.instance.Print("[Hati] " + s);
-            Log.Info(s);
+            HatiRuntime.Reply($"Ordre « {word} » donné à {best.Title}{(p ? $" ({bestDist:0} m)" : "")}.");
         }
 
         private sealed class Cmd : ConsoleCommand

@@ -1187,9 +1187,11 @@ public class HatiRuntime : MonoBehaviour
         }
     }
 
-    private static void RPC_Reply(long sender, ZPackage pkg)
+    private static void RPC_Reply(long sender, ZPackage pkg) => Reply(pkg.ReadString());
+
+    /// Une réponse de Hati, dans la console du joueur et le journal.
+    internal static void Reply(string msg)
     {
-        var msg = pkg.ReadString();
         if (Console.instance) Console.instance.Print("[Hati] " + msg);
         Log.Info(msg);
     }

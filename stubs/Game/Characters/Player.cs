@@ -66,10 +66,12 @@ public partial class Player : Humanoid
     {
         if (m_localPlayer != this || IsDead() || !Input.GetKeyDown(KeyCode.E)) return;
         Fireplace near = null;
+        float best = 0f;
         foreach (Fireplace f in FindObjectsByType<Fireplace>(FindObjectsSortMode.None))
-            if (Vector3.Distance(f.transform.position, transform.position) <= 3f
-                && (!near || Vector3.Distance(f.transform.position, transform.position) < Vector3.Distance(near.transform.position, transform.position)))
-                near = f;
+        {
+            float d = Vector3.Distance(f.transform.position, transform.position);
+            if (d <= 3f && (!near || d < best)) { near = f; best = d; }
+        }
         if (near) near.Interact(this, false, false);
     }
 
