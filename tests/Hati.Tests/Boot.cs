@@ -75,14 +75,16 @@ namespace Hati.Tests
 
         /// <summary>
         /// Removes the wolves' world records, which outlive their objects and would refuse the
-        /// next spawn, and forgets the player's last death.
+        /// next spawn, and forgets the player's last death; with unlock, lifts the limit of one
+        /// visit per cycle as `hati_unlock` does.
         /// </summary>
-        internal static void ClearWolves()
+        internal static void ClearWolves(bool unlock = false)
         {
             var wolves = HatiSpawner.Wolves().Select(w => w.name.GetStableHashCode()).ToList();
             foreach (var z in ZDOMan.instance.m_objectsByID.Values.Where(z => wolves.Contains(z.m_prefab)).ToList())
                 ZDOMan.instance.DestroyZDO(z);
             HatiRuntime.LastDeath = -9999f;
+            if (unlock) Play("hati_unlock");
         }
 
         /// <summary>Plays console lines as the start does and returns what they printed.</summary>

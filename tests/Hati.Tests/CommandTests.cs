@@ -11,12 +11,6 @@ namespace Hati.Tests
 
         private static float Flat(Vector3 a, Vector3 b) => Vector3.Distance(new Vector3(a.x, 0f, a.z), new Vector3(b.x, 0f, b.z));
 
-        private static void ClearWolves()
-        {
-            Boot.ClearWolves();
-            Boot.Play("hati_unlock");
-        }
-
         private sealed class Socket : ISocket
         {
             public string GetHostName() => "bob-host";
@@ -103,7 +97,7 @@ namespace Hati.Tests
         public void SpawnBringsHatiNearThePlayer()
         {
             Boot.Fresh();
-            ClearWolves();
+            Boot.ClearWolves(unlock: true);
             try
             {
                 var printed = Boot.Play("hati_spawn");
@@ -113,14 +107,14 @@ namespace Hati.Tests
                 Assert.False(hati.Fake);
                 Assert.InRange(Flat(hati.transform.position, Player.m_localPlayer.transform.position), Cfg.SpawnMin.Value - 1f, Cfg.SpawnFallback.Value + 1f);
             }
-            finally { ClearWolves(); }
+            finally { Boot.ClearWolves(unlock: true); }
         }
 
         [Fact]
         public void WolfOrderGoesToTheNearestWolf()
         {
             Boot.Fresh();
-            ClearWolves();
+            Boot.ClearWolves(unlock: true);
             try
             {
                 Assert.Contains("[Console] [Hati] Aucun loup présent.", Boot.Play("hati_leave"));
@@ -134,7 +128,7 @@ namespace Hati.Tests
                 Assert.False(fake);
                 Assert.True(real);
             }
-            finally { ClearWolves(); }
+            finally { Boot.ClearWolves(unlock: true); }
         }
     }
 }

@@ -25,18 +25,12 @@ namespace Hati.Tests
             return r && t.gameObject.activeInHierarchy && r.color.a > 0.01f ? r : null;
         }
 
-        private static void ClearWolves()
-        {
-            Boot.ClearWolves();
-            Boot.Play("hati_unlock");
-        }
-
         // A wolf called by the admin order ("hati_spawn", "hati_skoll") at that hour, hunting, its sky up.
         // By night, early, before the watcher's hour, so that no watcher is posted first.
         private static HatiController Hunting(string order, string tod)
         {
             Boot.Fresh();
-            ClearWolves();
+            Boot.ClearWolves(unlock: true);
             Boot.Play("tod " + tod, order, "wait 1", "hati_hunt", "wait 3.5");
             return HatiController.All.Single(h => h && !h.Fake);
         }
@@ -44,7 +38,7 @@ namespace Hati.Tests
         private static void End()
         {
             Boot.Play("hati_leave", "hati_omen", "wait 3.5");
-            ClearWolves();
+            Boot.ClearWolves(unlock: true);
             Boot.Fresh();
         }
 

@@ -29,16 +29,10 @@ namespace Hati.Tests
 
         private static Vector3 Ahead(float d) => Player.m_localPlayer.transform.position + new Vector3(d, 0f, 0f);
 
-        private static void ClearWolves()
-        {
-            Boot.ClearWolves();
-            Boot.Play("hati_unlock");
-        }
-
         // Hati called by the admin order at night, hunting.
         private static HatiController HuntingHati()
         {
-            ClearWolves();
+            Boot.ClearWolves(unlock: true);
             Boot.Play("tod 0.9", "hati_spawn", "hati_hunt");
             return HatiController.All.Single(h => h && !h.Fake);
         }
@@ -69,7 +63,7 @@ namespace Hati.Tests
             finally
             {
                 Cfg.HowlScreenVeil.Value = old;
-                ClearWolves();
+                Boot.ClearWolves(unlock: true);
             }
         }
 
@@ -136,7 +130,7 @@ namespace Hati.Tests
                 Assert.True(p.InInterior());
                 Assert.Null(Mist());
             }
-            finally { ClearWolves(); }
+            finally { Boot.ClearWolves(unlock: true); }
         }
 
         [Fact]
@@ -153,7 +147,7 @@ namespace Hati.Tests
             finally
             {
                 FxDebug.Mist = true;
-                ClearWolves();
+                Boot.ClearWolves(unlock: true);
             }
         }
     }
