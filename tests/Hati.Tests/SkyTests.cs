@@ -26,12 +26,13 @@ namespace Hati.Tests
         }
 
         // A wolf called by the admin order ("hati_spawn", "hati_skoll") at that hour, hunting, its sky up.
-        // By night, early, before the watcher's hour, so that no watcher is posted first.
+        // By night, early, before the watcher's hour, so that no watcher is posted first; the server
+        // has begun the night before the order, whatever the phase of its one-second tick.
         private static HatiController Hunting(string order, string tod)
         {
             Boot.Fresh();
             Boot.ClearWolves(unlock: true);
-            Boot.Play("tod " + tod, order, "wait 1", "hati_hunt", "wait 3.5");
+            Boot.Play("tod " + tod, "wait 1.1", order, "wait 1", "hati_hunt", "wait 3.5");
             return HatiController.All.Single(h => h && !h.Fake);
         }
 
@@ -69,10 +70,12 @@ namespace Hati.Tests
                 Assert.True(disc.color.r > 0.75f && disc.color.g < 0.2f && disc.color.b < 0.15f, disc.color.ToString());
                 Assert.Null(Shown("Hati_BloodMoon/Corona"));
 
-                // He leaves: the game's sky comes back and the disc fades away.
+                // He leaves: the game's sky comes back; the watcher came tonight, so until dawn the disc
+                // keeps the first omen's pale tint, not the blood.
                 Boot.Play("hati_leave", "wait 3.5");
                 Assert.Equal("Clear", Sky);
-                Assert.Null(Shown("Hati_BloodMoon/Disc"));
+                disc = Shown("Hati_BloodMoon/Disc");
+                Assert.True(disc.color.g > 0.5f && disc.color.b > 0.45f, disc.color.ToString());
             }
             finally { End(); }
         }
