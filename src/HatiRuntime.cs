@@ -321,13 +321,15 @@ public class HatiRuntime : MonoBehaviour
         var target = candidates[candidates.Count - 1];
         foreach (var o in candidates) { pick -= Weight(o); if (pick <= 0) { target = o; break; } }
 
+        _visited.Add(target.Uid);
+        if (!fake) _attackSent = true;
         if (!SendSpawn(target.Uid, fake, online.Count, -1, false))
         {
+            _visited.Remove(target.Uid);
+            if (!fake) _attackSent = false;
             Log.Info("Envoi refusé : " + _lastRefusal);
             return false;
         }
-        _visited.Add(target.Uid);
-        if (!fake) _attackSent = true;
         Log.Info($"{(fake ? "Fausse apparition" : "Attaque")} envoyée à {target.Name} (retard au coucher {_state.GetInsomnia(target.Name)}, poids {Weight(target):0.##} sur {total:0.##})");
         return true;
     }
@@ -458,7 +460,8 @@ public class HatiRuntime : MonoBehaviour
         if (_watchPending && progress >= Cfg.WatchStart.Value && progress < 0.85f && Time.time >= _watchRetryAt && online.Count > 0)
         {
             _watchRetryAt = Time.time + 20f;
-            if (TrySendWatch(online)) _watchPending = false;
+            _watchPending = false;
+            if (!TrySendWatch(online)) _watchPending = true;
         }
         // Filet : un Veilleur que l'on a laissé s'éloigner (joueurs partis loin) se reposte.
         _watchCheck += dt;
@@ -626,12 +629,13 @@ public class HatiRuntime : MonoBehaviour
         }
         if (candidates.Count == 0) { _failedChain.Clear(); return false; }
         var target = candidates.FirstOrDefault(o => o.Name == mark) is var hit && hit.Uid != 0 ? hit : candidates[UnityEngine.Random.Range(0, candidates.Count)];
+        if (kind == WolfKind.Skoll) _skollSent = true; else _manaSent = true;
         if (!SendSpawn(target.Uid, false, online.Count, -1, false, kind, false, 0f, mark))
         {
+            if (kind == WolfKind.Skoll) _skollSent = false; else _manaSent = false;
             Log.Info($"{kind} non envoyé : {_lastRefusal}");
             return false;
         }
-        if (kind == WolfKind.Skoll) _skollSent = true; else _manaSent = true;
         Log.Info($"{(kind == WolfKind.Skoll ? "Sköll" : "Mánagarmr")} envoyé à {target.Name}{(target.Name == mark ? " (celui qu'il cherche)" : (!string.IsNullOrEmpty(mark) ? $" ({mark} n'est pas dehors)" : ""))}.");
         return true;
     }

@@ -180,6 +180,26 @@ namespace Hati.Tests
             }
         }
 
+        [Fact]
+        public void WatcherRefusedForABossFightIsPostedOnceTheBossIsDead()
+        {
+            string saved = Begin();
+            try
+            {
+                var printed = Boot.Play("hati_veille 3", "tod 0.74", "spawn Eikthyr", "tod 0.81", "wait 1.1");
+                Assert.Contains("Refus : combat de boss en cours (Eikthyr).", printed);
+                Assert.Empty(HatiController.All);
+
+                Boot.Play("hit Eikthyr 5000", "wait 45");
+                Assert.Equal(Phase.Watch, HatiController.All.Single().CurrentPhase);
+            }
+            finally
+            {
+                ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
+                End(saved);
+            }
+        }
+
         // ---------------------------------------------------------------- job 4: random mode
 
         // Random mode, 100 % of chance per night of Veille, the arrival at 20 % of the night and no
@@ -226,6 +246,31 @@ namespace Hati.Tests
                     Assert.Equal(1, hati.Tier);
                     Assert.Equal(Phase.Stalk, hati.CurrentPhase);
                     Assert.Equal(0, HatiState.Load().Veille);
+                });
+            }
+            finally
+            {
+                ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
+                End(saved);
+            }
+        }
+
+        [Fact]
+        public void RandomAttackRefusedOnThePlayerInABossFightGoesToAnotherThatNight()
+        {
+            string saved = Begin();
+            try
+            {
+                RandomNight(() =>
+                {
+                    var printed = Boot.Play("setkey defeated_eikthyr", "hati_veille 1", "tod 0.74", "spawn Eikthyr", "tod 0.76", "wait 1.1", "tod 0.86", "wait 1.1");
+                    Assert.Contains("Refus : combat de boss en cours (Eikthyr).", printed);
+                    Assert.Empty(HatiController.All);
+
+                    printed = Boot.Play("join Bob 200 0", "wait 3");
+                    Assert.Contains("Hati T1 à", printed);
+                    Assert.Contains("Attaque envoyée à Bob", printed);
+                    Assert.False(HatiController.All.Single().Fake);
                 });
             }
             finally
