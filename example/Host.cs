@@ -36,11 +36,7 @@ namespace Example
             World.AddComponent<RandEventSystem>();
             World.AddComponent<InventoryGui>();
             Vanilla.Build();
-            // The game's environments are there before EnvMan wakes.
-            var env = new GameObject("EnvMan");
-            env.SetActive(false);
-            Vanilla.AddEnvironments(env.AddComponent<EnvMan>());
-            env.SetActive(true);
+            new GameObject("EnvMan").AddComponent<EnvMan>();
             // The world is in its second day, in the morning.
             ZNet.instance.SetNetTime(EnvMan.instance.m_dayLengthSec * 1.3);
             CreatureManager.Instance.RaiseVanillaCreaturesAvailable();

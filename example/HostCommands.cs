@@ -58,7 +58,13 @@ namespace Example
                     Say($"{p.GetPlayerName()} en {Pos(pos)}");
                     return true;
                 }
-                case "spawn": Spawn(a[1], a.Length > 2 ? int.Parse(a[2]) : 1); return true;
+                case "spawn":
+                {
+                    // A last word "wild" leaves the piece without a builder, as the world's own are.
+                    bool wild = a.Length > 2 && a[a.Length - 1] == "wild";
+                    Spawn(a[1], a.Length > (wild ? 3 : 2) ? int.Parse(a[2]) : 1, wild);
+                    return true;
+                }
                 case "give":
                 {
                     var item = Local.GetInventory().AddItem(a[1], a.Length > 2 ? int.Parse(a[2]) : 1);
@@ -97,7 +103,7 @@ namespace Example
                 .OrderBy(x => x.m_equipped).FirstOrDefault();
         }
 
-        private static void Spawn(string name, int amount)
+        private static void Spawn(string name, int amount, bool wild)
         {
             var prefab = ZNetScene.instance.GetPrefab(name) ?? (ObjectDB.instance.GetItemPrefab(name));
             if (!prefab) { Say("Prefab inconnu : " + name); return; }
@@ -107,9 +113,9 @@ namespace Example
                 var pos = t.position + t.forward * 4f + t.right * (2f * n);
                 pos.y = ZoneSystem.instance.GetGroundHeight(pos);
                 var go = UnityEngine.Object.Instantiate(prefab, pos, Quaternion.LookRotation(-t.forward));
-                // A piece spawned by the tester is one he built.
+                // A piece spawned by the tester is one he built, unless it is wild.
                 var piece = go.GetComponent<Piece>();
-                if (piece) piece.SetCreator(Local.GetPlayerID());
+                if (piece && !wild) piece.SetCreator(Local.GetPlayerID());
                 Say($"Apparu : {name} en {Pos(pos)}");
             }
         }

@@ -61,6 +61,7 @@ namespace Hati
             foreach (var hc in HatiController.All)
             {
                 if (!hc || hc.Zdo == null) continue;
+                if (order == 4 && !hc.Mana || order == 10 && !hc.Watching) continue;
                 float d = p ? Vector3.Distance(p.transform.position, hc.transform.position) : 0f;
                 if (d < bestDist) { best = hc; bestDist = d; }
             }

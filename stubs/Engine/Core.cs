@@ -623,7 +623,6 @@ namespace UnityEngine
             now.UnionWith(once);
             once.Clear();
         }
-        public static bool GetKey(KeyCode key) => now.Contains(key);
         public static bool GetKeyDown(KeyCode key) => now.Contains(key) && !before.Contains(key);
     }
 

@@ -127,7 +127,6 @@ namespace UnityEngine
         public static Func<float, float, float> GroundHeight = (x, z) => 0f;
         static readonly bool[,] ignored = new bool[32, 32];
 
-        public static void IgnoreLayerCollision(int a, int b, bool ignore = true) { ignored[a, b] = ignored[b, a] = ignore; }
         public static bool GetIgnoreLayerCollision(int a, int b) => ignored[a, b];
 
         static bool GroundIn(int mask)
@@ -177,8 +176,6 @@ namespace UnityEngine
             => Sweep(start, end - start, 0f, (end - start).magnitude, layerMask, out _);
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hit, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Sweep(start, end - start, 0f, (end - start).magnitude, layerMask, out hit);
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Sweep(origin, direction, radius, maxDistance, layerMask, out hit);
         public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Sweep(point1.y <= point2.y ? point1 : point2, direction, radius, maxDistance, layerMask, out hit);
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)

@@ -415,14 +415,7 @@ namespace UnityEngine
             }
         }
         internal void Readable() { if (!isReadable) throw new UnityException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts."); }
-        int Index(int x, int y)
-        {
-            if (wrapMode == TextureWrapMode.Repeat) { x = ((x % width) + width) % width; y = ((y % height) + height) % height; }
-            else { x = Mathf.Clamp(x, 0, width - 1); y = Mathf.Clamp(y, 0, height - 1); }
-            return y * width + x;
-        }
         public void SetPixel(int x, int y, Color c) { Readable(); if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) { Readable(); return pixels[Index(x, y)]; }
         public void Apply() { }
         public void ReadPixels(Rect source, int destX, int destY)
         {

@@ -130,5 +130,23 @@ namespace Hati.Tests
             }
             finally { Boot.ClearWolves(unlock: true); }
         }
+
+        [Fact]
+        public void ProvokeGoesToTheWatcherPastANearerFake()
+        {
+            Boot.Fresh();
+            Boot.ClearWolves(unlock: true);
+            try
+            {
+                Boot.Play("tod 0.9", "hati_watch", "hati_fake");
+                var me = Player.m_localPlayer.transform.position;
+                var watcher = HatiController.All.Single(h => !h.Fake);
+                Assert.True(Flat(HatiController.All.Single(h => h.Fake).transform.position, me) < Flat(watcher.transform.position, me));
+                var printed = Boot.Play("hati_provoke", "wait 0.5");
+                Assert.Contains("[Console] [Hati] Ordre « provoke » donné à Hati (", printed);
+                Assert.Contains("Veilleur provoqué : jet", printed);
+            }
+            finally { Boot.ClearWolves(unlock: true); }
+        }
     }
 }

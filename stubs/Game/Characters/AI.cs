@@ -47,9 +47,7 @@ public partial class BaseAI : MonoBehaviour
         if (alert && m_alertedEffects != null) m_alertedEffects.Create(transform.position, transform.rotation);
     }
 
-    public bool IsAlerted() => m_alerted;
     public void SetHuntPlayer(bool hunt) { m_huntPlayer = hunt; }
-    public bool HuntPlayer() => m_huntPlayer;
 
     // Walks (or runs) straight toward the point; true once within `dist` of it.
     public bool MoveTo(float dt, Vector3 point, float dist, bool run)
@@ -209,11 +207,6 @@ public partial class MonsterAI : BaseAI
 
 public partial class Tameable : MonoBehaviour
 {
-    public void Tame()
-    {
-        Character c = GetComponent<Character>();
-        if (c) c.m_tamed = true;
-    }
 }
 
 public partial class Procreation : MonoBehaviour

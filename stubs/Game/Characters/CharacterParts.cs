@@ -108,7 +108,6 @@ public partial class ZSyncAnimation : MonoBehaviour
     }
 
     public void SetTrigger(string name) { m_triggers.Add(name); }
-    public void SetBool(string name, bool value) { m_bools[name] = value; }
     public bool GetBool(string name) => m_bools.TryGetValue(name, out bool v) && v;
     public void SetFloat(string name, float value) { m_floats[name] = value; }
     public float GetFloat(string name) => m_floats.TryGetValue(name, out float v) ? v : 0f;

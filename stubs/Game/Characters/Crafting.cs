@@ -105,5 +105,4 @@ public partial class Skills
     public readonly Dictionary<SkillType, float> m_levels = new Dictionary<SkillType, float>();
 
     public float GetSkillLevel(SkillType skill) => m_levels.TryGetValue(skill, out float v) ? v : 0f;
-    public void SetSkillLevel(SkillType skill, float level) { m_levels[skill] = level; }
 }

@@ -64,8 +64,6 @@ public partial class Humanoid : Character
 
     public Inventory GetInventory() => m_inventory;
 
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem != null && m_rightItem.IsWeapon() ? m_rightItem : m_leftItem != null && m_leftItem.IsWeapon() ? m_leftItem : null;
 
     public IEnumerable<ItemDrop.ItemData> EquippedItems()

@@ -281,13 +281,6 @@ public partial class Inventory
         return n;
     }
 
-    public ItemDrop.ItemData GetItem(string name, int quality = -1)
-    {
-        foreach (ItemDrop.ItemData i in m_inventory)
-            if (Matches(i, name) && (quality < 0 || i.m_quality == quality)) return i;
-        return null;
-    }
-
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
 
     public float GetTotalWeight()

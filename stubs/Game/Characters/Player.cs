@@ -77,12 +77,6 @@ public partial class Player : Humanoid
 
     public static List<Player> GetAllPlayers() => s_players;
 
-    public static void GetPlayersInRange(Vector3 point, float range, List<Player> players)
-    {
-        foreach (Player p in s_players)
-            if (p && Vector3.Distance(p.transform.position, point) < range) players.Add(p);
-    }
-
     public string GetPlayerName() => m_playerName;
     public long GetPlayerID() => m_playerID;
     public override bool IsPlayer() => true;

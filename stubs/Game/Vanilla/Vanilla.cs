@@ -1,5 +1,5 @@
-// Stand-in for the game's vanilla content: the prefabs, recipes, status effects, environment and
-// music its asset bundles hold, built in code in the plainest form. This file has the entry point
+// Stand-in for the game's vanilla content: the prefabs, recipes, status effects and music its
+// asset bundles hold, built in code in the plainest form. This file has the entry point
 // and the registration; Items.cs, Pieces.cs and Wolf.cs build the prefabs.
 using System.Collections.Generic;
 using UnityEngine;
@@ -16,14 +16,13 @@ public static partial class Vanilla
     static readonly List<StatusEffect> s_effects = new List<StatusEffect>();
     static readonly Dictionary<string, string> s_words = new Dictionary<string, string>();  // English texts of the $tokens
 
-    // The world's one environment, and the music its hours name.
+    // The music that the hours of the world's one environment (EnvMan's "Clear") name.
     static readonly string[] Music = { "morning", "day", "evening", "night", "combat" };
 
     /// <summary>
     /// Called once the world's ZNetScene and ObjectDB exist, before the Jotunn events: puts the
     /// vanilla prefabs, items, recipes and status effects in the registers, and the vanilla trees;
-    /// MusicMan's music and the English texts too. An EnvMan that already exists gets "Clear", but
-    /// the game's EnvMan holds it before its Awake: see AddEnvironments.
+    /// MusicMan's music and the English texts too.
     /// </summary>
     public static void Build()
     {
@@ -55,23 +54,7 @@ public static partial class Vanilla
             foreach (string m in Music)
                 if (!MusicMan.instance.m_music.Exists(x => x.m_name == m))
                     MusicMan.instance.m_music.Add(new MusicMan.NamedMusic { m_name = m });
-        if (EnvMan.instance) AddEnvironments(EnvMan.instance);
         foreach (KeyValuePair<string, string> w in s_words) Localization.instance.AddWord("English", w.Key, w.Value);
-    }
-
-    /// <summary>
-    /// The game's environments, as its EnvMan holds them before its Awake (the mod's patch of that
-    /// Awake copies "Clear"): "Clear", whose hours play the vanilla music. Call it on an EnvMan added
-    /// to an inactive object, then activate the object.
-    /// </summary>
-    public static void AddEnvironments(EnvMan env)
-    {
-        if (env.m_environments.Exists(e => e.m_name == "Clear")) return;
-        env.m_environments.Add(new EnvSetup
-        {
-            m_name = "Clear",
-            m_musicMorning = "morning", m_musicDay = "day", m_musicEvening = "evening", m_musicNight = "night",
-        });
     }
 
     static void Register(ZNetScene scene, List<GameObject> list, GameObject prefab)

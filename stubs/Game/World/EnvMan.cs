@@ -105,8 +105,6 @@ public partial class EnvMan : MonoBehaviour
     public int GetDay(double time) => (int)System.Math.Floor(time / m_dayLengthSec);
     public int GetDay() => GetDay(ZNet.instance ? ZNet.instance.GetTimeSeconds() : 0.0);
     public bool IsNight() { float f = GetDayFraction(); return f < 0.25f || f > 0.75f; }
-    public bool IsDay() => !IsNight();
-    public bool IsDaylight() => !IsNight() && (m_currentEnv == null || !m_currentEnv.m_alwaysDark);
 
     public EnvSetup GetEnv(string name) => string.IsNullOrEmpty(name) ? null : m_environments.Find(e => e.m_name == name);
     public EnvSetup GetCurrentEnvironment() => m_currentEnv;

@@ -26,7 +26,6 @@ public partial class Localization
     string m_language = "English";
 
     public string GetSelectedLanguage() => m_language;
-    public void SetLanguage(string language) => m_language = language;
 
     public void AddWord(string key, string text) => AddWord(m_language, key, text);
 

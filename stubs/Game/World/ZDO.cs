@@ -62,7 +62,6 @@ public partial class ZDO
     public bool IsOwner() => ZDOMan.instance != null && m_owner == ZDOMan.instance.GetSessionID();
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 pos) { m_position = pos; }
-    public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rot) { m_rotation = rot; }
 
     public void Set(int hash, float value) { m_floats[hash] = value; }

@@ -73,7 +73,6 @@ public partial class ZNet : MonoBehaviour
     public void SetNetTime(double time) => m_netTime = time;
     public string GetWorldName() => m_worldName;
     public long GetWorldUID() => m_worldUID;
-    public long GetUID() => ZDOMan.instance.GetSessionID();
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
     public bool ListContainsId(SyncedList list, string id) => list.Contains(id);

@@ -41,7 +41,6 @@ public partial class ZNetScene : MonoBehaviour
     }
 
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
 
     public GameObject FindInstance(ZDOID id)
     {
