@@ -342,6 +342,9 @@ namespace Hati
                 if (!_wasStagger) _staggerStart = Time.time;
                 stun = true; stunTime = Time.time - _staggerStart;
             }
+            // A stun clip sets the stagger clock to its own time, so a stagger that outlasts the
+            // clip counts on from it.
+            else if (stun) _staggerStart = Time.time - stunTime;
             _wasStagger = stun;
             input.Stagger = stun;
             input.StaggerTime = stunTime;

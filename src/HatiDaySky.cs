@@ -110,11 +110,11 @@ public class HatiDaySky : MonoBehaviour
     }
 
     /// <summary>Which way to put the solar surface, taken from the moon's direction.
-    /// During the eclipse a low bearing is flipped so the disc stays up.</summary>
+    /// During the eclipse a bearing below the horizon is flipped so the disc stays up.</summary>
     static bool SunDir(bool solar, out Vector3 dir)
     {
         if (!BloodMoon.MoonDir(out dir)) return false;
-        if (solar && dir.y < 0.1f) dir = -dir;
+        if (solar && dir.y < 0f) dir = -dir;
         return true;
     }
 

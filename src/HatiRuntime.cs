@@ -176,8 +176,10 @@ public class HatiRuntime : MonoBehaviour
                 _attackPlanned = false;
                 Log.Info("Aucune cible valide cette nuit : attaque annulée, le risque reste acquis.");
             }
-            else if (progress >= _attackAt)
-                TrySend(online, _attackFake);
+            // A fake sent ends the plan too; a real one is marked in TrySend, where SpawnFailed
+            // can take the mark back.
+            else if (progress >= _attackAt && TrySend(online, _attackFake) && _attackFake)
+                _attackSent = true;
         }
 
         if (Cfg.Mode.Value == SpawnMode.Random && _omenAt >= 0 && progress >= _omenAt)
@@ -732,6 +734,7 @@ public class HatiRuntime : MonoBehaviour
 
     private void BroadcastState(bool nightStart, long target = 0, bool announce = false)
     {
+        if (_state == null) return;
         var pkg = new ZPackage();
         pkg.Write(_state.Veille);
         pkg.Write(Chance(_state.Veille));
@@ -969,8 +972,8 @@ public class HatiRuntime : MonoBehaviour
                     reply = "Limite levée : un Hati peut revenir ce cycle.";
                     break;
                 case "fake":
-                    hati.SendSpawn(sender, true, OnlinePlayers().Count, arg, true);
-                    reply = "Fausse apparition envoyée.";
+                    reply = hati.SendSpawn(sender, true, OnlinePlayers().Count, arg, true)
+                        ? "Fausse apparition envoyée." : "Refusé : " + hati._lastRefusal;
                     break;
                 case "veille":
                     hati._state.Veille = Mathf.Max(0, arg);

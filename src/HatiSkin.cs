@@ -1032,9 +1032,9 @@ namespace Hati
                 while (mats.Count < sub) mats.Add(mats.Count > 0 ? mats[0] : null);
                 mats = mats.Take(sub).ToList();
                 // Pelage sur le premier sous-maillage : le cadavre du boss porte la même fourrure que le vif.
-                if (r.Boss && mats.Count > 0 && mats[0] && FurTexture())
+                if (r.Boss && mats.Count > 0 && mats[0] && FurTexture(r.Kind))
                 {
-                    Material neu = new Material(mats[0]) { name = mats[0].name + "_hati", mainTexture = FurTexture() };
+                    Material neu = new Material(mats[0]) { name = mats[0].name + "_hati", mainTexture = FurTexture(r.Kind) };
                     foreach (string p in new[] { "_Color", "_MainColor", "_BaseColor" })
                         if (neu.HasProperty(p)) neu.SetColor(p, new Color(0.9f, 0.9f, 0.95f));
                     mats[0] = neu;

@@ -428,7 +428,9 @@ internal static class AiControl
         if (!ai) return;
         // enabled is written only when it changes.
         if (ai.enabled != on) ai.enabled = on;
-        // The set mirrors the on/off state. It is what the UpdateAI prefix checks.
+        // The set mirrors the on/off state. It is what the UpdateAI prefix checks. Wolves destroyed
+        // while held off leave it here.
+        Suppressed.RemoveWhere(a => !a);
         if (on) Suppressed.Remove(ai);
         else Suppressed.Add(ai);
     }

@@ -403,9 +403,11 @@ internal class NearCameraFade : MonoBehaviour
             return;
         }
         ParticleSystem.MainModule m = _ps.main;
-        // Each particle's colour is rebuilt from one start colour, so any other gradient mode is
-        // left untouched.
-        if (m.startColor.mode != ParticleSystemGradientMode.Color)
+        ParticleSystem.MinMaxGradient start = m.startColor;
+        // Each particle's colour is rebuilt from its start colour: the one colour, or between two
+        // colours the particle's own tint, whose alpha is read back from where that tint lies
+        // between them. Any other gradient mode is left untouched.
+        if (start.mode != ParticleSystemGradientMode.Color && start.mode != ParticleSystemGradientMode.TwoColors)
         {
             return;
         }
@@ -421,7 +423,9 @@ internal class NearCameraFade : MonoBehaviour
             return;
         }
         Vector3 camPos = cam.transform.position;
-        Color baseCol = m.startColor.color;
+        Color baseCol = start.color;
+        Color span = start.colorMax - start.colorMin;
+        float span2 = span.r * span.r + span.g * span.g + span.b * span.b;
         // In world space simRef is null and positions are used as they are.
         Transform simRef = m.simulationSpace == ParticleSystemSimulationSpace.Local ? transform
             : m.simulationSpace == ParticleSystemSimulationSpace.Custom ? m.customSimulationSpace : null;
@@ -434,6 +438,12 @@ internal class NearCameraFade : MonoBehaviour
             float k = Mathf.Clamp01((Vector3.Distance(wp, camPos) - Clear) / Mathf.Max(0.5f, size * SizeFactor));
             k = k * k * (3f - 2f * k); // transition douce
             Color c = baseCol;
+            if (start.mode == ParticleSystemGradientMode.TwoColors)
+            {
+                c = _buf[i].startColor;
+                Color from = c - start.colorMin;
+                c.a = Mathf.Lerp(start.colorMin.a, start.colorMax.a, span2 > 0f ? (from.r * span.r + from.g * span.g + from.b * span.b) / span2 : 0f);
+            }
             c.a *= k;
             // Recomputed from the base colour each frame, so the fading never compounds.
             _buf[i].startColor = c;

@@ -214,6 +214,31 @@ namespace Hati.Tests
         }
 
         [Fact]
+        public void Motion_StartingAgainAfterAShortWalk_LiftsAPawAtOnce()
+        {
+            WolfRig r = Rig();
+            var mo = new WolfMotion(r, 7);
+            var input = new WolfInput { Dt = 1f / 60f, Ground = Flat };
+            V3 root = V3.Zero;
+            // A third of a second of walking from frame 60, a rest of over three seconds, then the
+            // same walk again from frame 280: each start lifts its lead paw within 0.2 s.
+            float first = 0f, again = 0f;
+            for (int f = 0; f < 292; f++)
+            {
+                if (f >= 60 && f < 80 || f >= 280) root = root + new V3(0f, 0f, 1.2f / 60f);
+                input.Time = f / 60f; input.RootPos = root;
+                mo.Update(input);
+                foreach (Limb l in r.Limbs)
+                {
+                    if (f >= 60 && f < 72) first = Math.Max(first, PawLow(r, l, root));
+                    if (f >= 280) again = Math.Max(again, PawLow(r, l, root));
+                }
+            }
+            Assert.True(first > 0.03f, "no paw lifted at the first start: " + first);
+            Assert.True(again > 0.03f, "no paw lifted when the walk started again: " + again);
+        }
+
+        [Fact]
         public void Motion_TurningOnTheSpot_LooksIntoTheTurnAndStepsAround()
         {
             WolfRig r = Rig();

@@ -134,6 +134,40 @@ namespace Hati.Tests
         }
 
         [Fact]
+        public void VanishMistFadesWhereTheCameraStandsInIt()
+        {
+            Boot.Fresh();
+            var cam = Camera.main.transform;
+            var home = cam.localPosition;
+            try
+            {
+                Boot.ClearWolves(unlock: true);
+                Boot.Play("tod 0.9", "hati_spawn", "wait 1", "hit Hati 100000", "wait 0.6");
+                var mist = Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None)
+                    .Single(ps => ps.name == "Mist" && ps.transform.parent.name == "Hati_Vanish");
+                Assert.Equal(ParticleSystemGradientMode.TwoColors, mist.main.startColor.mode);
+                var buf = new ParticleSystem.Particle[mist.particleCount];
+                mist.GetParticles(buf);
+                // The camera walks into the cloud: the wisps at the lens go clear, the far ones stay.
+                cam.position = buf[0].position;
+                Example.Host.Frames(Example.Host.FrameTime);
+                int n = mist.GetParticles(buf), near = 0, far = 0;
+                for (int i = 0; i < n; i++)
+                {
+                    float d = Vector3.Distance(buf[i].position, cam.position);
+                    if (d < 0.5f) { near++; Assert.Equal(0, buf[i].startColor.a); }
+                    if (d > 8f) { far++; Assert.True(buf[i].startColor.a > 100, "a far wisp faded: " + buf[i].startColor.a); }
+                }
+                Assert.True(near > 0 && far > 0, $"{near} near and {far} far");
+            }
+            finally
+            {
+                cam.localPosition = home;
+                Boot.ClearWolves(unlock: true);
+            }
+        }
+
+        [Fact]
         public void HatiFxBrumeTurnsTheMistOff()
         {
             Boot.Fresh();
