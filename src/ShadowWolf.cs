@@ -429,10 +429,9 @@ internal static class AiControl
         // enabled is written only when it changes.
         if (ai.enabled != on) ai.enabled = on;
         // The set mirrors the on/off state. It is what the UpdateAI prefix checks. Wolves destroyed
-        // while held off leave it here.
-        Suppressed.RemoveWhere(a => !a);
+        // while held off leave it when it takes in a new one, so it grows no further.
         if (on) Suppressed.Remove(ai);
-        else Suppressed.Add(ai);
+        else if (Suppressed.Add(ai)) Suppressed.RemoveWhere(a => !a);
     }
 
     internal static readonly System.Collections.Generic.HashSet<MonsterAI> Suppressed

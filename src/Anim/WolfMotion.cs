@@ -304,8 +304,8 @@ namespace Hati.Anim
 
             // Sets the phase so the lead foot's stance ends 0.001 of a cycle from now, which makes
             // it lift first. Seeding PrevP afterwards keeps the other feet from reading a jump in
-            // phase, and clearing LiftCycle keeps a cycle lifted in before the phase was set back
-            // from refusing the same cycle now.
+            // phase. Clearing LiftCycle stops a cycle number recorded before the phase was set back
+            // from blocking the lift of that same cycle number now.
             _phase = _duty - _off[lead] - 0.001f;
             for (int i = 0; i < 4; i++) { _f[i].PrevP = M.Frac(_phase + _off[i]); _f[i].LiftCycle = int.MinValue; }
         }
