@@ -6,7 +6,7 @@ using Xunit;
 namespace Hati.Tests
 {
     /// <summary>
-    /// The Sköll → Mánagarmr chain (job 6 of issue 11): Sköll's roll at Hati's death, the red sun and
+    /// The Sköll → Mánagarmr chain: Sköll's roll at Hati's death, the red sun and
     /// his arrival by day, Mánagarmr's omens (howls by day, pale day) and arrival at dusk, his stances.
     /// Each test puts back the world state, the omens and the config it changed.
     /// </summary>

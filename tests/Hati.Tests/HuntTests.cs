@@ -6,7 +6,7 @@ using Xunit;
 namespace Hati.Tests
 {
     /// <summary>
-    /// The hunt (job 5) as the start plays it: the shadow pack and the bites, death with its drops
+    /// The hunt as the start plays it: the shadow pack and the bites, death with its drops
     /// and the Sköll roll, and the rules they rest on: the target among players, the stomp's ring and
     /// blow, the fire ring's band, the soul heal, the overtime and the flight at dawn.
     /// </summary>

@@ -38,7 +38,7 @@ namespace Hati.Tests
             Boot.RestoreState(saved);
         }
 
-        // ---------------------------------------------------------------- job 2: the night cycle
+        // ---------------------------------------------------------------- the night cycle
 
         [Fact]
         public void NightAwakeRaisesVeilleAtDawnInTheStateFileAndSleepResetsIt()
@@ -111,7 +111,7 @@ namespace Hati.Tests
             }
         }
 
-        // ---------------------------------------------------------------- job 3: the watcher
+        // ---------------------------------------------------------------- the watcher
 
         [Fact]
         public void WatcherIsPostedNearThePlayerAtNightAndHuntsWhenProvoked()
@@ -200,7 +200,7 @@ namespace Hati.Tests
             }
         }
 
-        // ---------------------------------------------------------------- job 4: random mode
+        // ---------------------------------------------------------------- random mode
 
         // Random mode, 100 % of chance per night of Veille, the arrival at 20 % of the night and no
         // fake apparition drawn; the config is put back after.
