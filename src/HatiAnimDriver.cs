@@ -58,10 +58,10 @@ namespace Hati
             _in.Shadow = shadow;
             // These are static, so they apply to every WolfMotion. Each new driver writes the same
             // values again.
-            WolfMotion.BreathTime = 2.4f;
-            WolfMotion.SweepSpin = 0.5f;
-            WolfMotion.DashTime = 0.55f;
-            WolfMotion.StepVanish = 0.25f;
+            WolfMotion.BreathTime = HatiCombat.BreathTime;
+            WolfMotion.SweepSpin = HatiCombat.SweepSpin;
+            WolfMotion.DashTime = HatiCombat.DashTime;
+            WolfMotion.StepVanish = HatiCombat.StepVanish;
         }
 
         // Pose de repos mise en cache par nom de prefab : le loup et son double ont le même
@@ -72,7 +72,7 @@ namespace Hati
         // null si le squelette ne convient pas : les animations d'origine restent.
         internal static HatiAnimDriver TryCreate(GameObject go, bool shadow)
         {
-            UnityEngine.Transform[] bones;
+            Transform[] bones;
             WolfRig rig = BuildRig(go, out bones);
             if (rig == null) return null;
             return new HatiAnimDriver(bones, rig, go.GetComponent<Character>(),
@@ -84,7 +84,7 @@ namespace Hati
 
         // Os sous l'Animator, parents et pose locale ; la pose de repos du prefab remplace
         // la pose courante partout où le même chemin existe.
-        internal static WolfRig BuildRig(GameObject go, out UnityEngine.Transform[] bones)
+        internal static WolfRig BuildRig(GameObject go, out Transform[] bones)
         {
             bones = null;
             try
@@ -92,12 +92,12 @@ namespace Hati
                 Animator anim = go.GetComponentInChildren<Animator>(true);
                 if (!anim || !anim.transform.parent) return null;
                 RestPose rest = GetRest(go, anim.transform);
-                List<UnityEngine.Transform> list = new List<UnityEngine.Transform>();
+                List<Transform> list = new List<Transform>();
                 // Depth-first pre-order: index 0 is the Animator transform and every parent comes
                 // before its children.
                 Collect(anim.transform, list);
                 int count = list.Count;
-                Dictionary<UnityEngine.Transform, int> index = new Dictionary<UnityEngine.Transform, int>();
+                Dictionary<Transform, int> index = new Dictionary<Transform, int>();
                 for (int i = 0; i < count; i++) index[list[i]] = i;
                 string[] names = new string[count];
                 int[] parent = new int[count];
@@ -107,22 +107,22 @@ namespace Hati
                 int restHits = 0;
                 for (int i = 0; i < count; i++)
                 {
-                    UnityEngine.Transform t = list[i];
+                    Transform t = list[i];
                     names[i] = t.name;
                     int p; parent[i] = i == 0 ? -1 : (index.TryGetValue(t.parent, out p) ? p : -1);
                     string path = PathOf(t, anim.transform);
-                    UnityEngine.Vector3 hp = t.localPosition;
-                    UnityEngine.Quaternion hr = t.localRotation;
+                    Vector3 bonePos = t.localPosition;
+                    Quaternion boneRot = t.localRotation;
                     // Only the x component of scale is kept, so each bone's scale is treated as a
                     // single number.
-                    float hs = t.localScale.x;
+                    float boneScale = t.localScale.x;
                     // Both paths come from PathOf relative to their own Animator, so the same bone
                     // gets the same key on the instance and on the prefab.
-                    if (rest != null && rest.ByPath.TryGetValue(path, out ValueTuple < UnityEngine.Vector3, UnityEngine.Quaternion, float> r))
-                    { hp = r.Item1; hr = r.Item2; hs = r.Item3; restHits++; }
-                    lp[i] = new V3(hp.x, hp.y, hp.z);
-                    lr[i] = new Q(hr.x, hr.y, hr.z, hr.w);
-                    scale[i] = hs;
+                    if (rest != null && rest.ByPath.TryGetValue(path, out ValueTuple<Vector3, Quaternion, float> r))
+                    { bonePos = r.Item1; boneRot = r.Item2; boneScale = r.Item3; restHits++; }
+                    lp[i] = new V3(bonePos.x, bonePos.y, bonePos.z);
+                    lr[i] = new Q(boneRot.x, boneRot.y, boneRot.z, boneRot.w);
+                    scale[i] = boneScale;
                 }
                 WolfRig rig = new WolfRig(names, parent, lp, lr, scale);
                 if (!rig.Ok)
@@ -147,7 +147,7 @@ namespace Hati
         // enregistré dans la scène réseau, à défaut sur les prefabs du mod. null si le prefab
         // est introuvable, est l'objet lui-même ou n'a pas d'Animator ; seule une pose trouvée
         // est mise en cache.
-        private static RestPose GetRest(GameObject go, UnityEngine.Transform animTransform)
+        private static RestPose GetRest(GameObject go, Transform animTransform)
         {
             string prefab = Utils.GetPrefabName(go);
             // Only found poses are cached. A missing one is searched again on every creation.
@@ -164,10 +164,10 @@ namespace Hati
             Animator sa = source.GetComponentInChildren<Animator>(true);
             if (!sa) return null;
             RestPose pose = new RestPose();
-            List<UnityEngine.Transform> list = new List<UnityEngine.Transform>();
+            List<Transform> list = new List<Transform>();
             Collect(sa.transform, list);
-            foreach (UnityEngine.Transform t in list)
-                pose.ByPath[PathOf(t, sa.transform)] = new ValueTuple<UnityEngine.Vector3, UnityEngine.Quaternion, float>(
+            foreach (Transform t in list)
+                pose.ByPath[PathOf(t, sa.transform)] = new ValueTuple<Vector3, Quaternion, float>(
                     t.localPosition, t.localRotation, t.localScale.x);
             RestByPrefab[prefab] = pose;
             return pose;
@@ -175,23 +175,23 @@ namespace Hati
 
         private sealed class RestPose
         {
-            public readonly Dictionary<string, ValueTuple<UnityEngine.Vector3, UnityEngine.Quaternion, float>> ByPath =
-                new Dictionary<string, ValueTuple<UnityEngine.Vector3, UnityEngine.Quaternion, float>>();
+            public readonly Dictionary<string, ValueTuple<Vector3, Quaternion, float>> ByPath =
+                new Dictionary<string, ValueTuple<Vector3, Quaternion, float>>();
         }
 
-        private static void Collect(UnityEngine.Transform t, List<UnityEngine.Transform> list)
+        private static void Collect(Transform t, List<Transform> list)
         {
             list.Add(t);
             for (int i = 0; i < t.childCount; i++) Collect(t.GetChild(i), list);
         }
 
-        private static string PathOf(UnityEngine.Transform t, UnityEngine.Transform root)
+        private static string PathOf(Transform t, Transform root)
         {
             // Sibling bones with the same name share one path, and the last one collected wins in
             // ByPath.
             if (t == root) return "";
             string p = t.name;
-            for (UnityEngine.Transform u = t.parent; u && u != root; u = u.parent) p = u.name + "/" + p;
+            for (Transform u = t.parent; u && u != root; u = u.parent) p = u.name + "/" + p;
             return p;
         }
 
@@ -251,7 +251,7 @@ namespace Hati
             _clips.Clear();
             if (next) _anim.GetNextAnimatorClipInfo(0, _clips);
             else _anim.GetCurrentAnimatorClipInfo(0, _clips);
-            float best = -1f; UnityEngine.AnimationClip clip = null;
+            float best = -1f; AnimationClip clip = null;
             foreach (AnimatorClipInfo c in _clips)
                 if (c.clip && c.weight > best) { best = c.weight; clip = c.clip; }
             if (!clip) return false;
@@ -290,7 +290,7 @@ namespace Hati
             // Regard de ce que l'IA vise ; à défaut, le joueur le plus proche quand le loup
             // chasse ou guette, pour le suivre des yeux.
             Character lookAt = owner && _ai ? _ai.GetTargetCreature() : null;
-            Phase phase = _hc ? _hc.CurrentPhase : (Phase)2;
+            Phase phase = _hc ? _hc.CurrentPhase : Phase.Hunt;
             bool hunting = phase == Phase.Hunt || phase == Phase.Howl || phase == Phase.Swallow;
             bool awake = phase == Phase.Stalk || phase == Phase.Watch || phase == Phase.Away;
             if (Time.time >= _nextLookScan)
@@ -298,14 +298,13 @@ namespace Hati
                 // Nearby players are searched for at most every 0.3 s. Between searches the cached
                 // player is reused and only checked for death.
                 _nextLookScan = Time.time + 0.3f;
-                float ignored;
                 // The radius scales with size relative to 4.5. At scale 9, it is 120 while hunting
                 // and 240 when awake.
-                _near = hunting || awake ? HatiController.ClosestPlayer(p, (hunting ? 60f : 120f) * input.RootScale / 4.5f, out ignored) : null;
+                _near = hunting || awake ? HatiController.ClosestPlayer(p, (hunting ? 60f : 120f) * input.RootScale / 4.5f, out _) : null;
             }
             // The AI target comes first, then the nearby player. Dead characters are never looked
             // at.
-            Character look = lookAt && !lookAt.IsDead() ? lookAt : (_near && !_near.IsDead() ? (Character)_near : null);
+            Character look = lookAt && !lookAt.IsDead() ? lookAt : (_near && !_near.IsDead() ? _near : null);
             input.HasLook = look;
             if (look)
             {
@@ -387,11 +386,11 @@ namespace Hati
                 // Only bones the rig marks for writing are overwritten. Destroyed transforms are
                 // skipped.
                 if (!rig.Write[i]) continue;
-                UnityEngine.Transform t = _bones[i];
+                Transform t = _bones[i];
                 if (!t) continue;
-                Q lr = rig.Lr[i]; V3 lpp = rig.Lp[i];
+                Q lr = rig.Lr[i]; V3 lp = rig.Lp[i];
                 t.localRotation = new Quaternion(lr.x, lr.y, lr.z, lr.w);
-                t.localPosition = new Vector3(lpp.x, lpp.y, lpp.z);
+                t.localPosition = new Vector3(lp.x, lp.y, lp.z);
             }
         }
     }

@@ -16,7 +16,7 @@ namespace Hati.Anim
     {
         public static float DashTime = 0.55f;
         public static float BreathTime = 2.4f;
-        private const int POUNCE = 1, BREATHE = 2, DASH = 5;
+        private const int POUNCE = (int)Move.Pounce, BREATHE = (int)Move.Breath, DASH = (int)Move.Dash;
         private readonly WolfRig R;
         private readonly V3[] _lp0;
         private readonly Q[] _lr0;
@@ -47,7 +47,7 @@ namespace Hati.Anim
         // The mouth point between the lips, and the breath direction, mostly the head's forward.
         private void MouthAndDir(out V3 mouth, out V3 dir)
         {
-            var R = this.R; Q hw = R.Delta(R.Head), jw = R.Delta(R.Jaw);
+            Q hw = R.Delta(R.Head), jw = R.Delta(R.Jaw);
             var u = R.Wp[R.Head] + hw * (UpperLip - R.RestWp[R.Head]);
             var l = R.Wp[R.Jaw] + jw * (LowerLip - R.RestWp[R.Jaw]);
             mouth = (u + l) * 0.5f;
@@ -64,7 +64,7 @@ namespace Hati.Anim
             public float Toe; public float FreeT, SettleT; public bool Settling;
         }
         private readonly Foot[] _f = new Foot[4];
-        private readonly Spring[] _tp = new Spring[4], _ty = new Spring[4];
+        private readonly Spring[] _tailPitch = new Spring[4], _tailYaw = new Spring[4];
         private float _t = -1f, _landT = -1f;
         private float _vy0 = 1f;          // peak upward speed of the current flight
         private float _S = 1f;
@@ -121,7 +121,6 @@ namespace Hati.Anim
             // dt is clamped so the divisions by dt and the damping stay bounded on hitches.
             float dt = M.Clamp(I.Dt, 0.0001f, 0.05f);
             _clock += dt; _S = Math.Max(0.01f, I.RootScale);
-            var R = this.R;
             bool leaping = I.Move == POUNCE || I.Move == DASH || I.Move==BREATHE;
 
             if (!_init) { _rootPos = I.RootPos; _init = true; }
@@ -134,12 +133,12 @@ namespace Hati.Anim
             _vy = M.Damp(_vy, vel.y, 20f, dt);
             _rootPos = I.RootPos; _rootRot = I.RootRot;
 
-            var pillowy = GroundAt(I.Ground, _rootPos, out var nrm);
-            var tw = (_rootPos.y-pillowy) / _S; 
+            var groundY = GroundAt(I.Ground, _rootPos, out var nrm);
+            var above = (_rootPos.y-groundY) / _S; 
             _wasAir = _air;                   // last tick's verdict, for the landing edge
             // Hysteresis keeps small bumps from flickering the landing edge: the body counts as
             // airborne above 0.03 scaled units and as grounded again only below 0.012.
-            _air = _air ? tw > 0.012f : tw > 0.03f;
+            _air = _air ? above > 0.012f : above > 0.03f;
 
             // A launch restarts on a new move, on time stepping back more than 0.05 s (the same
             // move triggered again), or on an idle overlay early in the move.
@@ -175,41 +174,41 @@ namespace Hati.Anim
             // Pitch and roll turn about a pivot that moves with Hind. At Hind 0.5 it sits at (0,
             // 0.72, -0.3).
             V3 pivot = V3.Lerp(new V3(0, 0.58f, -0.1f), new V3(0, 0.86f, -0.5f), M.Clamp01(P.Hind));
-            var qa = Q.AngleAxis(P.Pitch, V3.Right) * Q.AngleAxis(P.Roll, V3.Fwd);
-            R.SetWorldPos(cg, pivot + qa * (R.Wp[cg] - pivot) + P.Off);
-            R.SetWorldRot(cg, qa * R.Wr[cg]);
+            var tilt = Q.AngleAxis(P.Pitch, V3.Right) * Q.AngleAxis(P.Roll, V3.Fwd);
+            R.SetWorldPos(cg, pivot + tilt * (R.Wp[cg] - pivot) + P.Off);
+            R.SetWorldRot(cg, tilt * R.Wr[cg]);
             R.UpdateSubtree(cg);
 
             // -------------------------------------- BANDS
-            var b_f = R.Delta(cg); V3 mR = b_f * V3.Right, mU = b_f * V3.Up;
+            var cgD = R.Delta(cg); V3 mR = cgD * V3.Right, mU = cgD * V3.Up;
             // Each band takes its axes from the joint above after that joint has bent. Flex nets
             // 0.45 of P.Flex over the three, and Bend nets 1.0.
             R.Rotate(R.Spine, Q.AngleAxis(-0.45f * P.Flex, mR) * Q.AngleAxis(-0.30f * P.Bend, mU));
             R.Rotate(R.Spine1, Q.AngleAxis( 0.55f * P.Flex, R.Delta(R.Spine)  * V3.Right) * Q.AngleAxis(0.60f * P.Bend, R.Delta(R.Spine)  * V3.Up));
             R.Rotate(R.Spine2, Q.AngleAxis( 0.35f * P.Flex, R.Delta(R.Spine1) * V3.Right) * Q.AngleAxis(0.70f * P.Bend, R.Delta(R.Spine1) * V3.Up));
-            var chk = R.Delta(R.Spine2); var chR = chk * V3.Right;
-            R.Rotate(R.Neck, Q.AngleAxis(P.NeckYaw, chk*V3.Up)*Q.AngleAxis(P.NeckPitch, chR));
-            var nkR = R.Delta(R.Neck);
-            R.Rotate(R.Head, Q.AngleAxis(P.HeadYaw, nkR*V3.Up)*Q.AngleAxis(P.HeadPitch, nkR*V3.Right));
+            var chestD = R.Delta(R.Spine2); var chR = chestD * V3.Right;
+            R.Rotate(R.Neck, Q.AngleAxis(P.NeckYaw, chestD*V3.Up)*Q.AngleAxis(P.NeckPitch, chR));
+            var neckD = R.Delta(R.Neck);
+            R.Rotate(R.Head, Q.AngleAxis(P.HeadYaw, neckD*V3.Up)*Q.AngleAxis(P.HeadPitch, neckD*V3.Right));
 
             // GAZE
             if (I.HasLook && P.Look > 0f)
             {
                 // Its up local not world
-                var lp_up1 = R.Wr[R.Head] * V3.Up; var wnsupin = lp_up1.Normalized;
+                var headUp = R.Wr[R.Head] * V3.Up; var upDir = headUp.Normalized;
                 var wanted = (ToVis(I.LookAt) - R.Wp[R.Head]).Normalized;
-                var fix = Q.FromTo(wnsupin, wanted);
+                var fix = Q.FromTo(upDir, wanted);
 
                 var needDeg = Q.Angle(Q.Identity, fix);
                 // Each pass turns at most 55 degrees times Look. For example, a 110-degree need
                 // gives takeN = 0.5·Look.
                 var takeN = P.Look*Math.Min(1f, 55f/Math.Max(needDeg, 1e-3f));
-                var paw = Q.Slerp(Q.Identity, fix, takeN);
+                var turn = Q.Slerp(Q.Identity, fix, takeN);
                 // The neck takes 35% of that. The head then measures what remains from its new
                 // orientation, capped at 40 degrees.
-                R.Rotate(R.Neck, Q.Slerp(Q.Identity, paw, 0.35f));
-                var lp_up2 = R.Wr[R.Head] * V3.Up;
-                var fix2 = Q.FromTo(lp_up2.Normalized, wanted);
+                R.Rotate(R.Neck, Q.Slerp(Q.Identity, turn, 0.35f));
+                var headUp2 = R.Wr[R.Head] * V3.Up;
+                var fix2 = Q.FromTo(headUp2.Normalized, wanted);
                 var need2 = Q.Angle(Q.Identity, fix2);
                 R.Rotate(R.Head, Q.Slerp(Q.Identity, fix2, P.Look*Math.Min(1f, 40f/Math.Max(need2, 1e-3f))));
             }
@@ -220,12 +219,12 @@ namespace Hati.Anim
                 int c = R.Limbs[s].Clav;
                 // The clavicles are reattached rigidly to Spine2 at their rest offset, so the
                 // front limbs follow the chest bends.
-                R.SetWorldPos(c, R.Wp[R.Spine2] + chk*(R.RestWp[c]-R.RestWp[R.Spine2]));
-                R.SetWorldRot(c, chk*R.RestWr[c]); R.UpdateSubtree(c);
+                R.SetWorldPos(c, R.Wp[R.Spine2] + chestD*(R.RestWp[c]-R.RestWp[R.Spine2]));
+                R.SetWorldRot(c, chestD*R.RestWr[c]); R.UpdateSubtree(c);
             }
 
             // The IK
-            var r = chk; var lpR = R.Delta(R.Spine);
+            var spineD = R.Delta(R.Spine);
             for (int i = 0; i < 4; i++)
             {
                 var fo = _f[i]; var lp = R.Limbs[i]; float toe = 0f;
@@ -241,54 +240,54 @@ namespace Hati.Anim
                     want = ToVis(fo.Pos);
                     wantR = (Q.FromTo(V3.Up, DirToVis(fo.Nrm)) * lp.RestPawWr);
                     toe = fo.Toe;
-                    var paw2 = Q.FromTo(V3.Up, DirToVis(fo.Nrm)) * Q.AngleAxis(toe, V3.Right) * lp.RestPawWr; // rolling through the pitch axis
+                    var pawRot = Q.FromTo(V3.Up, DirToVis(fo.Nrm)) * Q.AngleAxis(toe, V3.Right) * lp.RestPawWr; // rolling through the pitch axis
 
-                    V3 jt;
+                    V3 joint;
                     // Once the toe is curled past 0.5 degrees, the paw rolls about its toe tip
                     // instead of the sole.
-                    if (toe > .5f) jt = want + wantR * (lp.ToeLocal - lp.SoleLocal) - paw2 * lp.ToeLocal;
-                    else  jt = want - wantR * lp.SoleLocal;
-                    Solve(lp, jt, paw2, r, lpR, dt, i);
+                    if (toe > .5f) joint = want + wantR * (lp.ToeLocal - lp.SoleLocal) - pawRot * lp.ToeLocal;
+                    else  joint = want - wantR * lp.SoleLocal;
+                    Solve(lp, joint, pawRot, chestD, spineD, dt, i);
                 }
                 else //================================================= 2. FLYING PHASES ====
                 {
                     // The key is body-relative unless the pose gives a world target; the foot chases
                     // it in world space and eases from the toe onto the sole over its first moments free.
 
-                    var K1 = P.Key[i];
+                    var key = P.Key[i];
                     // The key is an offset from the rest sole, carried in the CG frame.
-                    var K2 = R.Wp[cg] + b_f*(lp.RestSole + K1 - R.RestWp[cg]);  
+                    var keyVis = R.Wp[cg] + cgD*(lp.RestSole + key - R.RestWp[cg]);  
 
-                    var K3 = P.KeyWorld[i] ? ToVis(P.World[i]) : K2;
-                    var w_stem = ToWorld(K3);
+                    var target = P.KeyWorld[i] ? ToVis(P.World[i]) : keyVis;
+                    var targetW = ToWorld(target);
                     if (!fo.Free) { fo.Free = true; fo.FreeT = 0f; }
                     // Damping in world space makes the paw trail the body rather than snap to it.
-                    fo.FreeT += dt; fo.Pos = M.Damp(fo.Pos, w_stem, 24f, dt);
+                    fo.FreeT += dt; fo.Pos = M.Damp(fo.Pos, targetW, 24f, dt);
                     want = ToVis(fo.Pos);
                     fo.Toe = M.Damp(fo.Toe, P.Curl[i], 16f, dt);
-                    wantR = b_f * lp.RestPawWr;
-                    var pr = b_f * Q.AngleAxis(fo.Toe, V3.Right) * lp.RestPawWr;
+                    wantR = cgD * lp.RestPawWr;
+                    var pawRot = cgD * Q.AngleAxis(fo.Toe, V3.Right) * lp.RestPawWr;
                     var flat = want - wantR * lp.SoleLocal;
-                    var tip = want + wantR * (lp.ToeLocal - lp.SoleLocal) - pr * lp.ToeLocal;
+                    var tip = want + wantR * (lp.ToeLocal - lp.SoleLocal) - pawRot * lp.ToeLocal;
                     // Over the first 0.18 s free, the target eases from the toe pivot onto the
                     // flat sole.
-                    Solve(lp, V3.Lerp(tip, flat, M.S(fo.FreeT / 0.18f)),pr,r, lpR, dt, i);
+                    Solve(lp, V3.Lerp(tip, flat, M.S(fo.FreeT / 0.18f)),pawRot,chestD, spineD, dt, i);
                 }
             }
 
             // TAIL
-            float pitch = (P.Pitch - _prevPitch) / dt; _prevPitch = P.Pitch;
+            float pitchRate = (P.Pitch - _prevPitch) / dt; _prevPitch = P.Pitch;
             // The whip spring rests at zero. Only the landing impulse in OnLand moves it.
             _whip.Step(0.0f, 9f, 0.35f, dt);
             for (int i = 0; i < 4; i++)
             {
                 // The base tail angle drives the first segment fully and the rest at 35%. The
                 // pitch-rate and whip terms grow toward the tip.
-                float wt = P.Tail * (i==0?1f:0.35f) + pitch*0.05f*(i+1)*0.5f + _whip.X*(0.4f + 0.3f*i);
+                float tgt = P.Tail * (i==0?1f:0.35f) + pitchRate*0.05f*(i+1)*0.5f + _whip.X*(0.4f + 0.3f*i);
                 // Stiffness falls 11, 9.5, 8, 6.5 down the tail, so the tip lags.
-                _tp[i].Step(wt, 11f-i*1.5f, 0.38f, dt);
-                int tj = R.Tail[i]; var td = R.Delta(R.Parent[tj]);
-                R.Rotate(tj, Q.AngleAxis(M.Clamp(_tp[i].X, -55f, 45f), td * V3.Right));
+                _tailPitch[i].Step(tgt, 11f-i*1.5f, 0.38f, dt);
+                int bone = R.Tail[i]; var parentD = R.Delta(R.Parent[bone]);
+                R.Rotate(bone, Q.AngleAxis(M.Clamp(_tailPitch[i].X, -55f, 45f), parentD * V3.Right));
             }
 
             // JAW EARS
@@ -305,14 +304,14 @@ namespace Hati.Anim
                 // degrees times the aim weight.
                 MouthAndDir(out var m, out var d);
                 var wanted = (_aimV - m).Normalized;
-                var wan = Q.FromTo(d, wanted);
+                var turn = Q.FromTo(d, wanted);
 
-                var need = Q.Angle(Q.Identity, wan);
+                var need = Q.Angle(Q.Identity, turn);
                 var take = _aimW * Math.Min(1f, 40f / Math.Max(need, 1e-3f));
-                R.Rotate(R.Head, Q.Slerp(Q.Identity, wan, take));
+                R.Rotate(R.Head, Q.Slerp(Q.Identity, turn, take));
             }
             // The mouth is read after the aim, so the host gets the final pose.
-            MouthAndDir(out var M2, out var D2); _mouthV = M2; _dirV = D2;
+            MouthAndDir(out _mouthV, out _dirV);
 
             // ---- final blend to the motion pose
             var W = M.S(_w);
@@ -320,8 +319,7 @@ namespace Hati.Anim
             for (int j = 0; j < R.N; j++) if (R.Write[j]) { R.Lr[j] = Q.Slerp(_lr0[j], R.Lr[j], W); R.Lp[j] = V3.Lerp(_lp0[j], R.Lp[j], W); }
 
             MouthWorld = ToWorld(_mouthV);
-            var world_dir = _rootRot * _dirV; 
-            BreathDirWorld = world_dir.Normalized;
+            BreathDirWorld = (_rootRot * _dirV).Normalized;
             // Fire starts only once the blend is past half.
             Breathing = _move == BREATHE && W > 0.5f;
         }
@@ -353,22 +351,21 @@ namespace Hati.Anim
         private void Begin(LeapInput I)
         {
             _move = I.Move; _landed = false; _landT = -1; _airT = 0f; _braced[0]=_braced[1]=false;
-            var R = this.R;
             // Only from idle are the CG offset and planted feet captured. A move chained onto an
             // active overlay keeps its feet.
             if (_w <= 0.001f)
             {
-                var od = R.Lp[R.CG] - R.RestLp[R.CG];
+                var off = R.Lp[R.CG] - R.RestLp[R.CG];
                 // Offsets of 0.6 or more are dropped.
-                _cgOff = od.Length < 0.6f ? od : V3.Zero;
+                _cgOff = off.Length < 0.6f ? off : V3.Zero;
                 R.FK();
                 for (int i = 0; i < 4; i++)
                 {
-                    var lp = R.Limbs[i]; var s = R.Wp[lp.Paw] + R.Wr[lp.Paw]*lp.SoleLocal;
-                    var wp = ToWorld(s); wp.y = GroundAt(I.Ground, wp, out var n);
+                    var lp = R.Limbs[i]; var sole = R.Wp[lp.Paw] + R.Wr[lp.Paw]*lp.SoleLocal;
+                    var wp = ToWorld(sole); wp.y = GroundAt(I.Ground, wp, out var n);
                     _f[i].Pos = wp; _f[i].Nrm = n; _f[i].Planted = true; _f[i].Free = false; _f[i].Toe = 0f; _metInit[i] = false;
                 }
-                for (int i = 0; i < 4; i++) { _tp[i].X = 0f; _tp[i].V = 0f; }
+                for (int i = 0; i < 4; i++) { _tailPitch[i].X = 0f; _tailPitch[i].V = 0f; }
             }
         }
 
@@ -385,7 +382,7 @@ namespace Hati.Anim
             }
             if (_landed) return 1f - M.S((_landT - 0.3f) / 0.3f);
             // Without a landing the dash holds until 0.55 + 1.2 = 1.75 s.
-            return I.T <= LeapOverlay.DashTime + 1.2f ? 1f : 0f;
+            return I.T <= DashTime + 1.2f ? 1f : 0f;
         }
 
         private void OnLand(LeapInput I)
@@ -408,7 +405,6 @@ namespace Hati.Anim
             var fo = _f[i]; if (fo.Planted) return;
             if (!fo.Settling) { fo.Settling = true; fo.SettleT = 0f; }
             fo.SettleT += dt;
-            var R = this.R;
             var want = R.Wp[R.CG] + R.Delta(R.CG) * (R.Limbs[i].RestSole + bodyKey - R.RestWp[R.CG]);
             var w = ToWorld(want); var y = GroundAt(I.Ground, w, out var n);
             // The paw plants within 0.015·_S of the surface, or after 0.3 s regardless.
@@ -434,12 +430,12 @@ namespace Hati.Anim
                 // The load reaches 82% by 0.42 of the wind-up. The last 18% comes over its final
                 // 0.28.
                 float load = 0.82f * M.S5(t / (0.42f * wind)) + 0.18f * M.S5((t - 0.72f * wind) / (0.28f * wind));
-                float drew = M.S((t - 0.35f * wind) / (0.25f * wind));
+                float tremble = M.S((t - 0.35f * wind) / (0.25f * wind));
                 P.Hind = 0.35f;
-                P.Off = new V3(0.003f * M.Sin(62.831856f * t) * drew, -0.135f * load, -0.055f * load);
+                P.Off = new V3(0.003f * M.Sin(62.831856f * t) * tremble, -0.135f * load, -0.055f * load);
                 P.Pitch = 5f * load; P.Flex = 10f * load; P.NeckPitch = 12f * load; P.HeadPitch = -6f * load;
-                P.Jaw = 6f * load + 3f * drew * (0.5f + 0.5f * M.Sin(18.849556f * t)); P.Ears = -14f * load;
-                P.Tail = -16f * load + 5f * drew * M.Sin(10.681416f * t);
+                P.Jaw = 6f * load + 3f * tremble * (0.5f + 0.5f * M.Sin(18.849556f * t)); P.Ears = -14f * load;
+                P.Tail = -16f * load + 5f * tremble * M.Sin(10.681416f * t);
 
                 // The spring ramps over the last 0.07 s of the wind-up. The front paws free once
                 // it passes 0.3.
@@ -468,7 +464,7 @@ namespace Hati.Anim
                 V3 flat = _vel.Flat; float fwd = flat.Length;
                 // The flight path angle in degrees. The body pitches against 0.45 of it, within
                 // ±18.
-                float pitch = M.Atan2(_vy, Math.Max(fwd, 0.1f)) * 57.29578f;
+                float pitch = M.Atan2(_vy, Math.Max(fwd, 0.1f)) * M.Rad2Deg;
                 float decay = 1f - M.S(_airT / 0.11f);
                 P.Hind = decay;
                 P.Pitch = M.Clamp(-0.45f * pitch, -18f, 18f) - 4f * decay;
@@ -529,24 +525,24 @@ namespace Hati.Anim
                 // The cut is 1.4 × 25/7.5 ≈ 4.67 in root-scaled units. Targets closer than 0.05
                 // are skipped because their bearing is undefined.
                 const float range = 25f / 7.5f; float cut = range * 1.4f;
-                float lo = float.MaxValue, hi = float.MinValue, dn = 0f, pd = 0f, ch = 0f; int n = 0;
+                float lo = float.MaxValue, hi = float.MinValue, downSum = 0f, distSum = 0f, ySum = 0f; int n = 0;
                 V3 hd = R.RestWp[R.Head];
                 for (int i = 0; i < I.TargetCount; i++)
                 {
                     V3 d = ToVis(I.Targets[i]) - hd;
-                    float df = M.Sqrt(d.x*d.x + d.z*d.z);
-                    if (df > cut || df < 0.05f) continue;
-                    float an = M.Atan2(d.x, d.z) * 57.29578f;
-                    if (M.Abs(an) > 75f) continue;
-                    // dn is positive for targets below the rest head. Later it is averaged into
+                    float flatDist = M.Sqrt(d.x*d.x + d.z*d.z);
+                    if (flatDist > cut || flatDist < 0.05f) continue;
+                    float bearing = M.Atan2(d.x, d.z) * M.Rad2Deg;
+                    if (M.Abs(bearing) > 75f) continue;
+                    // downSum is positive for targets below the rest head. Later it is averaged into
                     // the aim pitch.
-                    lo = Math.Min(lo, an); hi=Math.Max(hi, an); dn += M.Atan2(-d.y, df) * 57.29578f;
-                    pd += df; ch += d.y + hd.y; n++;
+                    lo = Math.Min(lo, bearing); hi=Math.Max(hi, bearing); downSum += M.Atan2(-d.y, flatDist) * M.Rad2Deg;
+                    distSum += flatDist; ySum += d.y + hd.y; n++;
                 }
                 float yaw, spread, pitch;
                 // Two targets at -10 and 20 degrees give yaw 5 and spread max(15+7, 12) = 22.
-                if (n >= 2) { yaw = (lo+hi)*0.5f; spread = Math.Max((hi - lo) * 0.5f + 7f, 12f); pitch = dn/n; }
-                else if (n == 1) { yaw = lo; spread = 16f; pitch = dn; }
+                if (n >= 2) { yaw = (lo+hi)*0.5f; spread = Math.Max((hi - lo) * 0.5f + 7f, 12f); pitch = downSum/n; }
+                else if (n == 1) { yaw = lo; spread = 16f; pitch = downSum; }
                 else { yaw = 0f; spread = 20f; pitch = 22f; }
                 yaw = M.Clamp(yaw, -38f, 38f);
                 // The spread narrows as the centre turns aside. At yaw 38 it caps at 42 - 11.4 =
@@ -568,23 +564,22 @@ namespace Hati.Anim
                 // BreathTime. Scaling by open keeps the sweep at zero until the jaw opens.
                 float sweep = _sweepCenter + _sweepAmp * M.Sin(2.6389377f * _sweepT) * open;
 
-                float c = held;
                 // Body, neck and head share the sweep as 0.18 + 0.34 + 0.50, about its full angle.
-                P.Bend = 0.18f * sweep * c;
-                P.NeckYaw = 0.34f * sweep * c;
-                P.HeadYaw = 0.50f * sweep * c;
-                P.HeadPitch = 8f * c + -6f * load;
+                P.Bend = 0.18f * sweep * held;
+                P.NeckYaw = 0.34f * sweep * held;
+                P.HeadYaw = 0.50f * sweep * held;
+                P.HeadPitch = 8f * held + -6f * load;
 
                 // aim point: mean distance and height of the targets, along the sweep
-                float dist = n > 0 ? pd / n : 2.2f;
-                float y    = n > 0 ? ch / n : 0.2f;
+                float dist = n > 0 ? distSum / n : 2.2f;
+                float y    = n > 0 ? ySum / n : 0.2f;
                 _aimDist = M.Damp(_aimDist, dist, 3f, dt);
                 _aimY    = M.Damp(_aimY,    y,    3f, dt);
-                float rad = sweep * 0.017453292f;
+                float rad = sweep * M.Deg2Rad;
                 // The aim point sits around the rest head position, in root-scaled space, along
                 // the current sweep angle.
                 _aimV = new V3(hd.x + M.Sin(rad) * _aimDist, _aimY, hd.z + M.Cos(rad) * _aimDist);
-                _aimW = c;
+                _aimW = held;
             }
 
             // Once during the wind-up, free a front paw whose brace spot it has crept off
@@ -613,7 +608,7 @@ namespace Hati.Anim
                 var lp = R.Limbs[i];
                 // The step takes 0.25 s, and the lift peaks at 0.10 halfway through.
                 float k = M.S(_f[i].FreeT / 0.25f);
-                if (_f[i].FreeT < 0.25f) Free(ref P, i, new V3(lp.Side * 0.05f * k, 0.10f * M.Sin(3.1415927f * k), 0.05f * k), 20f * M.Sin(3.1415927f * k));
+                if (_f[i].FreeT < 0.25f) Free(ref P, i, new V3(lp.Side * 0.05f * k, 0.10f * M.Sin(M.Pi * k), 0.05f * k), 20f * M.Sin(M.Pi * k));
                 else Settle(ref P, I, i, new V3(lp.Side * 0.05f, 0f, 0.05f), dt);
             }
         }
@@ -664,26 +659,25 @@ namespace Hati.Anim
         // =================================================================== IK ================
         private void Solve(Limb l, V3 joint, Q paw, Q hingeF, Q hingeH, float dt, int i)
         {
-            var R = this.R;
             if (l.Front) { R.SolveFront(l, joint, paw, hingeF*l.HingeRest); return; }
-            var A = R.Wp[l.A];
-            var v = hingeH.Inverse * (joint - A);
-            float angT = M.Atan2(v.z, -v.y) * 57.29578f;
+            var hip = R.Wp[l.A];
+            var v = hingeH.Inverse * (joint - hip);
+            float angT = M.Atan2(v.z, -v.y) * M.Rad2Deg;
             // The metatarsal follows 0.55 of the leg's swing away from its rest pitch, held to
             // -45..40 degrees.
             float metT = M.Clamp(l.MetPitch0 + 0.55f*(angT - l.LegPitch0), -45f, 40f);
             // The spans from SpanAt at 32 and 150 are pulled 1% inward, so the solve stays inside
             // both ends.
-            float lo32 = WolfRig.SpanAt(l.La, l.Lb, 32f) *1.01f;
-            float hi150 = WolfRig.SpanAt(l.La, l.Lb, 150f) *0.99f;
+            float lo32 = WolfRig.SpanAt(l.La, l.Lb, WolfRig.HindMinDeg) *1.01f;
+            float hi150 = WolfRig.SpanAt(l.La, l.Lb, WolfRig.HindMaxDeg) *0.99f;
             float d = M.Sqrt(v.y * v.y + v.z * v.z);
-            float angAct = M.Atan2(v.z, -v.y) * 57.29578f;
+            float angAct = M.Atan2(v.z, -v.y) * M.Rad2Deg;
             // Law of cosines with shin length Lc gives the shin angle off the hip-to-joint line at
             // which the upper segments would span hi150 (s2Min) or lo32 (s2Max). The cosines are
             // clamped, so an unreachable span gives 0 or 180 degrees.
-            float radF = (d * d + l.Lc * l.Lc - hi150 * hi150) / (2f * l.Lc * Math.Max(d, 0.0001f));
-            float s2Max = (float)Math.Acos(M.Clamp((d * d + l.Lc * l.Lc - lo32*lo32) / (2f * l.Lc * Math.Max(d, 0.0001f)), -1f, 1f)) * 57.29578f;
-            float s2Min = (float)Math.Acos(M.Clamp(radF, -1f, 1f)) * 57.29578f;
+            float cosMin = (d * d + l.Lc * l.Lc - hi150 * hi150) / (2f * l.Lc * Math.Max(d, 0.0001f));
+            float s2Max = (float)Math.Acos(M.Clamp((d * d + l.Lc * l.Lc - lo32*lo32) / (2f * l.Lc * Math.Max(d, 0.0001f)), -1f, 1f)) * M.Rad2Deg;
+            float s2Min = (float)Math.Acos(M.Clamp(cosMin, -1f, 1f)) * M.Rad2Deg;
             // If the limits cross, the range collapses to s2Max, so the clamp below always gets
             // min <= max.
             if (s2Min < s2Max) s2Min = s2Max;

@@ -72,7 +72,7 @@ namespace Hati.Anim
         private float _scanYaw, _scanPitch, _nextScan, _sniffUntil = -1f;
         private float _alert, _nextEarTw = 1.5f, _earTwL = -10f, _earTwR = -10f;
         private float _fatigue, _swimPhase;
-        private readonly Spring[] _tp = new Spring[4], _ty = new Spring[4];
+        private readonly Spring[] _tailPitch = new Spring[4], _tailYaw = new Spring[4];
         private WolfAttack _lastAttack;
         private float _lastAttackT = -1f;
         private int _clawLeg = 1;
@@ -322,7 +322,7 @@ namespace Hati.Anim
             for (int i = 0; i < 4; i++)
             {
                 Foot f = _f[i];
-                float a = M.Frac(_phase + _off[i]);
+                float footPhase = M.Frac(_phase + _off[i]);
                 // A limb owned by a controller. PrevP keeps tracking the phase so no crossing is
                 // read when the limb is released.
                 if (_freeW[i] > 0.5f)
@@ -330,7 +330,7 @@ namespace Hati.Anim
                     V3 wp = _freeIsWorld[i] ? _freeWorld[i] : ToWorld(BodyToVis(_freeBody[i]));
                     if (f.State != FS.Free) { f.State = FS.Free; f.Curl = 0f; }
                     f.Pos = M.Damp(f.Pos, wp, 22f, dt); f.Yaw = _yaw;
-                    f.PrevP = a;
+                    f.PrevP = footPhase;
                 }
                 else
                 {
@@ -359,15 +359,15 @@ namespace Hati.Anim
                             // Early lift for a foot the IK reported as overreaching, within the
                             // last quarter-stance before its lift point. It records wrap + 1 so
                             // the regular crossover of that next cycle does not lift it again.
-                            bool steep = f.Reach && tNext > 1f - 0.25f * _duty && wrap + 1 != f.LiftCycle;
+                            bool overreach = f.Reach && tNext > 1f - 0.25f * _duty && wrap + 1 != f.LiftCycle;
                             // A foot must stay down at least 20% of a stance before any gait lift.
-                            if ((crossover || steep) && f.PlantT > 0.2f * cycle)
+                            if ((crossover || overreach) && f.PlantT > 0.2f * cycle)
                             {
-                                f.LiftCycle = steep && !crossover ? wrap + 1 : wrap;
+                                f.LiftCycle = overreach && !crossover ? wrap + 1 : wrap;
                                 // Time left to the planned plant, in cycles. An early lift adds
                                 // the unfinished stance (1 - tNext) to the normal swing window.
                                 // Hind feet use 75% of the step height.
-                                float remain = steep && !crossover ? (1f - _duty) + (1f - tNext) : (1f - _duty) - tNext;
+                                float remain = overreach && !crossover ? (1f - _duty) + (1f - tNext) : (1f - _duty) - tNext;
                                 Lift(f, i, false, M.Clamp(remain / _freq, 0.15f * M.Sqrt(_L / 4f), 1.3f), _swingH * (f.L.Front ? 1f : 0.75f), I);
                             }
                             else
@@ -379,7 +379,7 @@ namespace Hati.Anim
                         }
                     }
                     else if (f.State == FS.Swing) StepSwing(f, i, dt, I);
-                    f.PrevP = a;
+                    f.PrevP = footPhase;
                 }
             }
 
@@ -399,11 +399,11 @@ namespace Hati.Anim
                 }
                 if (pick >= 0 && worst > _L * 0.085f)
                 {
-                    float th = 0.42f * M.Sqrt(_L / 4f) + 0.08f;
-                    Lift(_f[pick], pick, true, th, _L * 0.07f, I);
+                    float dur = 0.42f * M.Sqrt(_L / 4f) + 0.08f;
+                    Lift(_f[pick], pick, true, dur, _L * 0.07f, I);
                     // Spaces idle steps by 55% of a step's duration. The anySwing gate still keeps
                     // them one at a time.
-                    _nextIdleStep = _t + th * 0.55f;
+                    _nextIdleStep = _t + dur * 0.55f;
                 }
             }
         }
@@ -430,12 +430,12 @@ namespace Hati.Anim
         {
             // Extrapolates the root and its heading over the remaining swing time, so the foot
             // lands under where the body will be.
-            V3 rootNow = _rootPos + _velFlat * remain;
-            V3 neutErr = (Yaw(_yaw + _yawRate * remain) * (_neutral[i] * _S));
-            V3 target = rootNow + neutErr;
+            V3 rootAhead = _rootPos + _velFlat * remain;
+            V3 neutOff = (Yaw(_yaw + _yawRate * remain) * (_neutral[i] * _S));
+            V3 target = rootAhead + neutOff;
             if (!idle && _moving)
             {
-                V3 swingVel = _velFlat + V3.Cross(V3.Up * (_yawRate * M.Deg2Rad), neutErr);
+                V3 swingVel = _velFlat + V3.Cross(V3.Up * (_yawRate * M.Deg2Rad), neutOff);
                 // A gait step lands half a stance ahead, so the stance is centred under the hip.
                 // The swing velocity includes the rotational speed at this foot's offset.
                 target += swingVel * (_duty / _freq * 0.5f);                                   // lead by half a stance
@@ -547,27 +547,26 @@ namespace Hati.Anim
         {
             float cycle = _duty / _freq;
 
-            float xDR = 0f, xND = 0f, zDR = 0f, zND = 0f;
+            float frontLoad = 0f, hindLoad = 0f, leftLoad = 0f, rightLoad = 0f;
             for (int i = 0; i < 4; i++)
             {
                 Foot f = _f[i];
                 if (f.State != FS.Planted || f.Idle) continue;
                 // Load peaks mid-stance: sin(pi * PlantT / cycle) is 1 halfway through and 0 at
                 // both ends. Idle-stepped feet carry no load.
-                float arch = M.Sin(M.Pi * M.Clamp01(f.PlantT / cycle));
-                if (f.L.Front) xDR += arch * 0.5f; else xND += arch * 0.5f;
-                if (f.L.Left) zDR += arch * 0.5f; else zND += arch * 0.5f;
+                float load = M.Sin(M.Pi * M.Clamp01(f.PlantT / cycle));
+                if (f.L.Front) frontLoad += load * 0.5f; else hindLoad += load * 0.5f;
+                if (f.L.Left) leftLoad += load * 0.5f; else rightLoad += load * 0.5f;
             }
-            float wg = _movW;
-            float archTgt = -M.LerpU(M.LerpU(0.01f, 0.026f, _wT), 0.036f, _wG) * ((xDR + xND) * 0.5f - 0.32f) * wg;
+            float riseTgt = -M.LerpU(M.LerpU(0.01f, 0.026f, _wT), 0.036f, _wG) * ((frontLoad + hindLoad) * 0.5f - 0.32f) * _movW;
             // Body vertical speed comes from this tick's change in rise. The tail uses it.
-            _bodyVy = M.Damp(_bodyVy, (archTgt - _bodyY) / dt, 10f, dt);
-            _bodyY = archTgt;
-            P.Off.y += archTgt - (0.02f + 0.04f * _wT + 0.045f * _wG) * wg;
-            P.Pitch += M.LerpU(M.LerpU(0.8f, 1.6f, _wT), 10f, _wG) * (xDR - xND) * wg;
-            P.NeckPitch += ((9f * xDR) - 4f) * _wG * wg;
-            P.EarBack += (8f * _wT + 22f * _wG) * wg;
-            P.Roll += 2.2f * (zDR - zND) * (1f - _wG) * (1f - 0.6f * _wT) * wg; 
+            _bodyVy = M.Damp(_bodyVy, (riseTgt - _bodyY) / dt, 10f, dt);
+            _bodyY = riseTgt;
+            P.Off.y += riseTgt - (0.02f + 0.04f * _wT + 0.045f * _wG) * _movW;
+            P.Pitch += M.LerpU(M.LerpU(0.8f, 1.6f, _wT), 10f, _wG) * (frontLoad - hindLoad) * _movW;
+            P.NeckPitch += ((9f * frontLoad) - 4f) * _wG * _movW;
+            P.EarBack += (8f * _wT + 22f * _wG) * _movW;
+            P.Roll += 2.2f * (leftLoad - rightLoad) * (1f - _wG) * (1f - 0.6f * _wT) * _movW; 
 
             // spine flex from fore/hind foot spread
             float fz = (ToVis(_f[0].Pos).z + ToVis(_f[1].Pos).z) * 0.5f;
@@ -575,7 +574,7 @@ namespace Hati.Anim
             float wheel = _neutral[0].z - _neutral[2].z;
             // Flex is positive when fore and hind feet gather closer than the wheelbase, at 75
             // degrees per full wheelbase, and applies only when galloping.
-            float flexTgt = M.Clamp((wheel - (fz - hz)) / wheel * 75f, -24f, 36f) * _wG * wg;
+            float flexTgt = M.Clamp((wheel - (fz - hz)) / wheel * 75f, -24f, 36f) * _wG * _movW;
             _flex = M.Damp(_flex, flexTgt, 14f, dt);
             P.Flex += _flex;
 
@@ -594,7 +593,7 @@ namespace Hati.Anim
 
             // At full gallop fatigue rises 0.055 per second, about 18 s to full. Otherwise it
             // falls 0.035 per second.
-            _fatigue = M.Clamp01(_fatigue + dt * (_wG * wg * 0.09f - 0.035f));
+            _fatigue = M.Clamp01(_fatigue + dt * (_wG * _movW * 0.09f - 0.035f));
         }
 
         private void Idle(ref Pose P, WolfInput I, float dt)
@@ -658,13 +657,12 @@ namespace Hati.Anim
                 float rise = M.S(ta / (hitT - 0.2f));
                 float hold = M.S((ta - (hitT - 0.2f)) / 0.17f);
                 float fall = M.S((ta - (hitT + 0.38f)) / (BiteLen - hitT - 0.43f));
-                // Inside this block G is the wind-up weight, not gravity.
-                float G = rise * (1f - hold), S2 = hold * (1f - fall);      // wind-up, strike
-                P.Off.z += -0.07f * G + 0.2f * S2; P.Off.y += -0.03f * G - 0.05f * S2;
-                P.Pitch += -4f * G + 9f * S2; P.Yaw += side * (4f * G + 7f * S2);
-                P.NeckPitch += -20f * G + 16f * S2;
-                P.NeckYaw += side * (5f * G + 12f * S2);
-                P.HeadPitch += 8f * G + 3f * S2; P.HeadYaw += side * (3f * G + 14f * S2); P.HeadRoll += side * (5f * G + 20f * S2);
+                float windW = rise * (1f - hold), strikeW = hold * (1f - fall);      // wind-up, strike
+                P.Off.z += -0.07f * windW + 0.2f * strikeW; P.Off.y += -0.03f * windW - 0.05f * strikeW;
+                P.Pitch += -4f * windW + 9f * strikeW; P.Yaw += side * (4f * windW + 7f * strikeW);
+                P.NeckPitch += -20f * windW + 16f * strikeW;
+                P.NeckYaw += side * (5f * windW + 12f * strikeW);
+                P.HeadPitch += 8f * windW + 3f * strikeW; P.HeadYaw += side * (3f * windW + 14f * strikeW); P.HeadRoll += side * (5f * windW + 20f * strikeW);
                 float jawOpen = 40f * rise;
                 if (ta > hitT - 0.2f) jawOpen = 46f;
                 // The jaw opens to 40 during wind-up and holds 46. It closes in the last 0.04 s
@@ -679,8 +677,8 @@ namespace Hati.Anim
                 float shake = M.Sin(13f * M.Pi * (ta - hitT - 0.06f)) * bite;
                 P.HeadYaw += 13f * shake; P.NeckYaw += 6f * shake; P.HeadRoll += 7f * shake;
                 P.Off.x += 0.012f * shake;
-                P.EarBack += 32f * Math.Max(G, S2);
-                P.LookW *= 1f - 0.5f * S2; P.TailUp += 6f * S2;
+                P.EarBack += 32f * Math.Max(windW, strikeW);
+                P.LookW *= 1f - 0.5f * strikeW; P.TailUp += 6f * strikeW;
 
                 return;
             }
@@ -689,10 +687,10 @@ namespace Hati.Anim
             int leg = _clawLeg; float dir = (leg == 0) ? -1f : 1f;
             // The wind-up arg reaches 1 at 0.3 s, the strike arg at the hit (0.503), and the
             // recovery arg at 1.003, just before ClawLen.
-            float le = M.S(ta / 0.3f);
+            float windIn = M.S(ta / 0.3f);
             float p = M.S((ta - 0.3f) / (ClawHit - 0.3f));
             float q = M.S((ta - 0.68f) / 0.323f);
-            float windUp = le * (1f - p), strike = p * (1f - q);
+            float windUp = windIn * (1f - p), strike = p * (1f - q);
             P.Hind += windUp; P.Pitch += -15f * windUp + 7f * strike; P.Off.z += -0.03f * windUp + 0.1f * strike; P.Off.y += 0.015f * windUp - 0.045f * strike;
             P.Yaw += dir * 4f * windUp; P.Roll += dir * 4f * windUp;
             P.NeckPitch += -10f * windUp + 13f * strike; P.HeadPitch += 8f * windUp - 2f * strike; P.HeadRoll += -dir * 8f * windUp;
@@ -795,7 +793,7 @@ namespace Hati.Anim
 
             switch (move)
             {
-                case 1:             // pounce
+                case (int)Move.Pounce:             // pounce
                 {
                     if (t < wind)           // crouch and tremble
                     {
@@ -818,53 +816,53 @@ namespace Hati.Anim
                         {
                             Limb lr = R.Limbs[li];
                             V3 tucked = lr.Front ? new V3(0f, 0.42f, 0.42f) : new V3(0f, 0.3f, -0.42f);
-                            V3 ext_pos = lr.Front ? new V3(0f, 0.08f, 0.26f) : new V3(0f, 0.2f, 0.06f);
-                            Free(li, lr.RestSole + V3.Lerp(tucked, ext_pos, ext), lr.Front ? M.LerpU(40f, 5f, ext) : M.LerpU(50f, 20f, ext));
+                            V3 extended = lr.Front ? new V3(0f, 0.08f, 0.26f) : new V3(0f, 0.2f, 0.06f);
+                            Free(li, lr.RestSole + V3.Lerp(tucked, extended, ext), lr.Front ? M.LerpU(40f, 5f, ext) : M.LerpU(50f, 20f, ext));
                         }
                         break;
                     }
-                    float ls = _t - _landT;
+                    float sinceLand = _t - _landT;
                     // Only within 0.5 s of a landing that happened in the last 2 s.
-                    if (ls < 0.5f && _landT > _t - 2f)     // landing collapse
+                    if (sinceLand < 0.5f && _landT > _t - 2f)     // landing collapse
                     {
-                        float dip = 1f - M.S(ls / 0.5f);
+                        float dip = 1f - M.S(sinceLand / 0.5f);
                         P.Off.y -= 0.13f * dip; P.Pitch += 8f * dip; P.Jaw += 22f * dip; P.NeckPitch += 8f * dip;
                         break;
                     }
                     break;
                 }
-                case 4:             // rear up on the hind legs, then slam the forepaws down
+                case (int)Move.Stomp:             // rear up on the hind legs, then slam the forepaws down
                     if (t < wind) { float a = M.S(t / wind); P.Hind += a; P.Pitch -= 26f * a; P.Jaw += 22f * a; P.NeckPitch -= 8f * a; P.HeadPitch += 12f * a; P.TailUp -= 12f * a; P.Flex -= 8f * a; P.EarBack += 20f * a;
-                        float gw = M.S((t / wind - 0.1f) / 0.4f);            // forepaws rise
-                        if (gw > 0.01f) { for (int li = 0; li < 2; li++) { Limb lr = R.Limbs[li]; FreeBlend(li, lr.RestSole + new V3(0f, 0.34f * gw, 0.1f * gw), 65f * gw); } }
+                        float raise = M.S((t / wind - 0.1f) / 0.4f);            // forepaws rise
+                        if (raise > 0.01f) { for (int li = 0; li < 2; li++) { Limb lr = R.Limbs[li]; FreeBlend(li, lr.RestSole + new V3(0f, 0.34f * raise, 0.1f * raise), 65f * raise); } }
                         break; }
                     if (t < wind + 0.12f) { float a = M.S((t - wind) / 0.12f); P.Hind += (1f - a); P.Pitch += M.LerpU(-26f, 6f, a); P.Jaw += 22f; P.HeadPitch += 12f; P.EarBack += 20f;
                         // Both forepaws go from the raised pose to a ground point just ahead over
                         // 0.12 s. The squared blend makes it a slam.
-                        for (int li = 0; li < 2; li++) { Limb lr = R.Limbs[li]; V3 wRaised = ToWorld(BodyToVis(lr.RestSole + new V3(0f, 0.34f, 0.1f))); V3 fwdIdle = ToWorld(BodyToVis(lr.RestSole + new V3(lr.Side * 0.04f, 0f, 0.16f))); fwdIdle.y = Ground(I.Ground, fwdIdle, out V3 unused); _freeW[li] = 1f; _freeIsWorld[li] = true; _freeWorld[li] = V3.Lerp(wRaised, fwdIdle, a * a); _freeCurl[li] = 65f * (1f - a); }           // slam down
+                        for (int li = 0; li < 2; li++) { Limb lr = R.Limbs[li]; V3 wRaised = ToWorld(BodyToVis(lr.RestSole + new V3(0f, 0.34f, 0.1f))); V3 wGround = ToWorld(BodyToVis(lr.RestSole + new V3(lr.Side * 0.04f, 0f, 0.16f))); wGround.y = Ground(I.Ground, wGround, out V3 unused); _freeW[li] = 1f; _freeIsWorld[li] = true; _freeWorld[li] = V3.Lerp(wRaised, wGround, a * a); _freeCurl[li] = 65f * (1f - a); }           // slam down
                         break; }
                     if (t < wind + 0.6f)    // impact
                     {
                         // Plants both forepaws once per slam.
-                        if (!_slamPlanted) { _slamPlanted = true; for (int li = 0; li < 2; li++) { Foot fl = _f[li]; V3 nxt = fl.Pos; nxt.y = Ground(I.Ground, nxt, out V3 n); Plant(fl, nxt, n); } }  // snap the forepaws onto land
-                        float ac = 1f - M.S((t - wind - 0.12f) / 0.45f);
-                        P.Pitch += 6f * ac; P.Off.y -= 0.07f * ac; P.Jaw += 18f * ac; P.NeckPitch += 10f * ac;
-                        P.Off.x += 0.01f * M.Sin(24f * M.Pi * t) * ac; break;
+                        if (!_slamPlanted) { _slamPlanted = true; for (int li = 0; li < 2; li++) { Foot fl = _f[li]; V3 snap = fl.Pos; snap.y = Ground(I.Ground, snap, out V3 n); Plant(fl, snap, n); } }  // snap the forepaws onto land
+                        float impact = 1f - M.S((t - wind - 0.12f) / 0.45f);
+                        P.Pitch += 6f * impact; P.Off.y -= 0.07f * impact; P.Jaw += 18f * impact; P.NeckPitch += 10f * impact;
+                        P.Off.x += 0.01f * M.Sin(24f * M.Pi * t) * impact; break;
                     }
                     break;
-                case 2:
+                case (int)Move.Breath:
                 {
                     float te = wind + BreathTime;
-                    float snSig1 = M.S(t / wind) * (1f - M.S((t - wind) / 0.25f));
-                    float snSig2 = M.S((t - wind * 0.8f) / 0.3f) * (1f - M.S((t - te) / 0.35f));
-                    P.Hind += 0.6f * snSig1;
-                    P.Pitch += -7f * snSig1 + 4f * snSig2; P.NeckPitch += -12f * snSig1 + 12f * snSig2; P.HeadPitch += -6f * snSig1 + 3f * snSig2;
-                    P.Flex -= 5f * snSig1; P.Off.z += -0.03f * snSig1 + 0.03f * snSig2; P.Off.y -= 0.03f * snSig2;
-                    P.Jaw += 8f * snSig1 + 42f * snSig2; P.EarBack += 22f * snSig2;
-                    P.Off.x += 0.003f * M.Sin(22f * M.Pi * t) * snSig2;
-                    P.HeadRoll += 1.5f * M.Sin(18f * M.Pi * t) * snSig2; break;
+                    float windUp = M.S(t / wind) * (1f - M.S((t - wind) / 0.25f));
+                    float breath = M.S((t - wind * 0.8f) / 0.3f) * (1f - M.S((t - te) / 0.35f));
+                    P.Hind += 0.6f * windUp;
+                    P.Pitch += -7f * windUp + 4f * breath; P.NeckPitch += -12f * windUp + 12f * breath; P.HeadPitch += -6f * windUp + 3f * breath;
+                    P.Flex -= 5f * windUp; P.Off.z += -0.03f * windUp + 0.03f * breath; P.Off.y -= 0.03f * breath;
+                    P.Jaw += 8f * windUp + 42f * breath; P.EarBack += 22f * breath;
+                    P.Off.x += 0.003f * M.Sin(22f * M.Pi * t) * breath;
+                    P.HeadRoll += 1.5f * M.Sin(18f * M.Pi * t) * breath; break;
                 }
-                case 3:             // spin
+                case (int)Move.Sweep:             // spin
                 {
                     float te = wind + SweepSpin;
                     float tuck = t < wind ? M.S(t / wind) : (t < te ? 1f : 1f - M.S((t - te) / 0.3f));
@@ -875,32 +873,30 @@ namespace Hati.Anim
                         for (int li = 0; li < 4; li++) Free(li, R.Limbs[li].RestSole + new V3(0f, 0.05f, 0f), 15f);
                     break;
                 }
-                case 5:             // dash
-                    float tb = DashTime;
-                    if (t < tb)
+                case (int)Move.Dash:             // dash
+                    if (t < DashTime)
                     {
-                        float si = t / tb;
-                        P.Pitch -= 14f * M.Sin(M.Pi * si); P.Hind += M.Sin(M.Pi * si); P.Jaw += 14f * M.Sin(M.Pi * si);
-                        P.TailUp += 6f * M.Sin(M.Pi * si); P.EarBack += 15f * M.Sin(M.Pi * si);
-                        float gUn = M.S(si / 0.12f) * (1f - M.S((si - 0.85f) / 0.15f));
+                        float prog = t / DashTime;
+                        P.Pitch -= 14f * M.Sin(M.Pi * prog); P.Hind += M.Sin(M.Pi * prog); P.Jaw += 14f * M.Sin(M.Pi * prog);
+                        P.TailUp += 6f * M.Sin(M.Pi * prog); P.EarBack += 15f * M.Sin(M.Pi * prog);
+                        float gate = M.S(prog / 0.12f) * (1f - M.S((prog - 0.85f) / 0.15f));
                         // Paws leave the ground only in the middle of the dash, while the gate
                         // weight is above 0.5.
-                        if (gUn > 0.5f)
+                        if (gate > 0.5f)
                             for (int li = 0; li < 4; li++) { Limb lr = R.Limbs[li]; Free(li, lr.RestSole + (lr.Front ? new V3(0f, 0.3f, 0.18f) : new V3(0f, 0.18f, 0.12f)), lr.Front ? 40f : 30f); }
                         break;
                     }
-                    if (t < tb + 0.4f)   // slump
+                    if (t < DashTime + 0.4f)   // slump
                     {
-                        float a = 1f - M.S((t - tb) / 0.4f);
+                        float a = 1f - M.S((t - DashTime) / 0.4f);
                         P.Off.y -= 0.1f * a; P.Pitch += 5f * a; break;
                     }
                     break;
-                case 6:             // sink away and come back
-                    float sv = StepVanish;
+                case (int)Move.ShadowStep:             // sink away and come back
                     // Sinks over StepVanish s and rises back over 0.45 s. Freed legs follow the
                     // body down instead of staying planted.
-                    float fade = (t < sv) ? M.S(t / sv) :        // fade out
-                        (t < sv + 0.45f) ? (1f - M.S((t - sv) / 0.45f)) : 0f;  // fade in
+                    float fade = (t < StepVanish) ? M.S(t / StepVanish) :        // fade out
+                        (t < StepVanish + 0.45f) ? (1f - M.S((t - StepVanish) / 0.45f)) : 0f;  // fade in
                     P.Off.y -= 1.3f * fade;
                     if (fade > 0.02f) for (int li = 0; li < 4; li++) Free(li, R.Limbs[li].RestSole, 0f);
                     break;
@@ -914,13 +910,13 @@ namespace Hati.Anim
         private void Air(ref Pose P, float dt)
         {
             if (_airW < 0.05f) return;
-            bool airIsFree = false; for (int i = 0; i < 4; i++) if (_freeW[i] > 0.5f) airIsFree = true;
+            bool anyFree = false; for (int i = 0; i < 4; i++) if (_freeW[i] > 0.5f) anyFree = true;
             float tuck = M.Clamp01(_vy / (_S * 2));
             float slump = M.Clamp01(-_vy / (_S * 2));
             P.Pitch += (-6f * tuck + 4f * slump) * _airW; P.TailUp += 5f * _airW;
             // _airW may still be fading after landing. The pitch eases out, but the legs only tuck
             // while actually airborne.
-            if (airIsFree || !_air) return;            // a move already owns the limbs
+            if (anyFree || !_air) return;            // a move already owns the limbs
             for (int li = 0; li < 4; li++)
             {
                 Limb lr = R.Limbs[li];
@@ -934,10 +930,10 @@ namespace Hati.Anim
         private void Swim(ref Pose P, WolfInput I, float dt)
         {
             if (_swimW < 0.05f) return;
-            float via = _velFlat.Length / Math.Max(0.1f, _S);
+            float speed = _velFlat.Length / Math.Max(0.1f, _S);
             // The paddle cycle rate runs 0.55 to 1.05 per second, reaching the top at 1.5 model
             // units per second.
-            _swimPhase += dt * (0.55f + 0.5f * M.Clamp01(via / 1.5f));
+            _swimPhase += dt * (0.55f + 0.5f * M.Clamp01(speed / 1.5f));
             P.Pitch -= 9f * _swimW; P.NeckPitch -= 12f * _swimW; P.TailUp += 12f * _swimW;
             P.Off.y += 0.012f * M.Sin(2f * M.Pi * 2f * _swimPhase) * _swimW;
             if (_swimW < 0.5f) return;
@@ -956,7 +952,7 @@ namespace Hati.Anim
 
         private V3 BodyToVis(V3 p) { return _bodyPivot + _bodyQ * (p - _bodyPivot) + _bodyOff; }
 
-        private void Apply(ref WolfMotion.Pose P, WolfInput I, float dt)
+        private void Apply(ref Pose P, WolfInput I, float dt)
         {
             WolfRig rg = R;
             // Every tick starts from the rest pose, and every rotation below is relative to it.
@@ -975,58 +971,58 @@ namespace Hati.Anim
             rg.UpdateSubtree(rg.CG);
 
             // spine flex and bend
-            V3 eparAxis = _bodyQ * V3.Right, et_ux = _bodyQ * V3.Up;
+            V3 pitchAxis = _bodyQ * V3.Right, yawAxis = _bodyQ * V3.Up;
             // Flex is split -0.45 / 0.55 / 0.35 over three spine bones. Each takes its axes from
             // the parent's accumulated rotation.
-            rg.Rotate(rg.Spine, Q.AngleAxis(-0.45f * P.Flex, eparAxis) * Q.AngleAxis(-0.3f * P.Bend, et_ux));
-            Q xDR = rg.Delta(rg.Spine);
-            rg.Rotate(rg.Spine1, Q.AngleAxis(0.55f * P.Flex, xDR * V3.Right) * Q.AngleAxis(0.6f * P.Bend, xDR * V3.Up));
-            Q fi = rg.Delta(rg.Spine1);
-            rg.Rotate(rg.Spine2, Q.AngleAxis(0.35f * P.Flex, fi * V3.Right) * Q.AngleAxis(0.45f * P.Bend, fi * V3.Up));
-            Q fb = rg.Delta(rg.Spine2);
+            rg.Rotate(rg.Spine, Q.AngleAxis(-0.45f * P.Flex, pitchAxis) * Q.AngleAxis(-0.3f * P.Bend, yawAxis));
+            Q spineD = rg.Delta(rg.Spine);
+            rg.Rotate(rg.Spine1, Q.AngleAxis(0.55f * P.Flex, spineD * V3.Right) * Q.AngleAxis(0.6f * P.Bend, spineD * V3.Up));
+            Q spine1D = rg.Delta(rg.Spine1);
+            rg.Rotate(rg.Spine2, Q.AngleAxis(0.35f * P.Flex, spine1D * V3.Right) * Q.AngleAxis(0.45f * P.Bend, spine1D * V3.Up));
+            Q spine2D = rg.Delta(rg.Spine2);
 
             // look
-            float lyawage, lpitchage;
+            float lookYawTgt, lookPitchTgt;
             V3 headPos = rg.Wp[rg.Head];
             if (I.HasLook)
             {
-                V3 rel = fb.Inverse * (ToVis(I.LookAt) - headPos);
-                lyawage = M.Atan2(rel.x, rel.z) * M.Rad2Deg;
-                lpitchage = M.Atan2(-rel.y, M.Sqrt(rel.x * rel.x + rel.z * rel.z)) * M.Rad2Deg;
+                V3 rel = spine2D.Inverse * (ToVis(I.LookAt) - headPos);
+                lookYawTgt = M.Atan2(rel.x, rel.z) * M.Rad2Deg;
+                lookPitchTgt = M.Atan2(-rel.y, M.Sqrt(rel.x * rel.x + rel.z * rel.z)) * M.Rad2Deg;
                 // Targets behind the head are clamped to 110 degrees, then to the 85 degree look
                 // range below.
-                if (M.Abs(lyawage) > 110f) lyawage = M.Sign(lyawage) * 110f;
+                if (M.Abs(lookYawTgt) > 110f) lookYawTgt = M.Sign(lookYawTgt) * 110f;
             }
             else
             {
-                V3 rel = fb.Inverse * (Yaw(M.Clamp(_yawRate * 0.35f, -60f, 60f)) * V3.Fwd);
-                lyawage = M.Atan2(rel.x, rel.z) * M.Rad2Deg + _scanYaw * (1f - _movW);
-                lpitchage = M.Atan2(-rel.y, M.Sqrt(rel.x * rel.x + rel.z * rel.z)) * M.Rad2Deg + _scanPitch * (1f - _movW) + 4f * _movW;
+                V3 rel = spine2D.Inverse * (Yaw(M.Clamp(_yawRate * 0.35f, -60f, 60f)) * V3.Fwd);
+                lookYawTgt = M.Atan2(rel.x, rel.z) * M.Rad2Deg + _scanYaw * (1f - _movW);
+                lookPitchTgt = M.Atan2(-rel.y, M.Sqrt(rel.x * rel.x + rel.z * rel.z)) * M.Rad2Deg + _scanPitch * (1f - _movW) + 4f * _movW;
             }
-            lyawage = M.Clamp(lyawage, -85f, 85f); lpitchage = M.Clamp(lpitchage, -40f, 60f);
+            lookYawTgt = M.Clamp(lookYawTgt, -85f, 85f); lookPitchTgt = M.Clamp(lookPitchTgt, -40f, 60f);
             float lookRate = I.HasLook ? 7f : 3.2f;
-            _lookYaw = M.Damp(_lookYaw, lyawage, lookRate, dt); _lookPitch = M.Damp(_lookPitch, lpitchage, lookRate, dt);
-            float fm = M.Clamp01(P.LookW);        // look weight
-            float lookY = _lookYaw * fm, lookP = _lookPitch * fm;
+            _lookYaw = M.Damp(_lookYaw, lookYawTgt, lookRate, dt); _lookPitch = M.Damp(_lookPitch, lookPitchTgt, lookRate, dt);
+            float lookW = M.Clamp01(P.LookW);        // look weight
+            float lookY = _lookYaw * lookW, lookP = _lookPitch * lookW;
             // The neck takes 32% of look yaw and 42% of look pitch, and the head the rest, before
             // each joint's own clamp.
             float nLy = 0.32f * lookY + P.NeckYaw, hLy = 0.68f * lookY + P.HeadYaw;
             float nLp = 0.42f * lookP + P.NeckPitch, hLp = 0.58f * lookP + P.HeadPitch;
             nLy = M.Clamp(nLy, -30f, 30f); nLp = M.Clamp(nLp, -50f, 40f);
             // neck then head
-            V3 neckY = fb * V3.Right, neckP = fb * V3.Up;
-            rg.Rotate(rg.Neck, Q.AngleAxis(nLy, neckP) * Q.AngleAxis(nLp, neckY));
-            Q ny = rg.Delta(rg.Neck);
-            rg.Rotate(rg.Head, Q.AngleAxis(M.Clamp(hLy, -65f, 65f), ny * V3.Up) * Q.AngleAxis(M.Clamp(hLp, -50f, 55f), ny * V3.Right));
-            Q hf = rg.Delta(rg.Head);
-            // Roll comes after yaw and pitch so it turns about the head's new forward axis. hf is
+            V3 neckPitchAxis = spine2D * V3.Right, neckYawAxis = spine2D * V3.Up;
+            rg.Rotate(rg.Neck, Q.AngleAxis(nLy, neckYawAxis) * Q.AngleAxis(nLp, neckPitchAxis));
+            Q neckD = rg.Delta(rg.Neck);
+            rg.Rotate(rg.Head, Q.AngleAxis(M.Clamp(hLy, -65f, 65f), neckD * V3.Up) * Q.AngleAxis(M.Clamp(hLp, -50f, 55f), neckD * V3.Right));
+            Q headD = rg.Delta(rg.Head);
+            // Roll comes after yaw and pitch so it turns about the head's new forward axis. headD is
             // re-read for the ears.
-            rg.Rotate(rg.Head, Q.AngleAxis(P.HeadRoll, hf * V3.Fwd));
-            hf = rg.Delta(rg.Head);
+            rg.Rotate(rg.Head, Q.AngleAxis(P.HeadRoll, headD * V3.Fwd));
+            headD = rg.Delta(rg.Head);
 
             // paw orientation and ankle targets
             float T = _duty / _freq;
-            Q bodyOrb = fb, paceRes = rg.Delta(rg.Spine);
+            Q hindD = rg.Delta(rg.Spine);
             for (int li = 0; li < 4; li++)
             {
                 Foot f = _f[li];
@@ -1039,8 +1035,8 @@ namespace Hati.Anim
                     slopeVis = DirToVis(f.Nrm);
                     // Toe-off curl ramps in over the last 40% of stance (PlantT / T from 0.6 to
                     // 1), to 26 degrees front and 32 hind.
-                    float toedP = _moving && !f.Idle ? (lr.Front ? 26f : 32f) * M.S((f.PlantT / T - 0.6f) / 0.4f) * _movW : 0f;
-                    f.Toe = M.Damp(f.Toe, toedP, 14f, dt);
+                    float toeTgt = _moving && !f.Idle ? (lr.Front ? 26f : 32f) * M.S((f.PlantT / T - 0.6f) / 0.4f) * _movW : 0f;
+                    f.Toe = M.Damp(f.Toe, toeTgt, 14f, dt);
                     detach = 0f;
                 }
                 else if (f.State == FS.Swing)
@@ -1075,17 +1071,17 @@ namespace Hati.Anim
             for (int li = 0; li < 2; li++)
             {
                 Limb lr = rg.Limbs[li]; int clav = lr.Clav;
-                V3 sc = rg.Wp[rg.Spine2] + fb * (rg.RestWp[clav] - rg.RestWp[rg.Spine2]);
-                V3 sh = sc + fb * (rg.RestWp[lr.A] - rg.RestWp[clav]);
-                V3 off = _joint[li] - sh;
-                float a = off.Length, amax = WolfRig.SpanAt(lr.La, lr.Lb, 168f) * 0.995f;
+                V3 clavPos = rg.Wp[rg.Spine2] + spine2D * (rg.RestWp[clav] - rg.RestWp[rg.Spine2]);
+                V3 shoulder = clavPos + spine2D * (rg.RestWp[lr.A] - rg.RestWp[clav]);
+                V3 off = _joint[li] - shoulder;
+                float dist = off.Length, amax = WolfRig.SpanAt(lr.La, lr.Lb, WolfRig.FrontMaxDeg) * 0.995f;
                 // A target beyond 99.5% of the span at 168 degrees slides the shoulder blade
                 // toward it by at most 0.075.
-                if (a > amax) sc += off / a * Math.Min(a - amax, 0.075f);       // slide toward an out-of-reach target
-                V3 on = fb.Inverse * off;
-                float ydev = M.Atan2(on.z - (lr.RestJoint.z - lr.RestRoot.z), -on.y) * M.Rad2Deg;
-                Q lbrc = Q.AngleAxis(M.Clamp(-0.35f * ydev, -12f, 12f), neckY);
-                rg.SetWorldPos(clav, sc); rg.SetWorldRot(clav, lbrc * fb * rg.RestWr[clav]);
+                if (dist > amax) clavPos += off / dist * Math.Min(dist - amax, 0.075f);       // slide toward an out-of-reach target
+                V3 offBody = spine2D.Inverse * off;
+                float ydev = M.Atan2(offBody.z - (lr.RestJoint.z - lr.RestRoot.z), -offBody.y) * M.Rad2Deg;
+                Q clavRot = Q.AngleAxis(M.Clamp(-0.35f * ydev, -12f, 12f), neckPitchAxis);
+                rg.SetWorldPos(clav, clavPos); rg.SetWorldRot(clav, clavRot * spine2D * rg.RestWr[clav]);
                 rg.UpdateSubtree(clav);
             }
 
@@ -1094,63 +1090,63 @@ namespace Hati.Anim
             {
                 Foot f = _f[li];
                 Limb lr = f.L;
-                float solq;
+                float reachErr;
                 if (lr.Front)
                 {
-                    solq = rg.SolveFront(lr, _joint[li], _paw[li], bodyOrb * lr.HingeRest);
+                    reachErr = rg.SolveFront(lr, _joint[li], _paw[li], spine2D * lr.HingeRest);
                 }
                 else
                 {
                     V3 hip = rg.Wp[lr.A];
-                    V3 onl = paceRes.Inverse * (_joint[li] - hip);
-                    float ytibia = M.Atan2(onl.z, -onl.y) * M.Rad2Deg;
+                    V3 offHip = hindD.Inverse * (_joint[li] - hip);
+                    float ytibia = M.Atan2(offHip.z, -offHip.y) * M.Rad2Deg;
                     // The metatarsal follows 55% of the tibia swing away from rest, plus up to 18
                     // degrees in a swing (40% for idle steps).
                     float metTgt = lr.MetPitch0 + 0.55f * (ytibia - lr.LegPitch0);
                     if (f.State == FS.Swing) metTgt += 18f * M.Bump(f.S, 0.1f, 1f) * (f.Idle ? 0.4f : 1f);
                     metTgt = M.Clamp(metTgt, -45f, 40f);
-                    float amin = WolfRig.SpanAt(lr.La, lr.Lb, 32f) * 1.01f;
-                    float amax = WolfRig.SpanAt(lr.La, lr.Lb, 150f) * 0.99f;
-                    float dreal = M.Sqrt(onl.y * onl.y + onl.z * onl.z), drot = M.Atan2(onl.z, -onl.y) * M.Rad2Deg;
-                    float c10l = (dreal * dreal + lr.Lc * lr.Lc - amax * amax) / (2f * lr.Lc * Math.Max(dreal, 1e-4f));
-                    float dump = (float)Math.Acos(M.Clamp((dreal * dreal + lr.Lc * lr.Lc - amin * amin) / (2f * lr.Lc * Math.Max(dreal, 1e-4f)), -1f, 1f)) * M.Rad2Deg;
-                    float c10m = (float)Math.Acos(M.Clamp(c10l, -1f, 1f)) * M.Rad2Deg;
-                    if (c10m < dump) c10m = dump;
+                    float amin = WolfRig.SpanAt(lr.La, lr.Lb, WolfRig.HindMinDeg) * 1.01f;
+                    float amax = WolfRig.SpanAt(lr.La, lr.Lb, WolfRig.HindMaxDeg) * 0.99f;
+                    float dist = M.Sqrt(offHip.y * offHip.y + offHip.z * offHip.z), distPitch = M.Atan2(offHip.z, -offHip.y) * M.Rad2Deg;
+                    float cosMax = (dist * dist + lr.Lc * lr.Lc - amax * amax) / (2f * lr.Lc * Math.Max(dist, 1e-4f));
+                    float devMin = (float)Math.Acos(M.Clamp((dist * dist + lr.Lc * lr.Lc - amin * amin) / (2f * lr.Lc * Math.Max(dist, 1e-4f)), -1f, 1f)) * M.Rad2Deg;
+                    float devMax = (float)Math.Acos(M.Clamp(cosMax, -1f, 1f)) * M.Rad2Deg;
+                    if (devMax < devMin) devMax = devMin;
                     // Law of cosines: the metatarsal angle is limited so the knee span stays
                     // between its values at 32 and 150 degrees.
-                    float minto = drot + M.Clamp(metTgt - drot, dump, c10m);
+                    float metWant = distPitch + M.Clamp(metTgt - distPitch, devMin, devMax);
                     // The first solve takes the target directly. Later ones damp from the last.
-                    f.Met = f.MetInit ? M.Damp(f.Met, minto, 22f, dt) : minto; f.MetInit = true;
-                    V3 metDir = paceRes * (Q.AngleAxis(-f.Met, V3.Right) * new V3(0f, -1f, 0f));
-                    solq = rg.SolveHind(lr, _joint[li], _paw[li], paceRes * lr.HingeRest, metDir, paceRes * V3.Right);
+                    f.Met = f.MetInit ? M.Damp(f.Met, metWant, 22f, dt) : metWant; f.MetInit = true;
+                    V3 metDir = hindD * (Q.AngleAxis(-f.Met, V3.Right) * new V3(0f, -1f, 0f));
+                    reachErr = rg.SolveHind(lr, _joint[li], _paw[li], hindD * lr.HingeRest, metDir, hindD * V3.Right);
                 }
                 // Reported on planted feet only. Next tick it triggers an early lift and raises
                 // idle re-step priority.
-                f.Reach = solq > 0.035f && f.State == FS.Planted;
+                f.Reach = reachErr > 0.035f && f.State == FS.Planted;
             }
 
             // tail
-            float ca = (1f - _alert) * (1f - _movW);
-            float[] ca4 = _tmp4;
-            ca4[0] = M.LerpU(M.LerpU(-24f, -11f, _alert), M.LerpU(-12f, -4f, _wG), _movW);
-            ca4[1] = M.LerpU(-9f, M.LerpU(-3f, 2f, _wG), _movW);
-            ca4[2] = M.LerpU(-5f, 1f, _movW);
-            ca4[3] = M.LerpU(-3f, 1f, _movW);
+            float calmW = (1f - _alert) * (1f - _movW);
+            float[] tailBase = _tmp4;
+            tailBase[0] = M.LerpU(M.LerpU(-24f, -11f, _alert), M.LerpU(-12f, -4f, _wG), _movW);
+            tailBase[1] = M.LerpU(-9f, M.LerpU(-3f, 2f, _wG), _movW);
+            tailBase[2] = M.LerpU(-5f, 1f, _movW);
+            tailBase[3] = M.LerpU(-3f, 1f, _movW);
             for (int i = 0; i < 4; i++)
             {
                 // Each segment reacts more to body rise and fall, 70 * (i + 1) / 4 degrees per
-                // unit/s. ca sways the tail only when calm and still.
-                float clP = ca4[i] + P.TailUp * (i == 0 ? 1f : 0.3f) - _bodyVy * 70f * (i + 1) * 0.25f + 3f * ca * M.Sin(_t * 0.9f + i * 0.6f);
-                float clY = M.Clamp(_yawRate * 0.045f, -28f, 28f) * (0.5f + 0.25f * i) + 5f * ca * M.Sin(_t * 0.7f - i * 0.5f) + 3f * _movW * M.Sin(2f * M.Pi * _phase - i * 0.8f);
+                // unit/s. calmW sways the tail only when calm and still.
+                float segPitch = tailBase[i] + P.TailUp * (i == 0 ? 1f : 0.3f) - _bodyVy * 70f * (i + 1) * 0.25f + 3f * calmW * M.Sin(_t * 0.9f + i * 0.6f);
+                float segYaw = M.Clamp(_yawRate * 0.045f, -28f, 28f) * (0.5f + 0.25f * i) + 5f * calmW * M.Sin(_t * 0.7f - i * 0.5f) + 3f * _movW * M.Sin(2f * M.Pi * _phase - i * 0.8f);
                 // Stiffness drops down the tail, so tip segments lag.
-                _tp[i].Step(clP, 10f - i * 1.3f, 0.42f, dt);
-                _ty[i].Step(clY, 9f - i * 1.2f, 0.4f, dt);
-                int bj = rg.Tail[i]; Q par = rg.Delta(rg.Parent[bj]);
-                rg.Rotate(bj, Q.AngleAxis(M.Clamp(_ty[i].X, -40f, 40f), par * V3.Up) * Q.AngleAxis(M.Clamp(_tp[i].X, -60f, 50f), par * V3.Right));
+                _tailPitch[i].Step(segPitch, 10f - i * 1.3f, 0.42f, dt);
+                _tailYaw[i].Step(segYaw, 9f - i * 1.2f, 0.4f, dt);
+                int bone = rg.Tail[i]; Q parentD = rg.Delta(rg.Parent[bone]);
+                rg.Rotate(bone, Q.AngleAxis(M.Clamp(_tailYaw[i].X, -40f, 40f), parentD * V3.Up) * Q.AngleAxis(M.Clamp(_tailPitch[i].X, -60f, 50f), parentD * V3.Right));
             }
             // ears
             float twL = M.Bump(_t, _earTwL, _earTwL + 0.3f) * 22f, twR = M.Bump(_t, _earTwR, _earTwR + 0.3f) * 22f;
-            V3 earBack = hf * V3.Right, earOut = hf * V3.Fwd;
+            V3 earBack = headD * V3.Right, earOut = headD * V3.Fwd;
             float bkAngle = M.Clamp(P.EarBack, -20f, 60f);
             rg.Rotate(rg.EarL, Q.AngleAxis(-(bkAngle + twL), earBack) * Q.AngleAxis(P.EarOut + twL * 0.3f, earOut));
             rg.Rotate(rg.EarR, Q.AngleAxis(-(bkAngle + twR), earBack) * Q.AngleAxis(-(P.EarOut + twR * 0.3f), earOut));

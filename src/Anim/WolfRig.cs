@@ -122,9 +122,9 @@ namespace Hati.Anim
             l.RestPawWr = RestWr[paw];
             // The hinge is bone A's local forward axis at rest, expressed in world space.
             l.HingeRest = (RestWr[l.A] * V3.Fwd).Normalized;
-            V3 upper = (RestWp[l.C] - RestWp[l.A]).Normalized;
-            V3 hingeProj = V3.ProjectOnPlane(l.HingeRest, upper).Normalized;
-            V3 side = V3.Cross(hingeProj, upper);
+            V3 rootToC = (RestWp[l.C] - RestWp[l.A]).Normalized;
+            V3 hingeProj = V3.ProjectOnPlane(l.HingeRest, rootToC).Normalized;
+            V3 side = V3.Cross(hingeProj, rootToC);
             // Records which side of the root-to-C line the middle joint sat at rest, so TwoBone
             // bends the same way.
             l.Bend = V3.Dot(RestWp[l.B] - RestWp[l.A], side) >= 0f ? 1f : -1f;
@@ -148,9 +148,9 @@ namespace Hati.Anim
                 V3 met = RestWp[l.D] - RestWp[l.C];
                 // Pitch in degrees from straight down, positive toward +z. (0,-1,0) gives 0 and
                 // (0,-1,1) gives 45.
-                l.MetPitch0 = M.Atan2(met.z, -met.y) * 57.29578f;
+                l.MetPitch0 = M.Atan2(met.z, -met.y) * M.Rad2Deg;
                 V3 leg = RestWp[l.D] - RestWp[l.A];
-                l.LegPitch0 = M.Atan2(leg.z, -leg.y) * 57.29578f;
+                l.LegPitch0 = M.Atan2(leg.z, -leg.y) * M.Rad2Deg;
             }
         }
 
@@ -184,7 +184,7 @@ namespace Hati.Anim
         {
             // Law of cosines for the distance across the joint. With la = lb = 0.3, 90 degrees
             // gives 0.424 and 180 gives 0.6.
-            return M.Sqrt(la * la + lb * lb - 2f * la * lb * M.Cos(jointDeg * 0.017453292f));
+            return M.Sqrt(la * la + lb * lb - 2f * la * lb * M.Cos(jointDeg * M.Deg2Rad));
         }
         // Position both bones. Returns where the middle joint lands.
         static V3 TwoBone(V3 a, float la, float lb, ref V3 target, V3 hinge, float bend,
@@ -196,8 +196,8 @@ namespace Hati.Anim
             V3 inward = L > 1e-6f ? toTarget / L : new V3(0f, -1f, 0f);
             // Clamping the distance between the spans at both limits keeps the joint angle inside
             // them. The caller's target moves with it.
-            float elbowOnly = M.Clamp(L, SpanAt(la, lb, minDeg), SpanAt(la, lb, maxDeg));
-            target = a + inward * elbowOnly;
+            float span = M.Clamp(L, SpanAt(la, lb, minDeg), SpanAt(la, lb, maxDeg));
+            target = a + inward * span;
             plane = V3.ProjectOnPlane(hinge, inward).Normalized;
             // When the hinge lies along the reach line the projection collapses, so the raw hinge
             // is used.
@@ -205,7 +205,7 @@ namespace Hati.Anim
             V3 side = V3.Cross(plane, inward) * bend;
             // This is the angle at the root between the reach line and the upper bone. The clamp
             // absorbs rounding past plus or minus 1.
-            float cos = M.Clamp((la * la + elbowOnly * elbowOnly - lb * lb) / (2f * la * elbowOnly), -1f, 1f);
+            float cos = M.Clamp((la * la + span * span - lb * lb) / (2f * la * span), -1f, 1f);
             float sin = M.Sqrt(1f - cos * cos);
             return a + (inward * cos + side * sin) * la;
         }
@@ -248,12 +248,12 @@ namespace Hati.Anim
             UpdateBone(l.C);
             // Projects forward from the reached point. Its distance to heel measures how far the
             // clamp moved it.
-            V3 hock = target + metDir.Normalized * l.Lc;
-            Aim(l.C, hock, plane, l.FixC);   // plane stays with the thigh
+            V3 reachedHeel = target + metDir.Normalized * l.Lc;
+            Aim(l.C, reachedHeel, plane, l.FixC);   // plane stays with the thigh
             UpdateBone(l.D);
             SetWorldRot(l.D, pawRot);
             UpdateSubtree(l.D);
-            return V3.Dist(hock, heel);
+            return V3.Dist(reachedHeel, heel);
         }
 
         /// <summary>
