@@ -21,7 +21,7 @@ namespace Hati
         public int RuneMaterialIndex = -1;
         public int EmberMaterialIndex = -1;
 
-        private static UnityEngine.Material _eyeMat;
+        private static Material _eyeMat;
         private Color _eye = Blood;
         private float _eyeIntensity = 3f;
         private float _flareUntil;
@@ -30,7 +30,7 @@ namespace Hati
         private LineRenderer[] _bonds;
         private Light _reveal;
 
-        internal bool Fire => Kind == 1 || (Kind == 2 && _hc && _hc.FireStance);
+        internal bool Fire => Kind == (int)WolfKind.Skoll || (Kind == (int)WolfKind.Mana && _hc && _hc.FireStance);
         private static readonly Color Silver = new Color(0.85f, 0.92f, 1f);
         private static readonly Color Blood = new Color(1f, 0.12f, 0.05f);
         private static readonly Color EmberEye = new Color(1f, 0.42f, 0.06f); // braise : teinte plus chaude que le sang
@@ -47,7 +47,7 @@ namespace Hati
         /// Shadow wolves and Kind 0 glow Blood. Kind 1 glows ember, and Kind 2 follows the fire
         /// stance.
         /// </summary>
-        private Color BaseEye => !IsShadow && Kind != 0 ? (Kind == 1 ? EmberEye : (_hc && _hc.FireStance ? EmberEye : FrostEye)) : Blood;
+        private Color BaseEye => !IsShadow && Kind != (int)WolfKind.Hati ? (Kind == (int)WolfKind.Skoll ? EmberEye : (_hc && _hc.FireStance ? EmberEye : FrostEye)) : Blood;
 
         /// <summary>
         /// Swaps red and blue and dims green. Example: FrostEye (0.55, 0.82, 1) gives (1, 0.451,
@@ -55,12 +55,12 @@ namespace Hati
         /// </summary>
         internal static Color Hot(Color c) => new Color(c.b, c.g * 0.55f, c.r * 0.3f, c.a);
 
-        private UnityEngine.Material _runeMatInst;
+        private Material _runeMatInst;
         private float _runeA;
-        private UnityEngine.Material _emberMatInst;
+        private Material _emberMatInst;
         private float _emberA;
         private SkinnedMeshRenderer _skinRenderer;
-        private UnityEngine.Material _eyeMatInst;
+        private Material _eyeMatInst;
         private Renderer[] _eyeMeshes = new Renderer[0];
 
         private bool _hidden;
@@ -68,7 +68,7 @@ namespace Hati
         private Renderer[] _body;
         private Material[][] _bodyMats;
         private readonly Dictionary<Material, Material> _ghostOf = new Dictionary<Material, Material>();
-        private UnityEngine.ParticleSystem _smoke;
+        private ParticleSystem _smoke;
         private float _smokeRate;
         private static Sprite _haloSprite;
         private static Shader _ghostShader;
@@ -83,14 +83,14 @@ namespace Hati
         private Vector3 _visualPos0;
         private Move _poseMove;
         private float _poseWind;
-        private UnityEngine.ParticleSystem _breath;
+        private ParticleSystem _breath;
         private Vector3 _mouthLocal;
         private bool _hasMouth;
         private Vector3 _pivotMid;
         private Vector3 _pivotHind;
         private bool _breathFire;
         private Light _breathLight;
-        private UnityEngine.ParticleSystem _plume;
+        private ParticleSystem _plume;
         private CharacterAnimEvent _animEvent;
         private float _jawPose;
         private float _headPose;
@@ -129,7 +129,7 @@ namespace Hati
         private readonly List<Vector3> _breathTargets = new List<Vector3>();
         private float _breathAimTime = -10f;
         private readonly List<Renderer> _vanishedRenderers = new List<Renderer>();
-        private UnityEngine.ParticleSystem[] _pawMist = new UnityEngine.ParticleSystem[0];
+        private ParticleSystem[] _pawMist = new ParticleSystem[0];
 
         private float _frontRest;
         private HatiLeapDriver _leapDrv;
@@ -150,7 +150,7 @@ namespace Hati
         /// Adds the look to the prefab, tints every non-particle material and places the eye and
         /// throat lights. It also adds shards and mane when no custom skin is built.
         /// </summary>
-        internal static void Decorate(GameObject prefab, bool shadow, Color tint, int kind = 0)
+        internal static void Decorate(GameObject prefab, bool shadow, Color tint, int kind = (int)WolfKind.Hati)
         {
             var look = prefab.AddComponent<HatiLook>();
             look.IsShadow = shadow;
@@ -461,11 +461,11 @@ namespace Hati
             var list = new List<(Vector3 root, Vector3 dir, float length, float radius)>();
             for (int i = 0; i < count; i++)
             {
-                float x = R(rng, -0.06f, 0.06f) * h;
-                float z = R(rng, -0.08f, 0.08f) * h;
+                float x = Range(rng, -0.06f, 0.06f) * h;
+                float z = Range(rng, -0.08f, 0.08f) * h;
                 // Negative z leans each shard toward -z.
-                var dir = new Vector3(R(rng, -0.35f, 0.35f), 1f, R(rng, -0.8f, -0.3f)).normalized;
-                list.Add((new Vector3(x, -0.05f * h, z), dir, R(rng, 0.32f, 0.55f) * h, R(rng, 0.022f, 0.036f) * h));
+                var dir = new Vector3(Range(rng, -0.35f, 0.35f), 1f, Range(rng, -0.8f, -0.3f)).normalized;
+                list.Add((new Vector3(x, -0.05f * h, z), dir, Range(rng, 0.32f, 0.55f) * h, Range(rng, 0.022f, 0.036f) * h));
             }
             return Spikes(list, 3);
         }
@@ -475,18 +475,18 @@ namespace Hati
             var list = new List<(Vector3 root, Vector3 dir, float length, float radius)>();
             for (int i = 0; i < count; i++)
             {
-                float a = R(rng, -1.3f, 1.3f);
+                float a = Range(rng, -1.3f, 1.3f);
                 var radial = new Vector3(Mathf.Sin(a), Mathf.Cos(a), 0f);
                 var dir = (radial * 0.5f + new Vector3(0f, 0.15f, -0.9f)).normalized;
-                var root = radial * 0.08f * h + new Vector3(0f, 0f, R(rng, -0.08f, 0.1f) * h);
+                var root = radial * 0.08f * h + new Vector3(0f, 0f, Range(rng, -0.08f, 0.1f) * h);
                 // Length tapers away from the top. At a = 0 the factor is 1; at a = ±1.3 it is
                 // about 0.71.
-                list.Add((root, dir, R(rng, 0.2f, 0.38f) * h * (0.6f + 0.4f * Mathf.Cos(a)), R(rng, 0.035f, 0.06f) * h));
+                list.Add((root, dir, Range(rng, 0.2f, 0.38f) * h * (0.6f + 0.4f * Mathf.Cos(a)), Range(rng, 0.035f, 0.06f) * h));
             }
             return Spikes(list, 4);
         }
 
-        private static float R(System.Random rng, float a, float b) => a + (float)rng.NextDouble() * (b - a);
+        private static float Range(System.Random rng, float a, float b) => a + (float)rng.NextDouble() * (b - a);
 
         private static Mesh Spikes(List<(Vector3 root, Vector3 dir, float length, float radius)> spikes, int sides)
         {
@@ -543,7 +543,7 @@ namespace Hati
             else
             {
                 _eye = BaseEye;
-                if (Kind == 2)
+                if (Kind == (int)WolfKind.Mana)
                     _eyeIntensity *= 1.3f;
             }
             // Must come before the check below: eye meshes are built only when no skin eye
@@ -588,7 +588,7 @@ namespace Hati
                 bool any = false;
                 if (RuneMaterialIndex >= 0 && RuneMaterialIndex < mats.Length && mats[RuneMaterialIndex])
                 {
-                    var m = new UnityEngine.Material(mats[RuneMaterialIndex]);
+                    var m = new Material(mats[RuneMaterialIndex]);
                     m.name = "Hati_Runes_inst";
                     mats[RuneMaterialIndex] = m;
                     _runeMatInst = mats[RuneMaterialIndex];
@@ -596,7 +596,7 @@ namespace Hati
                 }
                 if (EmberMaterialIndex >= 0 && EmberMaterialIndex < mats.Length && mats[EmberMaterialIndex])
                 {
-                    var m = new UnityEngine.Material(mats[EmberMaterialIndex]);
+                    var m = new Material(mats[EmberMaterialIndex]);
                     m.name = "Hati_Embers_inst";
                     mats[EmberMaterialIndex] = m;
                     _emberMatInst = mats[EmberMaterialIndex];
@@ -619,15 +619,15 @@ namespace Hati
             bool activePhase = phase == Phase.Hunt || phase == Phase.Howl || phase == Phase.Swallow;
             float howl = HowlWeight();
             bool active = activePhase || howl > 0f;
-            bool ember = Kind == 2;
+            bool mana = Kind == (int)WolfKind.Mana;
             bool stance = _hc && _hc.FireStance;
 
             // Kind 2 in fire stance dims the runes to 0.12 and lights the embers fully; in frost
             // stance it is the reverse. Other kinds light both when active.
-            float targetRunes = !active ? 0f : ember && stance ? 0.12f : 1f;
+            float targetRunes = !active ? 0f : mana && stance ? 0.12f : 1f;
             // Outside active phases the embers idle at 0.25 for Kind 1, 0.1 for Kind 2, and are
             // off otherwise.
-            float targetEmber = !active ? (Kind == 1 ? 0.25f : ember ? 0.1f : 0f) : ember && !stance ? 0.12f : 1f;
+            float targetEmber = !active ? (Kind == (int)WolfKind.Skoll ? 0.25f : mana ? 0.1f : 0f) : mana && !stance ? 0.12f : 1f;
             float breathe = 0.82f + 0.18f * Mathf.Sin(Time.time * 2.3f);
             // Brightness multiplier, capped at 2. Full howl under eclipse would give 3.38.
             float spec = Mathf.Min(2f, (1f + 1.6f * howl) * (_hc && _hc.Eclipse ? 1.3f : 1f));
@@ -657,7 +657,7 @@ namespace Hati
                     var mats = r.sharedMaterials;
                     if (EyeMaterialIndex < mats.Length && mats[EyeMaterialIndex])
                     {
-                        var m = new UnityEngine.Material(mats[EyeMaterialIndex]);
+                        var m = new Material(mats[EyeMaterialIndex]);
                         m.name = "Hati_EyeGlow_inst";
                         mats[EyeMaterialIndex] = m;
                         r.sharedMaterials = mats;
@@ -796,7 +796,7 @@ namespace Hati
         {
             _eye = BaseEye;
             _eyeIntensity = ph == Phase.Watch || ph == Phase.Away ? 5f : ph == Phase.Stalk ? 3.5f : 4f;
-            if (Kind == 2)
+            if (Kind == (int)WolfKind.Mana)
                 _eyeIntensity *= 1.3f;
             bool hidden = ph == Phase.Watch || ph == Phase.Away;
             if (hidden != _hidden)
@@ -910,9 +910,9 @@ namespace Hati
                         // center.
                         float spot = Mathf.Exp(-r * r / 0.02f);
                         float halo = Mathf.Pow(Mathf.Clamp01(1f - r), 2.5f) * 0.55f;
-                        float m = Mathf.Clamp01(spot + halo);
+                        float alpha = Mathf.Clamp01(spot + halo);
                         float white = Mathf.Clamp01(spot * 0.6f);
-                        tex.SetPixel(x, y, new Color(1f, white, white, m));
+                        tex.SetPixel(x, y, new Color(1f, white, white, alpha));
                     }
                 tex.Apply();
                 // 64 pixels per unit, so the sprite is one unit wide before scaling.
@@ -979,7 +979,7 @@ namespace Hati
             if (_occluderMask < 0)
                 _occluderMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
             var from = EyeL ? EyeL.transform.position : transform.position + Vector3.up;
-            _clearSight = !UnityEngine.Physics.Linecast(cam, from, _occluderMask, QueryTriggerInteraction.Ignore);
+            _clearSight = !Physics.Linecast(cam, from, _occluderMask, QueryTriggerInteraction.Ignore);
             return _clearSight;
         }
 
@@ -1106,7 +1106,7 @@ namespace Hati
         {
             FindVisual();
             float t = Time.time - _poseStart;
-            float f = 0f, drop = 0f, tail = 0f;
+            float pitch = 0f, drop = 0f, jawOpen = 0f;
             bool hindPivot = false, breathOn = false;
             // With the new leap animations, pounce, dash and breath are left to ApplyLeaps.
             // UseNewLeaps stays true until the first try fails, so these moves skip the old poses
@@ -1117,24 +1117,24 @@ namespace Hati
             {
                 case Move.Pounce:
                 {
-                    float prepMv = _poseWind;
-                    float airMv = 0.7f;
+                    float prep = _poseWind;
+                    float air = 0.7f;
                     // Pounce timeline: crouch over the windup, 0.7 s in the air, 0.35 s landing.
                     // Example: a 0.5 s windup ends the pose at 1.55 s.
-                    if (t < prepMv)
+                    if (t < prep)
                     {
-                        float k = Mathf.SmoothStep(0f, 1f, t / prepMv);
-                        f = 8f * k;
+                        float k = Mathf.SmoothStep(0f, 1f, t / prep);
+                        pitch = 8f * k;
                         drop = -0.14f * k;
-                        tail = 10f * k;
+                        jawOpen = 10f * k;
                         Legs(12f * k, -25f * k, -22f * k, 30f * k, 15f * k);
                     }
-                    else if (t < prepMv + airMv)
+                    else if (t < prep + air)
                     {
-                        float k = (t - prepMv) / airMv;
-                        f = Mathf.Lerp(-16f, 14f, k);
+                        float k = (t - prep) / air;
+                        pitch = Mathf.Lerp(-16f, 14f, k);
                         drop = 0.05f * Mathf.Sin(k * Mathf.PI);
-                        tail = 34f * (1f - k * k);
+                        jawOpen = 34f * (1f - k * k);
                         if (k < 0.55f)
                         {
                             float e = Mathf.SmoothStep(0f, 1f, k / 0.55f);
@@ -1146,10 +1146,10 @@ namespace Hati
                             Legs(Mathf.Lerp(-65f, -35f, e), Mathf.Lerp(10f, -5f, e), Mathf.Lerp(55f, -15f, e), Mathf.Lerp(-10f, 25f, e), Mathf.Lerp(25f, 5f, e));
                         }
                     }
-                    else if (t < prepMv + airMv + 0.35f)
+                    else if (t < prep + air + 0.35f)
                     {
-                        float k = (t - prepMv - airMv) / 0.35f;
-                        f = Mathf.Lerp(14f, 0f, k);
+                        float k = (t - prep - air) / 0.35f;
+                        pitch = Mathf.Lerp(14f, 0f, k);
                         drop = -0.13f * (1f - k);
                         float w = 1f - k;
                         Legs(15f * w, -20f * w, -15f * w, 25f * w, 0f);
@@ -1159,26 +1159,26 @@ namespace Hati
                 case Move.Stomp:
                 {
                     hindPivot = true;
-                    float prepSt = _poseWind;
-                    const float strikeSt = 0.12f;
-                    if (t < prepSt)
+                    float prep = _poseWind;
+                    const float strike = 0.12f;
+                    if (t < prep)
                     {
-                        float k = Mathf.SmoothStep(0f, 1f, t / prepSt);
-                        f = -26f * k;
-                        tail = 22f * k;
+                        float k = Mathf.SmoothStep(0f, 1f, t / prep);
+                        pitch = -26f * k;
+                        jawOpen = 22f * k;
                         Legs(-70f * k, 45f * k, -10f * k, 10f * k, -10f * k);
                     }
-                    else if (t < prepSt + strikeSt)
+                    else if (t < prep + strike)
                     {
-                        float k = (t - prepSt) / strikeSt;
-                        f = Mathf.Lerp(-26f, 5f, k);
+                        float k = (t - prep) / strike;
+                        pitch = Mathf.Lerp(-26f, 5f, k);
                         Legs(Mathf.Lerp(-70f, 10f, k), Mathf.Lerp(45f, -10f, k), Mathf.Lerp(-10f, 0f, k), Mathf.Lerp(10f, 0f, k), 0f);
                     }
-                    else if (t < prepSt + 0.45f)
+                    else if (t < prep + 0.45f)
                     {
                         // 0.33 s is the 0.45 s recovery less the 0.12 s strike, so k ends at 1.
-                        float k = (t - prepSt - strikeSt) / 0.33f;
-                        f = Mathf.Lerp(5f, 0f, k);
+                        float k = (t - prep - strike) / 0.33f;
+                        pitch = Mathf.Lerp(5f, 0f, k);
                         drop = -0.06f * (1f - k);
                         float w = 1f - k;
                         Legs(10f * w, -10f * w, 0f, 0f, 0f);
@@ -1187,14 +1187,14 @@ namespace Hati
                 }
                 case Move.Breath:
                 {
-                    float end = _poseWind + 2.4f;
+                    float end = _poseWind + HatiCombat.BreathTime;
                     // Breath: the weight rises over the windup and fades over 0.3 s after wind +
                     // 2.4 s. The jet runs from 0.6 of the windup to wind + 2.4 s.
                     if (t < end + 0.3f)
                     {
                         float k = Mathf.Clamp01(t / _poseWind) * (1f - Mathf.Clamp01((t - end) / 0.3f));
-                        tail = 40f * k;
-                        f = t < _poseWind ? -5f * k : 3f * k;
+                        jawOpen = 40f * k;
+                        pitch = t < _poseWind ? -5f * k : 3f * k;
                         hindPivot = t < _poseWind;
                         breathOn = t >= _poseWind * 0.6f && t < end;
                     }
@@ -1202,29 +1202,29 @@ namespace Hati
                 }
                 case Move.Sweep:
                 {
-                    float hold = _poseWind + 0.5f;
+                    float hold = _poseWind + HatiCombat.SweepSpin;
                     float w = 0f;
                     if (t < _poseWind)
                     {
                         float k = Mathf.SmoothStep(0f, 1f, t / _poseWind);
                         drop = -0.08f * k;
-                        f = 6f * k;
-                        tail = 18f * k;
+                        pitch = 6f * k;
+                        jawOpen = 18f * k;
                         w = k;
                     }
                     else if (t < hold)
                     {
                         drop = -0.08f;
-                        f = 6f;
-                        tail = 18f;
+                        pitch = 6f;
+                        jawOpen = 18f;
                         w = 1f;
                     }
                     else if (t < hold + 0.3f)
                     {
                         float k = (t - hold) / 0.3f;
                         drop = -0.08f * (1f - k);
-                        f = 6f * (1f - k);
-                        tail = 18f * (1f - k);
+                        pitch = 6f * (1f - k);
+                        jawOpen = 18f * (1f - k);
                         w = 1f - k;
                     }
                     Legs(8f * w, -12f * w, -12f * w, 18f * w, 0f);
@@ -1232,18 +1232,18 @@ namespace Hati
                 }
                 case Move.Dash:
                 {
-                    float laps = 0.55f;
-                    if (t < laps)
+                    float dashTime = HatiCombat.DashTime;
+                    if (t < dashTime)
                     {
                         // A sine rise and fall, peaking at 0.275 s.
-                        float k = Mathf.Sin(t / laps * Mathf.PI);
-                        f = -12f * k;
+                        float k = Mathf.Sin(t / dashTime * Mathf.PI);
+                        pitch = -12f * k;
                         hindPivot = true;
                         Legs(-30f * k, 15f * k, -30f * k, 30f * k, 10f * k);
                     }
-                    else if (t < laps + 0.25f)
+                    else if (t < dashTime + 0.25f)
                     {
-                        float k = 1f - (t - laps) / 0.25f;
+                        float k = 1f - (t - dashTime) / 0.25f;
                         drop = -0.09f * k;
                         Legs(10f * k, -15f * k, -10f * k, 20f * k, 0f);
                     }
@@ -1251,10 +1251,10 @@ namespace Hati
                 }
                 case Move.ShadowStep:
                 {
-                    float prepShadowStep = 0.25f;
+                    float prep = HatiCombat.StepVanish;
                     // Sinks the model 1.3 units over 0.25 s, then brings it back over 0.45 s.
-                    if (t < prepShadowStep) drop = -1.3f * Mathf.SmoothStep(0f, 1f, t / prepShadowStep);
-                    else if (t < prepShadowStep + 0.45f) drop = -1.3f * (1f - Mathf.SmoothStep(0f, 1f, (t - prepShadowStep) / 0.45f));
+                    if (t < prep) drop = -1.3f * Mathf.SmoothStep(0f, 1f, t / prep);
+                    else if (t < prep + 0.45f) drop = -1.3f * (1f - Mathf.SmoothStep(0f, 1f, (t - prep) / 0.45f));
                     break;
                 }
             }
@@ -1269,26 +1269,26 @@ namespace Hati
                     hindPivot = howl >= wind;
                     _howlPoseW = Mathf.Max(howl, wind);
                     // vers l'arrière pour le hurlement, bas pour la préparation
-                    f = -14f * howl + 7f * wind;
+                    pitch = -14f * howl + 7f * wind;
                     drop = -0.12f * wind;
                     Legs(-8f * howl + 10f * wind, 6f * howl - 18f * wind, -35f * howl - 18f * wind, 45f * howl + 26f * wind, -10f * howl - 12f * wind);
                 }
             }
             if (_visual)
             {
-                var rot = Quaternion.Euler(f, 0f, 0f);
+                var rot = Quaternion.Euler(pitch, 0f, 0f);
                 var piv = hindPivot ? _pivotHind : _pivotMid;
                 _visual.localRotation = rot * _visualRot0;
                 // Rotates Visual about the pivot in its parent's space, then lowers it by drop.
                 _visual.localPosition = piv + rot * (_visualPos0 - piv) + Vector3.up * drop;
             }
-            if (tail > 0f)
+            if (jawOpen > 0f)
             {
-                // During breath the head also tips, reaching 6° when tail is at its full 40.
-                if (_poseMove == Move.Breath) _headPose += 6f * tail / 40f;
-                // The local named tail opens the jaw here. The tail bone itself is driven by the
-                // last argument of Legs.
-                _jawPose += tail;
+                // During breath the head also tips, reaching 6° when jawOpen is at its full 40.
+                if (_poseMove == Move.Breath) _headPose += 6f * jawOpen / 40f;
+                // jawOpen opens the jaw here. The tail bone is driven by the last argument of
+                // Legs.
+                _jawPose += jawOpen;
             }
             if (!lead) UpdateBreath(breathOn, _poseMove == Move.Breath && t < _poseWind);
         }
@@ -1317,7 +1317,7 @@ namespace Hati
                 grad.SetKeys(
                     new[] { new GradientColorKey(new Color(0.9f, 0.97f, 1f), 0f), new GradientColorKey(new Color(0.6f, 0.8f, 1f), 1f) },
                     new[] { new GradientAlphaKey(0.7f, 0f), new GradientAlphaKey(0.35f, 0.6f), new GradientAlphaKey(0f, 1f) });
-            col.color = new UnityEngine.ParticleSystem.MinMaxGradient(grad);
+            col.color = new ParticleSystem.MinMaxGradient(grad);
             if (!_breathLight)
             {
                 var go = new GameObject("Hati_BreathLight");
@@ -1344,15 +1344,15 @@ namespace Hati
                     return;
                 var go = new GameObject("Hati_FrostBreath");
                 go.transform.SetParent(transform, false);
-                _breath = go.AddComponent<UnityEngine.ParticleSystem>();
+                _breath = go.AddComponent<ParticleSystem>();
                 _breath.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
                 // Sizes and speeds are tuned for a lossy scale of 4.5 and scale in proportion.
                 float s = transform.lossyScale.x / 4.5f;
                 var main = _breath.main;
                 main.loop = true;
-                main.startLifetime = new UnityEngine.ParticleSystem.MinMaxCurve(0.6f, 0.9f);
-                main.startSpeed = new UnityEngine.ParticleSystem.MinMaxCurve(14f * s, 19f * s);
-                main.startSize = new UnityEngine.ParticleSystem.MinMaxCurve(0.6f * s, 1.1f * s);
+                main.startLifetime = new ParticleSystem.MinMaxCurve(0.6f, 0.9f);
+                main.startSpeed = new ParticleSystem.MinMaxCurve(14f * s, 19f * s);
+                main.startSize = new ParticleSystem.MinMaxCurve(0.6f * s, 1.1f * s);
                 main.startColor = new Color(0.82f, 0.93f, 1f, 0.5f);
                 main.simulationSpace = ParticleSystemSimulationSpace.World;
                 main.maxParticles = 400;
@@ -1362,14 +1362,14 @@ namespace Hati
                 shape.radius = 0.25f * s;
                 var size = _breath.sizeOverLifetime;
                 size.enabled = true;
-                size.size = new UnityEngine.ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 0.5f, 1f, 3.2f));
+                size.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 0.5f, 1f, 3.2f));
                 var col = _breath.colorOverLifetime;
                 col.enabled = true;
                 var grad = new Gradient();
                 grad.SetKeys(
                     new[] { new GradientColorKey(new Color(0.9f, 0.97f, 1f), 0f), new GradientColorKey(new Color(0.6f, 0.8f, 1f), 1f) },
                     new[] { new GradientAlphaKey(0.7f, 0f), new GradientAlphaKey(0.35f, 0.6f), new GradientAlphaKey(0f, 1f) });
-                col.color = new UnityEngine.ParticleSystem.MinMaxGradient(grad);
+                col.color = new ParticleSystem.MinMaxGradient(grad);
                 var em = _breath.emission;
                 em.rateOverTime = 0f;
                 go.GetComponent<ParticleSystemRenderer>().sharedMaterial = mat;
@@ -1416,15 +1416,15 @@ namespace Hati
                     return;
                 var go = new GameObject("Hati_HowlPlume");
                 go.transform.SetParent(transform, false);
-                _plume = go.AddComponent<UnityEngine.ParticleSystem>();
+                _plume = go.AddComponent<ParticleSystem>();
                 go.AddComponent<NearCameraFade>();
                 _plume.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
                 float s = transform.lossyScale.x / 4.5f;
                 var main = _plume.main;
                 main.loop = true;
-                main.startLifetime = new UnityEngine.ParticleSystem.MinMaxCurve(1.4f, 2.2f);
-                main.startSpeed = new UnityEngine.ParticleSystem.MinMaxCurve(6f * s, 10f * s);
-                main.startSize = new UnityEngine.ParticleSystem.MinMaxCurve(0.7f * s, 1.3f * s);
+                main.startLifetime = new ParticleSystem.MinMaxCurve(1.4f, 2.2f);
+                main.startSpeed = new ParticleSystem.MinMaxCurve(6f * s, 10f * s);
+                main.startSize = new ParticleSystem.MinMaxCurve(0.7f * s, 1.3f * s);
                 main.simulationSpace = ParticleSystemSimulationSpace.World;
                 main.maxParticles = 400;
                 main.gravityModifier = -0.06f;
@@ -1434,14 +1434,14 @@ namespace Hati
                 shape.radius = 0.2f * s;
                 var size = _plume.sizeOverLifetime;
                 size.enabled = true;
-                size.size = new UnityEngine.ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 0.6f, 1f, 4f));
+                size.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 0.6f, 1f, 4f));
                 var col = _plume.colorOverLifetime;
                 col.enabled = true;
                 var grad = new Gradient();
                 grad.SetKeys(
                     new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) },
                     new[] { new GradientAlphaKey(0.75f, 0f), new GradientAlphaKey(0.35f, 0.5f), new GradientAlphaKey(0f, 1f) });
-                col.color = new UnityEngine.ParticleSystem.MinMaxGradient(grad);
+                col.color = new ParticleSystem.MinMaxGradient(grad);
                 var em = _plume.emission;
                 em.rateOverTime = 0f;
                 go.GetComponent<ParticleSystemRenderer>().sharedMaterial = mat;
@@ -1616,7 +1616,7 @@ namespace Hati
             if (_poseMove == Move.Breath)
             {
                 // This path starts the jet at 0.9 of the windup rather than 0.6.
-                bool beam = pt >= _poseWind * 0.9f && pt < _poseWind + 2.4f;
+                bool beam = pt >= _poseWind * 0.9f && pt < _poseWind + HatiCombat.BreathTime;
                 if (_leapDrv.Breathing)
                 {
                     BreathAim = _leapDrv.BreathDir;
@@ -1804,7 +1804,7 @@ namespace Hati
                 float chain = Vector3.Distance(l.U.position, l.M.position) + Vector3.Distance(l.M.position, l.E.position) + Vector3.Distance(l.E.position, l.Tip.position);
                 // The ray starts one chain above the higher of tip and feet level and runs 2.5
                 // chains.
-                if (!UnityEngine.Physics.Raycast(new Vector3(tip.x, Mathf.Max(tip.y, footY) + chain, tip.z), Vector3.down, out var hit, chain * 2.5f, _groundMask, QueryTriggerInteraction.Ignore))
+                if (!Physics.Raycast(new Vector3(tip.x, Mathf.Max(tip.y, footY) + chain, tip.z), Vector3.down, out var hit, chain * 2.5f, _groundMask, QueryTriggerInteraction.Ignore))
                     continue;
                 // Puts the tip _frontRest above the ground hit, scaled by the howl or windup
                 // weight.
@@ -1835,7 +1835,7 @@ namespace Hati
             if (!IsShadow)
             {
                 var breath = _poseMove == Move.Breath;
-                UpdateBreath(breath && t >= _poseWind * 0.6f && t < _poseWind + 2.4f, breath && t < _poseWind);
+                UpdateBreath(breath && t >= _poseWind * 0.6f && t < _poseWind + HatiCombat.BreathTime, breath && t < _poseWind);
             }
             // Returning true skips the whole legacy pass, including foot IK and ApplyLeaps.
             return true;
@@ -1844,12 +1844,12 @@ namespace Hati
         private void FindLegs()
         {
             var all = GetComponentsInChildren<Transform>(true);
-            Transform B(string name) => all.FirstOrDefault(t => t.name == name);
+            Transform Bone(string name) => all.FirstOrDefault(t => t.name == name);
             var list = new List<Leg>();
             foreach (var side in new[] { "L", "R" })
             {
-                var front = new Leg { U = B(side + " UpperArm"), M = B(side + " Forearm"), E = B(side + " Hand"), Tip = B(side + " Hand_end"), Front = true };
-                var hind = new Leg { U = B(side + " Thigh"), M = B(side + " Calf"), E = B(side + " HorseLink"), Tip = B(side + " Foot_end"), Front = false };
+                var front = new Leg { U = Bone(side + " UpperArm"), M = Bone(side + " Forearm"), E = Bone(side + " Hand"), Tip = Bone(side + " Hand_end"), Front = true };
+                var hind = new Leg { U = Bone(side + " Thigh"), M = Bone(side + " Calf"), E = Bone(side + " HorseLink"), Tip = Bone(side + " Foot_end"), Front = false };
                 foreach (var l in new[] { front, hind })
                     if (l.U && l.M && l.E && l.Tip)
                         list.Add(l);
@@ -1930,7 +1930,7 @@ namespace Hati
                 // below it.
                 var origin = new Vector3(tips[i].x, Mathf.Max(tips[i].y, footY) + chain * 0.9f, tips[i].z);
                 float wanted = 0f;
-                l.Hit = UnityEngine.Physics.Raycast(origin, Vector3.down, out var hit, chain * 1.9f, _groundMask, QueryTriggerInteraction.Ignore);
+                l.Hit = Physics.Raycast(origin, Vector3.down, out var hit, chain * 1.9f, _groundMask, QueryTriggerInteraction.Ignore);
                 if (l.Hit)
                 {
                     // Ground height relative to the character's feet, limited to FootIKMax of the
@@ -2034,17 +2034,17 @@ namespace Hati
             var axis = dir.sqrMagnitude > 1e-8f ? dir.normalized : (pe - pu).normalized;
             target = pu + axis * dist;
             // Le genou garde le sens de pliage actuel
-            var rough = pm - pu - axis * Vector3.Dot(pm - pu, axis);
+            var bend = pm - pu - axis * Vector3.Dot(pm - pu, axis);
             // A fully straight leg has no bend to keep. The knee then bends in the plane
             // perpendicular to the wolf's right axis.
-            if (rough.sqrMagnitude < 1e-8f) rough = Vector3.Cross(axis, transform.right);
-            rough.Normalize();
+            if (bend.sqrMagnitude < 1e-8f) bend = Vector3.Cross(axis, transform.right);
+            bend.Normalize();
             // Law of cosines at the upper joint. Example: d1 = d2 = 1 and dist 1.2 give cosU 0.6
             // and sinU 0.8, so the middle joint sits 0.6 along the axis and 0.8 out toward the
             // current bend.
             float cosU = Mathf.Clamp((d1 * d1 + dist * dist - d2 * d2) / (2f * d1 * dist), -1f, 1f);
             float sinU = Mathf.Sqrt(1f - cosU * cosU);
-            var want = pu + d1 * (cosU * axis + sinU * rough);
+            var want = pu + d1 * (cosU * axis + sinU * bend);
             var tipRot = l.E.rotation;
             _saved.Add((l.U, l.U.localRotation));
             _saved.Add((l.M, l.M.localRotation));
@@ -2052,8 +2052,8 @@ namespace Hati
             l.U.rotation = Quaternion.FromToRotation(pm - pu, want - pu) * l.U.rotation;
             // E's position after U has turned. The middle joint is now at want, so turning M about
             // it carries E onto target.
-            var pm2 = l.E.position;
-            l.M.rotation = Quaternion.FromToRotation(pm2 - want, target - want) * l.M.rotation;
+            var peTurned = l.E.position;
+            l.M.rotation = Quaternion.FromToRotation(peTurned - want, target - want) * l.M.rotation;
             // Restores E's world rotation so the paw keeps its orientation through the bend.
             l.E.rotation = tipRot;
         }
@@ -2090,7 +2090,7 @@ namespace Hati
             UpdatePawMist(vanished);
             if (_hc)
             {
-                if (Kind == 2 && _stanceSeen != _hc.FireStance)
+                if (Kind == (int)WolfKind.Mana && _stanceSeen != _hc.FireStance)
                     OnStance(_hc.FireStance);
                 UpdateBonds(_hc.Gleipnir);
                 UpdateReveal(_hc.Revealed);
@@ -2291,17 +2291,17 @@ namespace Hati
             var go = new GameObject("Hati_ShadowSmoke");
             go.transform.SetParent(transform, false);
             go.transform.localPosition = Vector3.up * 0.55f;
-            var ps = go.AddComponent<UnityEngine.ParticleSystem>();
+            var ps = go.AddComponent<ParticleSystem>();
             go.AddComponent<NearCameraFade>();
             _smoke = ps;
             ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
             var main = ps.main;
             main.loop = true;
             main.duration = 5f;
-            main.startLifetime = new UnityEngine.ParticleSystem.MinMaxCurve(1.4f, 2.6f);
-            main.startSpeed = new UnityEngine.ParticleSystem.MinMaxCurve(0.2f, 0.8f);
+            main.startLifetime = new ParticleSystem.MinMaxCurve(1.4f, 2.6f);
+            main.startSpeed = new ParticleSystem.MinMaxCurve(0.2f, 0.8f);
             float s = Mathf.Max(0.5f, transform.lossyScale.x);
-            main.startSize = new UnityEngine.ParticleSystem.MinMaxCurve(0.42f * s, 0.85f * s);
+            main.startSize = new ParticleSystem.MinMaxCurve(0.42f * s, 0.85f * s);
             main.startColor = new Color(0.02f, 0.02f, 0.025f, 0.55f);
             main.simulationSpace = ParticleSystemSimulationSpace.World;
             main.scalingMode = ParticleSystemScalingMode.Local;
@@ -2317,7 +2317,7 @@ namespace Hati
             grad.SetKeys(
                 new[] { new GradientColorKey(Color.black, 0f), new GradientColorKey(Color.black, 1f) },
                 new[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(0.5f, 0.2f), new GradientAlphaKey(0f, 1f) });
-            col.color = new UnityEngine.ParticleSystem.MinMaxGradient(grad);
+            col.color = new ParticleSystem.MinMaxGradient(grad);
             go.GetComponent<ParticleSystemRenderer>().sharedMaterial = mat;
             ps.Play();
         }
@@ -2327,21 +2327,21 @@ namespace Hati
             var mat = HatiFx.SoftParticle;
             if (!mat || _legs == null)
                 return;
-            var list = new List<UnityEngine.ParticleSystem>();
+            var list = new List<ParticleSystem>();
             foreach (var l in _legs)
             {
                 var go = new GameObject("Hati_PawMist");
                 go.transform.SetParent(l.Tip, false);
-                var ps = go.AddComponent<UnityEngine.ParticleSystem>();
+                var ps = go.AddComponent<ParticleSystem>();
                 go.AddComponent<NearCameraFade>();
                 ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
                 var main = ps.main;
                 main.loop = true;
                 main.duration = 5f;
-                main.startLifetime = new UnityEngine.ParticleSystem.MinMaxCurve(1.8f, 3f);
-                main.startSpeed = new UnityEngine.ParticleSystem.MinMaxCurve(0.15f, 0.6f);
-                main.startSize = new UnityEngine.ParticleSystem.MinMaxCurve(1.6f, 3f);
-                main.startRotation = new UnityEngine.ParticleSystem.MinMaxCurve(0f, Mathf.PI * 2f);
+                main.startLifetime = new ParticleSystem.MinMaxCurve(1.8f, 3f);
+                main.startSpeed = new ParticleSystem.MinMaxCurve(0.15f, 0.6f);
+                main.startSize = new ParticleSystem.MinMaxCurve(1.6f, 3f);
+                main.startRotation = new ParticleSystem.MinMaxCurve(0f, Mathf.PI * 2f);
                 main.startColor = new Color(0.42f, 0.45f, 0.52f, 1f);
                 main.gravityModifier = -0.015f;
                 main.simulationSpace = ParticleSystemSimulationSpace.World;
@@ -2358,13 +2358,13 @@ namespace Hati
                 grad.SetKeys(
                     new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) },
                     new[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(1f, 0.25f), new GradientAlphaKey(0f, 1f) });
-                col.color = new UnityEngine.ParticleSystem.MinMaxGradient(grad);
+                col.color = new ParticleSystem.MinMaxGradient(grad);
                 var size = ps.sizeOverLifetime;
                 size.enabled = true;
-                size.size = new UnityEngine.ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 0.7f, 1f, 1.6f));
+                size.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 0.7f, 1f, 1.6f));
                 var rot = ps.rotationOverLifetime;
                 rot.enabled = true;
-                rot.z = new UnityEngine.ParticleSystem.MinMaxCurve(-0.4f, 0.4f);
+                rot.z = new ParticleSystem.MinMaxCurve(-0.4f, 0.4f);
                 var psr = go.GetComponent<ParticleSystemRenderer>();
                 psr.sharedMaterial = mat;
                 psr.shadowCastingMode = ShadowCastingMode.Off;

@@ -99,16 +99,16 @@ namespace Hati
                 }
 
                 // Morsure de base = morsure du vrai loup, lue sur le prefab vanilla (70 à défaut).
-                float worldLevelBonus = 0f;
+                float vanillaBite = 0f;
                 foreach (var item in wolfHum.m_defaultItems)
                 {
                     var drop = item ? item.GetComponent<ItemDrop>() : null;
-                    if (drop) worldLevelBonus = Mathf.Max(worldLevelBonus, drop.m_itemData.m_shared.m_damages.GetTotalDamage());
+                    if (drop) vanillaBite = Mathf.Max(vanillaBite, drop.m_itemData.m_shared.m_damages.GetTotalDamage());
                 }
-                // worldLevelBonus holds the highest total damage among the vanilla wolf's default
+                // vanillaBite holds the highest total damage among the vanilla wolf's default
                 // items. It falls back to 70 when none has an ItemDrop or every total is zero. For
                 // example, bites of 20 and 30 give a BaseBite of 30, not 50.
-                HatiController.BaseBite = worldLevelBonus > 0f ? worldLevelBonus : 70f;
+                HatiController.BaseBite = vanillaBite > 0f ? vanillaBite : 70f;
                 var atk = Attacks("Hati_", Cfg.Scale.Value);
                 Log.Info($"Morsure du loup vanilla : {HatiController.BaseBite:0.#}, {atk.Count} attaques clonées par loup.");
 
@@ -185,7 +185,7 @@ namespace Hati
             atk.m_attackRayWidth *= s;
         }
 
-        private static void Setup(GameObject prefab, string name, List<GameObject> attacks, float scale, float speed, bool isHati, int kind = 0)
+        private static void Setup(GameObject prefab, string name, List<GameObject> attacks, float scale, float speed, bool isHati, int kind = (int)WolfKind.Hati)
         {
             var ch = prefab.GetComponent<Character>();
             ch.m_name = name;
@@ -290,8 +290,8 @@ namespace Hati
             se.m_startMessage = "$hati_fear_start";
             // The icon is set only when ObjectDB is loaded and the trophy has a sprite; otherwise
             // the effect has no icon.
-            var icon = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab("TrophyWolf") : null;
-            var iconSprite = icon ? icon.GetComponent<ItemDrop>()?.m_itemData.GetIcon() : null;
+            var trophy = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab("TrophyWolf") : null;
+            var iconSprite = trophy ? trophy.GetComponent<ItemDrop>()?.m_itemData.GetIcon() : null;
             if (iconSprite) se.m_icon = iconSprite;
             // fixReference is false because the effect is built in code, not cloned from a vanilla
             // reference.

@@ -112,10 +112,10 @@ namespace Hati
         {
             switch (kind)
             {
-                case 1:
+                case (int)WolfKind.Skoll:
                     if (!_skollFur) _skollFur = Embedded("Hati.skoll_fur.png");
                     return _skollFur;
-                case 2:
+                case (int)WolfKind.Mana:
                     if (!_manaFur) _manaFur = Embedded("Hati.mana_fur.png");
                     return _manaFur;
                 default:
@@ -176,7 +176,7 @@ namespace Hati
         /// avec leur silhouette à elles, pour que l'on ne les confonde pas à distance.
         /// </summary>
         internal static Result Build(GameObject prefab, SkinnedMeshRenderer smr, bool shadow,
-                                     Material iron, Material fur, int kind = 0)
+                                     Material iron, Material fur, int kind = (int)WolfKind.Hati)
         {
             Mesh src = smr ? smr.sharedMesh : null;
             if (!src) { Log.Info("Peau : pas de maillage."); return null; }
@@ -205,10 +205,10 @@ namespace Hati
             {
                 // Normals are recomputed on a throwaway copy so the shared source mesh is never
                 // altered.
-                Mesh tmp = UnityEngine.Object.Instantiate(src);
-                tmp.RecalculateNormals();
-                normals = tmp.normals;
-                UnityEngine.Object.DestroyImmediate(tmp);
+                Mesh copy = UnityEngine.Object.Instantiate(src);
+                copy.RecalculateNormals();
+                normals = copy.normals;
+                UnityEngine.Object.DestroyImmediate(copy);
             }
 
             // Axes du loup (repère du maillage) : haut, avant, droite.
@@ -388,14 +388,14 @@ namespace Hati
                 float len = eyeSize * 0.6f;
                 Vector3 perpH = Vector3.Cross(outward, up).normalized;
                 Vector3 perpV = Vector3.Cross(outward, perpH).normalized;
-                Vector3 chevRen = tip + outward * len * 0.5f, chevQueue = tip - outward * len * 0.5f;
-                Vector3[] chc = new[] { tip + perpH * len, tip + perpV * len, tip - perpH * len, tip - perpV * len };
+                Vector3 chevFront = tip + outward * len * 0.5f, chevBack = tip - outward * len * 0.5f;
+                Vector3[] chevCorners = new[] { tip + perpH * len, tip + perpV * len, tip - perpH * len, tip - perpV * len };
                 for (int k = 0; k < 4; k++)
                 {
                     // The two passes use opposite winding around a front and a rear apex, closing
                     // each chevron into a double pyramid that is visible from any side.
-                    AddTri(trisEye, chc[k], chc[(k + 1) % 4], chevRen, Vector2.zero, bw0);    // demi-chevron avant
-                    AddTri(trisEye, chc[(k + 1) % 4], chc[k], chevQueue, Vector2.zero, bw0);  // demi-chevron arrière
+                    AddTri(trisEye, chevCorners[k], chevCorners[(k + 1) % 4], chevFront, Vector2.zero, bw0);    // demi-chevron avant
+                    AddTri(trisEye, chevCorners[(k + 1) % 4], chevCorners[k], chevBack, Vector2.zero, bw0);  // demi-chevron arrière
                 }
                 // The chevron tip is stored in the eye bone's local space, so it can be located on
                 // the live bone at any pose.
@@ -405,10 +405,10 @@ namespace Hati
             }
 
             // Maillage du loup corrigé + pièces greffées.
-            int movedTotal = n + xV.Count;
+            int vertexTotal = n + xV.Count;
             Mesh mesh = new Mesh { name = shadow ? "HatiSkin_Skuggi" : "HatiSkin" };
             // 16-bit indices stop at 65535, so a larger vertex count needs 32-bit indices.
-            if (movedTotal > 65000) mesh.indexFormat = IndexFormat.UInt32;
+            if (vertexTotal > 65000) mesh.indexFormat = IndexFormat.UInt32;
             var allV = new List<Vector3>(newVerts); allV.AddRange(xV);
             var allN = new List<Vector3>(normals); allN.AddRange(xN);
             mesh.SetVertices(allV);
@@ -429,7 +429,7 @@ namespace Hati
             Color32[] cols = src.colors32;
             if (cols != null && cols.Length == n)
             { var cl = new List<Color32>(cols); cl.AddRange(Enumerable.Repeat(new Color32(255, 255, 255, 255), xV.Count)); mesh.SetColors(cl); }
-            BoneWeight[] allW = new BoneWeight[movedTotal];
+            BoneWeight[] allW = new BoneWeight[vertexTotal];
             Array.Copy(weights, allW, n);
             for (int i = 0; i < xW.Count; i++) allW[n + i] = xW[i];
             mesh.boneWeights = allW;
@@ -497,7 +497,7 @@ namespace Hati
                     // morph with the wolf's blend shapes.
                     Vector3[] dv = new Vector3[n], dn = new Vector3[n], dt = new Vector3[n];
                     src.GetBlendShapeFrameVertices(bsi, f, dv, dn, dt);
-                    Array.Resize(ref dv, movedTotal); Array.Resize(ref dn, movedTotal); Array.Resize(ref dt, movedTotal);
+                    Array.Resize(ref dv, vertexTotal); Array.Resize(ref dn, vertexTotal); Array.Resize(ref dt, vertexTotal);
                     mesh.AddBlendShapeFrame(bsName, src.GetBlendShapeFrameWeight(bsi, f), dv, dn, dt);
                 }
             }
@@ -525,7 +525,7 @@ namespace Hati
             // Boîte de culling : d'après le maillage greffé, ramenée au repère de l'os racine.
             smr.localBounds = CullBounds(smr, mesh, vanillaBounds);
 
-            string tag = shadow ? " (ombre)" : (kind == 1 ? " de Sköll" : (kind == 2 ? " de Mánagarmr" : " de Hati"));
+            string tag = shadow ? " (ombre)" : (kind == (int)WolfKind.Skoll ? " de Sköll" : (kind == (int)WolfKind.Mana ? " de Mánagarmr" : " de Hati"));
             Log.Info($"Peau{tag} : {r.Spikes} échardes, {r.Tufts} mèches, crocs/griffes {trisBone.Count / 3} tri., fer {trisCollar.Count / 3} tri. (cornes {hornTris}, plaque {plateTris}, épaulières {pauldronTris}, pointes de queue {tailSpikes}), " +
                      $"runes {(runeIdx >= 0 ? "oui" : "non")}, braises {(emberIdx >= 0 ? "oui" : "non")}, yeux sur {eyeVerts.Count} sommets, " +
                      $"{n} + {xV.Count} sommets, {submeshes.Count} sous-maillages, liés aux os du loup.");
@@ -789,7 +789,7 @@ namespace Hati
                     }
                 }
                 // 3) Cornes, carapaces et pointes pour Sköll et Mánagarmr.
-                if (kind >= 1)
+                if (kind >= (int)WolfKind.Skoll)
                 {
                     float minYs = float.MaxValue, maxYs = float.MinValue;
                     for (int i = 0; i < n; i++) { minYs = Mathf.Min(minYs, dispPos[i].y); maxYs = Mathf.Max(maxYs, dispPos[i].y); }
@@ -828,29 +828,29 @@ namespace Hati
                         {
                             string clav = side < 0 ? "L Clavicle" : "R Clavicle";
                             string arm = side < 0 ? "L UpperArm" : "R UpperArm";
-                            Vector3 curve = new Vector3(side * 0.24f, 0.98f, 0.24f);
+                            Vector3 shoulder = new Vector3(side * 0.24f, 0.98f, 0.24f);
                             // The three shells shrink in radius and stand further off each time,
                             // stacking into layered plates.
                             foreach ((float sph, float off) in new (float, float)[] { (0.20f, 0.030f), (0.15f, 0.050f), (0.10f, 0.070f) })
                             {
-                                HashSet<int> tete = new HashSet<int>();
+                                HashSet<int> pad = new HashSet<int>();
                                 for (int i = 0; i < n; i++)
                                 {
-                                    if ((dispPos[i] - curve).magnitude >= sph) continue;
+                                    if ((dispPos[i] - shoulder).magnitude >= sph) continue;
                                     string bn = BoneName(i);
                                     bool peau = bn == clav || bn == arm || bn == "Neck" || bn == "Spine2";
                                     if (!peau) continue;
                                     // Only vertices whose normal faces outward on that side are
                                     // used, so the shell never covers the inner shoulder.
                                     if (NormalWS(i).x * side <= 0.15f) continue;    // côté extérieur seulement
-                                    tete.Add(i);
+                                    pad.Add(i);
                                 }
-                                pauldronTris += FitShell(trisCollar, tete, off);
+                                pauldronTris += FitShell(trisCollar, pad, off);
                             }
                             int bi = IndexOf(clav);
                             if (bi >= 0)
-                                foreach ((float dy, float rad, float len) in new (float, float, float)[] { (0.06f, 0.040f, 0.16f), (0.02f, -0.080f, 0.120f) })
-                                    AddCone(trisCollar, curve + new Vector3(side * 0.030f, dy, rad), new Vector3(side * 0.55f, 1f, -0.45f),
+                                foreach ((float dy, float dz, float len) in new (float, float, float)[] { (0.06f, 0.040f, 0.16f), (0.02f, -0.080f, 0.120f) })
+                                    AddCone(trisCollar, shoulder + new Vector3(side * 0.030f, dy, dz), new Vector3(side * 0.55f, 1f, -0.45f),
                                             len, 0.035f, bi, 4, 0.8f, Vector3.zero, 1, uv00);
                         }
                     }
@@ -874,7 +874,7 @@ namespace Hati
                     int FitShell(List<int> list, HashSet<int> vs, float offRest)
                     {
                         float shellOff = offRest * kRs;
-                        Dictionary<int, int> stripToMoved = new Dictionary<int, int>();
+                        Dictionary<int, int> shellVerts = new Dictionary<int, int>();
                         int tris = 0;
                         for (int t = 0; t < body0.Length; t += 3)
                         {
@@ -882,7 +882,7 @@ namespace Hati
                             // Only triangles whose three vertices are all in vs become part of the
                             // shell. A set with no complete triangle yields no shell.
                             if (!vs.Contains(i0) || !vs.Contains(i1) || !vs.Contains(i2)) continue;
-                            int A = StripVert(i0), B = StripVert(i1), C = StripVert(i2);
+                            int A = ShellVert(i0), B = ShellVert(i1), C = ShellVert(i2);
                             list.Add(A); list.Add(B); list.Add(C);
                             // Each triangle is added twice with reversed winding, making the shell
                             // two-sided. The returned count includes each triangle once.
@@ -891,15 +891,15 @@ namespace Hati
                         }
                         return tris;
 
-                        int StripVert(int vi)
+                        int ShellVert(int vi)
                         {
-                            if (stripToMoved.TryGetValue(vi, out int m)) return m;
+                            if (shellVerts.TryGetValue(vi, out int m)) return m;
                             m = n + xV.Count;
                             xV.Add(newVerts[vi] + normals[vi] * shellOff);
                             xN.Add(normals[vi]);
                             xUV.Add(Vector2.zero);
                             xW.Add(weights[vi]);
-                            stripToMoved[vi] = m;
+                            shellVerts[vi] = m;
                             return m;
                         }
                     }
@@ -911,8 +911,8 @@ namespace Hati
                     // Kind 0 gets runes only, kind 1 gets embers only, and kind 2 gets both. For
                     // kind 2 the embers sit at 0.0045 × hm, above the runes at 0.003, so the
                     // layers do not fight.
-                    if (kind != 1) AddUvCap(trisRune, 0.003f);
-                    if (kind != 0) AddUvCap(trisEmber, kind == 2 ? 0.0045f : 0.003f);
+                    if (kind != (int)WolfKind.Skoll) AddUvCap(trisRune, 0.003f);
+                    if (kind != (int)WolfKind.Hati) AddUvCap(trisEmber, kind == (int)WolfKind.Mana ? 0.0045f : 0.003f);
                 }
 
                 // Triangle placé dans le repère racine, ramené en pose de liaison et lié à un seul os.
@@ -935,7 +935,7 @@ namespace Hati
                     {
                         // segs must be at least 1. With zero, the first segment would divide by
                         // zero and no ring would be built.
-                        float f = (float)s / (float)segs;
+                        float f = (float)s / segs;
                         // The bend grows with f², leaving the base straight along dir and curving
                         // toward the tip.
                         centers[s] = basePos + dir * length * f + bend * length * f * f;
@@ -995,14 +995,14 @@ namespace Hati
             Bounds bb = mesh.bounds;
             // With an empty original box, the result starts from the first corner instead of
             // taking in the origin.
-            bool first = vanilla.size.sqrMagnitude > 1e-8f;
+            bool hasBox = vanilla.size.sqrMagnitude > 1e-8f;
             Bounds result = vanilla;
             for (int i = 0; i < 8; i++)
             {
                 Vector3 corner = bb.center + Vector3.Scale(bb.extents, new Vector3(
                     (i & 1) != 0 ? 1f : -1f, (i & 2) != 0 ? 1f : -1f, (i & 4) != 0 ? 1f : -1f));
                 Vector3 w = toRoot.MultiplyPoint3x4(corner);
-                if (!first) { result = new Bounds(w, Vector3.zero); first = true; }
+                if (!hasBox) { result = new Bounds(w, Vector3.zero); hasBox = true; }
                 else result.Encapsulate(w);
             }
             // Bounds.Expand adds to the size on every axis. For example, a 1×1×1 box has a
@@ -1034,10 +1034,10 @@ namespace Hati
                 // Pelage sur le premier sous-maillage : le cadavre du boss porte la même fourrure que le vif.
                 if (r.Boss && mats.Count > 0 && mats[0] && FurTexture(r.Kind))
                 {
-                    Material neu = new Material(mats[0]) { name = mats[0].name + "_hati", mainTexture = FurTexture(r.Kind) };
+                    Material furMat = new Material(mats[0]) { name = mats[0].name + "_hati", mainTexture = FurTexture(r.Kind) };
                     foreach (string p in new[] { "_Color", "_MainColor", "_BaseColor" })
-                        if (neu.HasProperty(p)) neu.SetColor(p, new Color(0.9f, 0.9f, 0.95f));
-                    mats[0] = neu;
+                        if (furMat.HasProperty(p)) furMat.SetColor(p, new Color(0.9f, 0.9f, 0.95f));
+                    mats[0] = furMat;
                 }
                 mats.AddRange(r.Extras);
                 // Dead eyes take the last slot, matching the eye submesh's position.

@@ -26,10 +26,10 @@ internal class VanishFx : MonoBehaviour
         // Every size, speed, radius and the light range scale relative to 4.5. For example, a
         // scale of 9 gives sk 2 and doubles them all.
         float sk = scale / 4.5f;
-        bool corrupted = kind == 1;
+        bool skoll = kind == (int)WolfKind.Skoll;
         // Kind 1 gets a warm tint, kind 2 a lilac one, and any other kind pale blue. The 0.75
         // alpha is the starting opacity that Update fades out.
-        _tint = corrupted ? new Color(1f, 0.62f, 0.4f, 0.75f) : kind == 2 ? new Color(0.85f, 0.8f, 0.95f, 0.75f) : new Color(0.75f, 0.85f, 1f, 0.75f);
+        _tint = skoll ? new Color(1f, 0.62f, 0.4f, 0.75f) : kind == (int)WolfKind.Mana ? new Color(0.85f, 0.8f, 0.95f, 0.75f) : new Color(0.75f, 0.85f, 1f, 0.75f);
         MeshRenderer ghostRenderer = null;
 
         // Silhouette fantôme teintée qui s'évapore.
@@ -57,9 +57,8 @@ internal class VanishFx : MonoBehaviour
                 ghostGo.AddComponent<MeshFilter>().sharedMesh = snap;
                 MeshRenderer mr = ghostGo.AddComponent<MeshRenderer>();
                 ghostRenderer = mr;
-                Shader sh = Shader.Find("Sprites/Default");
                 // Queue 3003 sits just past the default transparent queue 3000.
-                _ghostMat = new Material(sh) { name = "Hati_VanishGhost", mainTexture = HatiSkin.FurTexture(kind), color = _tint, renderQueue = 3003 };
+                _ghostMat = new Material(Shader.Find("Sprites/Default")) { name = "Hati_VanishGhost", mainTexture = HatiSkin.FurTexture(kind), color = _tint, renderQueue = 3003 };
                 // At least one slot, and every submesh shares the single material whose colour
                 // Update fades.
                 Material[] mats = new Material[Mathf.Max(1, snap.subMeshCount)];
@@ -91,8 +90,8 @@ internal class VanishFx : MonoBehaviour
             mm.startLifetime = new ParticleSystem.MinMaxCurve(2.4f, 4f);
             mm.startSpeed = new ParticleSystem.MinMaxCurve(0.4f * sk, 1.6f * sk);
             mm.startSize = new ParticleSystem.MinMaxCurve(1.2f * sk, 2.6f * sk);
-            Color cL = corrupted ? new Color(0.45f, 0.36f, 0.32f, 0.55f) : new Color(0.82f, 0.9f, 1f, 0.5f);
-            Color cH = kind == 2 ? new Color(0.5f, 0.38f, 0.32f, 0.55f) : (corrupted ? new Color(0.3f, 0.24f, 0.22f, 0.5f) : new Color(0.7f, 0.78f, 0.9f, 0.45f));
+            Color cL = skoll ? new Color(0.45f, 0.36f, 0.32f, 0.55f) : new Color(0.82f, 0.9f, 1f, 0.5f);
+            Color cH = kind == (int)WolfKind.Mana ? new Color(0.5f, 0.38f, 0.32f, 0.55f) : (skoll ? new Color(0.3f, 0.24f, 0.22f, 0.5f) : new Color(0.7f, 0.78f, 0.9f, 0.45f));
             mm.startColor = new ParticleSystem.MinMaxGradient(cL, cH);
             mm.gravityModifier = -0.06f; // la brume s'élève
             mm.maxParticles = 600;
@@ -113,20 +112,20 @@ internal class VanishFx : MonoBehaviour
             mist.Play();
 
             // 2) Bouffées d'embers (sauf pour le loup ordinaire).
-            if (kind != 0)
+            if (kind != (int)WolfKind.Hati)
             {
                 ParticleSystem emb = MakePs("Embers", mat, ghostRenderer, pos + Vector3.up * 1.4f * sk, 2f * sk);
-                ParticleSystem.MainModule em2 = emb.main;
-                em2.startLifetime = new ParticleSystem.MinMaxCurve(1.2f, 2.4f);
-                em2.startSpeed = new ParticleSystem.MinMaxCurve(1f * sk, 3f * sk);
-                em2.startSize = new ParticleSystem.MinMaxCurve(0.06f * sk, 0.16f * sk);
-                em2.startColor = new ParticleSystem.MinMaxGradient(new Color(1f, 0.75f, 0.3f, 1f), new Color(1f, 0.4f, 0.08f, 1f));
-                em2.gravityModifier = -0.2f;
-                em2.maxParticles = 300;
-                ParticleSystem.EmissionModule em3 = emb.emission;
-                em3.rateOverTime = new ParticleSystem.MinMaxCurve(0f);
+                ParticleSystem.MainModule embMain = emb.main;
+                embMain.startLifetime = new ParticleSystem.MinMaxCurve(1.2f, 2.4f);
+                embMain.startSpeed = new ParticleSystem.MinMaxCurve(1f * sk, 3f * sk);
+                embMain.startSize = new ParticleSystem.MinMaxCurve(0.06f * sk, 0.16f * sk);
+                embMain.startColor = new ParticleSystem.MinMaxGradient(new Color(1f, 0.75f, 0.3f, 1f), new Color(1f, 0.4f, 0.08f, 1f));
+                embMain.gravityModifier = -0.2f;
+                embMain.maxParticles = 300;
+                ParticleSystem.EmissionModule embEm = emb.emission;
+                embEm.rateOverTime = new ParticleSystem.MinMaxCurve(0f);
                 // 200 embers in all, under the 300 cap.
-                em3.SetBursts(new[] { new ParticleSystem.Burst(0f, 120), new ParticleSystem.Burst(0.6f, 80) });
+                embEm.SetBursts(new[] { new ParticleSystem.Burst(0f, 120), new ParticleSystem.Burst(0.6f, 80) });
                 emb.Play();
             }
         }
@@ -137,13 +136,13 @@ internal class VanishFx : MonoBehaviour
         lgo.transform.localPosition = Vector3.up * 2f * sk;
         _light = lgo.AddComponent<Light>();
         _light.type = LightType.Point;
-        _light.color = corrupted ? new Color(1f, 0.55f, 0.25f) : (kind == 2 ? new Color(0.85f, 0.75f, 1f) : new Color(0.7f, 0.85f, 1f));
+        _light.color = skoll ? new Color(1f, 0.55f, 0.25f) : (kind == (int)WolfKind.Mana ? new Color(0.85f, 0.75f, 1f) : new Color(0.7f, 0.85f, 1f));
         _light.range = 22f * sk;
         _light.intensity = 3f;
         _light.shadows = LightShadows.None;
 
         // Hati disparaît dans la brume : voix lointaine.
-        HatiHowlFx.DistantVoice(pos + Vector3.up * 3f * sk, corrupted ? 0.9f : 0.75f, 0.55f);
+        HatiHowlFx.DistantVoice(pos + Vector3.up * 3f * sk, skoll ? 0.9f : 0.75f, 0.55f);
         // The last mist burst at 1.5 s plus a 4 s lifetime ends by 5.5 s, and the embers by 0.6 +
         // 2.4 = 3 s, so 7 s covers both.
         Destroy(gameObject, 7f);
@@ -343,13 +342,13 @@ public class HatiWatchdog : MonoBehaviour
             _zoneField.SetValue(null, null);
             zone = null;
         }
-        EnvSetup env2 = env.GetCurrentEnvironment();
-        string env3 = env2?.m_name ?? "?";
+        EnvSetup current = env.GetCurrentEnvironment();
+        string envName = current?.m_name ?? "?";
         string zoneName = zone
             ? string.Format("{0} ({1} à {2:F0})", zone.m_environment, Path(zone.transform), zone.transform.position)
             : "";
         // Logs only when the environment name or the zone description changes.
-        if (env3 != _lastEnv || zoneName != _lastZone)
+        if (envName != _lastEnv || zoneName != _lastZone)
         {
             if (_forceField == null)
             {
@@ -357,13 +356,13 @@ public class HatiWatchdog : MonoBehaviour
             }
             string forced = _forceField?.GetValue(env) as string;
             Log.Info(string.Format("Ciel : « {0} » → « {1} » | heure {2:0.000} | forcé « {3} » | zone {4} | ",
-                _lastEnv ?? "-", env3, Clock.DayFraction, forced, zone ? zoneName : "aucune") +
+                _lastEnv ?? "-", envName, Clock.DayFraction, forced, zone ? zoneName : "aucune") +
                 string.Format("joueur {0:F0}{1}", p.transform.position, p.InInterior() ? " (intérieur)" : "") +
-                (env2 != null
+                (current != null
                     ? string.Format(" | brume nuit {0} / jour {1}, densité nuit {2:0.000} / jour {3:0.000}",
-                        env2.m_fogColorNight, env2.m_fogColorDay, env2.m_fogDensityNight, env2.m_fogDensityDay)
+                        current.m_fogColorNight, current.m_fogColorDay, current.m_fogDensityNight, current.m_fogDensityDay)
                     : ""));
-            _lastEnv = env3;
+            _lastEnv = envName;
             _lastZone = zoneName;
         }
         float d = RenderSettings.fogDensity;
@@ -372,7 +371,7 @@ public class HatiWatchdog : MonoBehaviour
         if (_lastDensity >= 0f && d > 0.02f && d > _lastDensity * 2.5f)
         {
             Log.Info(string.Format("Brume : densité {0:0.000} → {1:0.000}, couleur {2}, ciel « {3} », zone {4}",
-                _lastDensity, d, RenderSettings.fogColor, env3, zone ? zoneName : "aucune"));
+                _lastDensity, d, RenderSettings.fogColor, envName, zone ? zoneName : "aucune"));
         }
         _lastDensity = d;
     }
