@@ -39,10 +39,10 @@ namespace Hati
         /// </summary>
         private float Sf => Mathf.Max(0.3f, transform.lossyScale.x / 4.5f);
         /// <summary>
-        /// Eclipse scales every cooldown by StompWind's value, 0.75, and Mana by 0.85. With both,
-        /// the factor is 0.75 × 0.85 ≈ 0.64.
+        /// Eclipse scales every cooldown by 0.75, and Mana by 0.85. With both, the factor is
+        /// 0.75 × 0.85 ≈ 0.64.
         /// </summary>
-        private float CooldownMult => (_hc && _hc.Eclipse ? StompWind : 1f) * (_hc && _hc.Mana ? 0.85f : 1f);
+        private float CooldownMult => (_hc && _hc.Eclipse ? 0.75f : 1f) * (_hc && _hc.Mana ? 0.85f : 1f);
         private float Bite => _hc ? _hc.DamageMult * HatiController.BaseBite : 50f;
         private bool Fire => _hc && _hc.Fire;
         private float FieldSeconds => Cfg.FireFieldSeconds.Value;
@@ -89,7 +89,7 @@ namespace Hati
             float d = to.magnitude;
 
             // At a scale of 4.5, "under" is 0.75 × 4.5 ≈ 3.4 m and "flank" is 7.2 m.
-            float under = StompWind * size, flank = 1.6f * size;
+            float under = 0.75f * size, flank = 1.6f * size;
             float off = Vector3.Angle(Geo.Flat(transform.forward), to);
             // Under and behind timers drain twice as fast as they fill, so brief contact does not
             // build up a stomp or sweep.
@@ -103,8 +103,8 @@ namespace Hati
             foreach (Player p in Player.GetAllPlayers())
                 if (p && !p.IsDead() && Geo.FlatDistance(p.transform.position, pos) < flank * 1.2f) pressed++;
 
-            // Stomp fires after 0.8 s (PounceWind) spent standing under the wolf.
-            if (_underTime > PounceWind && Ready(Move.Stomp)) { Begin(Move.Stomp); return; }
+            // Stomp fires after 0.8 s spent standing under the wolf.
+            if (_underTime > 0.8f && Ready(Move.Stomp)) { Begin(Move.Stomp); return; }
             if (_behindTime > 0.7f || (pressed >= 2 && _meleeTime > 1.5f))
                 if (Ready(Move.Sweep)) { Begin(Move.Sweep); return; }
 
@@ -114,7 +114,7 @@ namespace Hati
                 if (Ready(Move.Dash)) { Begin(Move.Dash); return; }
             // The per-frame chance of dt × 0.8 means the pounce fires on average about 1.25 s
             // after the target enters the 10 to 28 × Sf band.
-            if (d > 10f * Sf && d < 28f * Sf && Ready(Move.Pounce) && Random.value < dt * PounceWind)
+            if (d > 10f * Sf && d < 28f * Sf && Ready(Move.Pounce) && Random.value < dt * 0.8f)
                 { Begin(Move.Pounce); return; }
             // At dt × 0.5 per frame, the breath fires on average about 2 s after the target enters
             // the band.
@@ -161,15 +161,15 @@ namespace Hati
                 case Move.Sweep:
                     _startYaw = transform.eulerAngles.y;
                     // Spin toward the target, turning at least 160 degrees.
-                    Vector3 toT = _target ? Geo.Flat(_target.transform.position - pos) : Vector3.zero;
+                    Vector3 toTarget = _target ? Geo.Flat(_target.transform.position - pos) : Vector3.zero;
                     // With the target standing on the wolf, the spin aims straight behind it.
-                    float toYaw = toT.sqrMagnitude > 0.01f ? Mathf.Atan2(toT.x, toT.z) * Mathf.Rad2Deg : _startYaw + 180f;
-                    float turnd = Mathf.DeltaAngle(_startYaw, toYaw);
+                    float toYaw = toTarget.sqrMagnitude > 0.01f ? Mathf.Atan2(toTarget.x, toTarget.z) * Mathf.Rad2Deg : _startYaw + 180f;
+                    float turn = Mathf.DeltaAngle(_startYaw, toYaw);
                     // When the target is dead ahead, the turn direction is picked at random.
-                    _spinSign = turnd == 0f ? (Random.value < 0.5f ? 1f : -1f) : Mathf.Sign(turnd);
+                    _spinSign = turn == 0f ? (Random.value < 0.5f ? 1f : -1f) : Mathf.Sign(turn);
                     // Turns at least 160°. A target 40° to the left still gives a 160° spin to the
                     // left.
-                    _arc = Mathf.Max(Mathf.Abs(turnd), 160f) * _spinSign;
+                    _arc = Mathf.Max(Mathf.Abs(turn), 160f) * _spinSign;
                     Broadcast(m, pos, SweepWind);
                     break;
                 case Move.Stomp:
@@ -260,13 +260,13 @@ namespace Hati
                 transform.rotation = rot;
                 if (_character.m_body) _character.m_body.rotation = rot;
                 _character.SetLookDir(rot * Vector3.forward, 0f);
-                // The hit lands once the eased spin passes 35% (BreathTick's value) of the arc.
-                if (!_hitDone && k >= BreathTick)
+                // The hit lands once the eased spin passes 35% of the arc.
+                if (!_hitDone && k >= 0.35f)
                 {
                     _hitDone = true;
-                    // With fire, the third share (StepVanish's value, 0.25) becomes fire damage,
-                    // because AreaHit routes its frost argument to fire.
-                    if (Fire) AreaHit(transform.position, 9f * Sf, 0f, 0.45f, StepVanish, 140f, 3f, true, false, true);
+                    // With fire, the third share (0.25) becomes fire damage, because AreaHit routes
+                    // its frost argument to fire.
+                    if (Fire) AreaHit(transform.position, 9f * Sf, 0f, 0.45f, 0.25f, 140f, 3f, true, false, true);
                     else AreaHit(transform.position, 9f * Sf, 0f, 0.7f, 0f, 140f, 3f, true, false);
                 }
             }
@@ -281,12 +281,11 @@ namespace Hati
                 if (Fire)
                 {
                     AreaHit(transform.position, 6f * Sf, 0f, 0.55f, 0.3f, 70f, 4f, false, true, true);
-                    // The stomp field lasts 0.8 (PounceWind's value) times the configured field
-                    // time.
-                    HatiFields.Spawn(_character, 2, transform.position,
-                        0f, 6.5f * Sf, FieldSeconds * PounceWind, Bite * Cfg.FieldTickShare.Value);
+                    // The stomp field lasts 0.8 times the configured field time.
+                    HatiFields.Spawn(_character, HatiFields.Lava, transform.position,
+                        0f, 6.5f * Sf, FieldSeconds * 0.8f, Bite * Cfg.FieldTickShare.Value);
                 }
-                else AreaHit(transform.position, 6f * Sf, 0f, PounceWind, 0f, 70f, 4f, false, true);
+                else AreaHit(transform.position, 6f * Sf, 0f, 0.8f, 0f, 70f, 4f, false, true);
                 HatiFx.SendFx(5, transform.position, 1.4f * Sf);
             }
             if (_t > StompWind + 0.5f) End();
@@ -322,7 +321,7 @@ namespace Hati
             if (_stage == 0 && _t >= StepVanish) { Teleport(_to); Face(tp);
                 HatiFx.SendFx(1, _to + Vector3.up * Sf, 1.6f * Sf);
                 _stage = 1; _t = 0f; }
-            else if (_stage == 1 && _t > BreathTick) End();
+            else if (_stage == 1 && _t > 0.35f) End();
         }
 
         // Physics runs on its own step; re-pin there or the body sits out the move.
@@ -409,9 +408,9 @@ namespace Hati
             Vector3 away = _target ? Geo.Flat(pos - _target.transform.position) : -transform.forward;
             away = away.sqrMagnitude > 0.01f ? away.normalized : -transform.forward;
             float dist = 15f * Sf;
-            float s = Random.value < 0.5f ? 1f : -1f;
+            float side = Random.value < 0.5f ? 1f : -1f;
             // Tries ±30° on a random side first, then straight away, then ±75°.
-            float[] angles = { 30f * s, -30f * s, 0f, 75f * s, -75f * s };
+            float[] angles = { 30f * side, -30f * side, 0f, 75f * side, -75f * side };
             foreach (float a in angles)
             {
                 Vector3 p = pos + Quaternion.Euler(0f, a, 0f) * away * dist;
@@ -446,7 +445,7 @@ namespace Hati
             if (Fire)
             {
                 AreaHit(_to, 5.5f * Sf, 0.5f, 0.2f, 0.3f, 90f, 3f, true, true, true);
-                HatiFields.Spawn(_character, 1, _to, 5f * Sf, 6.6f * Sf,
+                HatiFields.Spawn(_character, HatiFields.Ring, _to, 5f * Sf, 6.6f * Sf,
                     FieldSeconds, Bite * Cfg.FieldTickShare.Value);
             }
             else AreaHit(_to, 5.5f * Sf, 0.6f, 0.4f, 0f, 90f, 3f, true, true);
@@ -476,7 +475,7 @@ namespace Hati
             if (Fire && _breathTicks++ % 2 == 0)
             {
                 Vector3 spot = pos + fwd * (range * Random.Range(0.45f, 0.7f));
-                HatiFields.Spawn(_character, 0, spot, 0f, 2.6f * Sf,
+                HatiFields.Spawn(_character, HatiFields.Burning, spot, 0f, 2.6f * Sf,
                     FieldSeconds, Bite * Cfg.FieldTickShare.Value);
             }
         }
@@ -499,8 +498,8 @@ namespace Hati
                 else hit.m_damage.m_frost = bite * frost;
                 hit.m_point = p.GetCenterPoint();
                 // A player standing at the centre is pushed along the wolf's forward direction.
-                Vector3 dr = Geo.Flat(off).sqrMagnitude > 0.01f ? Geo.Flat(off).normalized : transform.forward;
-                hit.m_dir = upward ? (dr + Vector3.up * 0.6f).normalized : dr;
+                Vector3 pushDir = Geo.Flat(off).sqrMagnitude > 0.01f ? Geo.Flat(off).normalized : transform.forward;
+                hit.m_dir = upward ? (pushDir + Vector3.up * 0.6f).normalized : pushDir;
                 hit.m_pushForce = push;
                 hit.m_staggerMultiplier = stagger;
                 hit.m_blockable = blockable;

@@ -36,13 +36,13 @@ namespace Hati
                 main.loop = true; main.duration = 1f;
                 main.startLifetime = new ParticleSystem.MinMaxCurve(0.5f, 1f);
                 main.startSpeed = new ParticleSystem.MinMaxCurve(0.6f, 2.2f);
-                main.startSize = new ParticleSystem.MinMaxCurve(0.5f, kind == 2 ? 1f : 1.5f);
+                main.startSize = new ParticleSystem.MinMaxCurve(0.5f, kind == HatiFields.Lava ? 1f : 1.5f);
                 main.startColor = new ParticleSystem.MinMaxGradient(
                     new Color(1f, 0.75f, 0.3f, 0.85f), new Color(1f, 0.38f, 0.08f, 0.8f));
                 main.gravityModifier = -0.25f;
                 main.maxParticles = 900;
                 var em = _flames.emission;
-                em.rateOverTime = Mathf.Clamp(area * (kind == 2 ? 1.2f : 3.2f), 20f, 420f);
+                em.rateOverTime = Mathf.Clamp(area * (kind == HatiFields.Lava ? 1.2f : 3.2f), 20f, 420f);
                 // L'anneau du cercle.
                 var shape = _flames.shape;
                 shape.shapeType = ParticleSystemShapeType.Circle;
@@ -120,7 +120,7 @@ namespace Hati
             }
 
             // Les fissures : des lignes brisées autour du centre, incandescentes
-            if (kind == 2) BuildCracks(rOut);
+            if (kind == HatiFields.Lava) BuildCracks(rOut);
 
             // Emission stops at _life, but flames can live 1 s and smoke 3.5 s. The extra 4 s lets
             // them die out before the object is removed.
@@ -151,12 +151,12 @@ namespace Hati
             // so the same spot always draws the same cracks.
             var rng = new System.Random(Mathf.RoundToInt(transform.position.x * 13f +
                                                          transform.position.z * 7f));
-            float R(float a, float n) => a + (float)rng.NextDouble() * (n - a);
+            float R(float min, float max) => min + (float)rng.NextDouble() * (max - min);
 
             // Fissures ancrées au sol : des lignes brisées qui partent du centre
             // et s'écartent, au ras de la surface.
             int n = 8;
-            var cracks = new System.Collections.Generic.List<LineRenderer>();
+            var cracks = new List<LineRenderer>();
             for (int c = 0; c < n; c++)
             {
                 var go = new GameObject("Crack");
@@ -170,16 +170,16 @@ namespace Hati
                 go.transform.rotation = Quaternion.Euler(90f, 0f, 0f);
                 lr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 lr.numCapVertices = 2;
-                int k = 8;
-                lr.positionCount = k;
+                int points = 8;
+                lr.positionCount = points;
                 // Each crack gets its own 1/n sector of the circle, jittered by up to ±0.3 of a
                 // sector. With 8 cracks that is 45° apart, ±13.5°.
                 float ang = (c + R(-0.3f, 0.3f)) * Mathf.PI * 2f / n;
                 float len = r * R(0.75f, 1.05f);
                 Vector3 o = transform.position;
-                for (int i = 0; i < k; i++)
+                for (int i = 0; i < points; i++)
                 {
-                    float t = i / (float)(k - 1);
+                    float t = i / (float)(points - 1);
                     // The heading drifts by up to ±0.35 rad at every point and the drift
                     // accumulates, which bends the line.
                     ang += R(-0.35f, 0.35f);
@@ -205,7 +205,7 @@ namespace Hati
             // 1.2 s before _life. With a life of 5, at t = 4.4 it is 0.5.
             float appear = Mathf.Clamp01(_t / 0.25f);
             float fade = Mathf.Clamp01((_life - _t) / 1.2f);
-            float k = appear * fade;
+            float envelope = appear * fade;
 
             if (_flames)
             {
@@ -220,7 +220,7 @@ namespace Hati
                 float flicker = 0.75f + 0.25f * Mathf.PerlinNoise(_t * 6f, 0.7f);
                 // The peak is 3.2 × a flicker of 0.75..1, so a fully lit field swings between 2.4
                 // and 3.2.
-                _light.intensity = 3.2f * k * flicker;
+                _light.intensity = 3.2f * envelope * flicker;
             }
             if (_cracks != null)
                 foreach (var lr in _cracks)
@@ -229,7 +229,7 @@ namespace Hati
                     int id = lr.GetInstanceID();
                     // The instance id shifts the noise row so the cracks glow out of step with
                     // each other.
-                    float heat = (0.7f + 0.3f * Mathf.PerlinNoise(_t * 4f, id * 0.01f)) * k;
+                    float heat = (0.7f + 0.3f * Mathf.PerlinNoise(_t * 4f, id * 0.01f)) * envelope;
                     // Green rises with heat, so hotter cracks turn more yellow. Alpha follows heat
                     // and reaches 0 as the field fades.
                     Color c = new Color(1f, 0.42f + 0.25f * heat, 0.08f, Mathf.Clamp01(heat * 1.1f));
@@ -249,7 +249,7 @@ namespace Hati
             pkg.Write(range);
             // Target 0 routes to every peer. Each receiver decides by distance whether to show
             // anything.
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "Hati_Msg", pkg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rpc.Msg, pkg);
         }
 
         internal static void SendFx(int type, Vector3 pos, float scale)
@@ -258,7 +258,7 @@ namespace Hati
             pkg.Write(type);
             pkg.Write(pos);
             pkg.Write(scale);
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "Hati_Fx", pkg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rpc.Fx, pkg);
         }
 
         internal static void RPC_Msg(long sender, ZPackage pkg)
@@ -323,12 +323,12 @@ namespace Hati
                 tell.Radius = radius;
                 if (hot) tell.Tint = HatiLook.Hot(tell.Tint);
             }
-            var inst = ZNetScene.instance ? ZNetScene.instance.FindInstance(id) : null;
-            var c = inst ? inst.GetComponent<HatiController>() : null;
-            if (c && c.Look) c.Look.PlayWindup();
+            var hatiObj = ZNetScene.instance ? ZNetScene.instance.FindInstance(id) : null;
+            var ctrl = hatiObj ? hatiObj.GetComponent<HatiController>() : null;
+            if (ctrl && ctrl.Look) ctrl.Look.PlayWindup();
             // Size is relative to a lossy scale of 4.5 with a floor of 0.3: a scale of 9 gives 2,
             // and no controller gives 1.
-            float scale = c ? Mathf.Max(0.3f, c.transform.lossyScale.x / 4.5f) : 1f;
+            float scale = ctrl ? Mathf.Max(0.3f, ctrl.transform.lossyScale.x / 4.5f) : 1f;
             HatiHowlFx.Windup(pos, scale, charm, hot);
         }
 
@@ -357,11 +357,11 @@ namespace Hati
         // Le choc : la caméra du joueur tremble, selon le réglage de secousse.
         internal static void Shake(Vector3 pos, float strength, float range = 60f)
         {
-            float value = Cfg.CameraShake.Value;
-            if (value <= 0f || !GameCamera.instance) return;
+            float setting = Cfg.CameraShake.Value;
+            if (setting <= 0f || !GameCamera.instance) return;
             // The strength is multiplied by the camera-shake setting. A setting of 0 or below
             // skips the shake.
-            GameCamera.instance.AddShake(pos, range, strength * value, false);
+            GameCamera.instance.AddShake(pos, range, strength * setting, false);
         }
 
         internal static void Growl(Vector3 pos, float pitch) => PlayHowlSound(pos, pitch, 1f, Sound.Growl);
@@ -545,7 +545,7 @@ namespace Hati
 
             // Plafond de sources levé le temps de la lecture pour que plusieurs sons
             // à la suite se superposent au lieu de se taire l'un l'autre.
-            var saved = new System.Collections.Generic.List<(ZSFX fx, int maxConcurrent)>();
+            var saved = new List<(ZSFX fx, int maxConcurrent)>();
             foreach (var e in effects.m_effectPrefabs)
                 if (e != null && e.m_prefab)
                     foreach (var fx in e.m_prefab.GetComponentsInChildren<ZSFX>(true))
@@ -574,7 +574,7 @@ namespace Hati
                         }
                 }
             }
-            finally { foreach (var (fx, mc) in saved) if (fx) fx.m_maxConcurrentSources = mc; }
+            finally { foreach (var (fx, maxConcurrent) in saved) if (fx) fx.m_maxConcurrentSources = maxConcurrent; }
         }
 
         private static void Smoke(Vector3 pos, float scale)
@@ -594,7 +594,7 @@ namespace Hati
         private static GameObject FindSmoke()
         {
             if (!ZNetScene.instance) return null;
-            GameObject name = null;
+            GameObject firstMatch = null;
             foreach (var p in ZNetScene.instance.m_nonNetViewPrefabs)
             {
                 if (p)
@@ -605,12 +605,12 @@ namespace Hati
                         // A puff or poof smoke wins at once. Otherwise the first matching smoke is
                         // used. Names are compared in lower case.
                         if (nm.Contains("puff") || nm.Contains("poof")) return p;
-                        if (!name) name = p;
+                        if (!firstMatch) firstMatch = p;
                     }
                 }
             }
-            Log.Info("Effet de fumée : " + (name ? name.name : "aucun trouvé"));
-            return name;
+            Log.Info("Effet de fumée : " + (firstMatch ? firstMatch.name : "aucun trouvé"));
+            return firstMatch;
         }
 
         private static bool Near(Vector3 pos, float range)

@@ -195,8 +195,8 @@ namespace Hati
                         foreach (GameObject p in scene.m_prefabs)
                             if (p)
                             {
-                                string tag = p.name.ToLowerInvariant();
-                                if ((tag.Contains("howl") || tag.Contains("haul")) && (!needsWolf || tag.Contains("wolf")))
+                                string lower = p.name.ToLowerInvariant();
+                                if ((lower.Contains("howl") || lower.Contains("haul")) && (!needsWolf || lower.Contains("wolf")))
                                     if (TakeLongest(p)) fromWhere = p.name;
                             }
                         if (_howlClip) break;
@@ -210,8 +210,8 @@ namespace Hati
                     foreach (AudioClip c in Resources.FindObjectsOfTypeAll<AudioClip>())
                     {
                         if (!c) continue;
-                        string tag = c.name.ToLowerInvariant();
-                        if ((tag.Contains("howl") || tag.Contains("haul")) && (!needsWolf || tag.Contains("wolf")))
+                        string lower = c.name.ToLowerInvariant();
+                        if ((lower.Contains("howl") || lower.Contains("haul")) && (!needsWolf || lower.Contains("wolf")))
                             if (!_howlClip || c.length > _howlClip.length) { _howlClip = c; fromWhere = "son chargé"; }
                     }
                     if (_howlClip) break;
@@ -220,8 +220,8 @@ namespace Hati
             // Voice, but it counts as not real.
             RealHowl = _howlClip;
 
-            MonsterAI mouth = HatiSpawner.HatiPrefab ? HatiSpawner.HatiPrefab.GetComponent<MonsterAI>() : null;
-            EffectList[] lists = new[] { mouth ? mouth.m_idleSound : null, mouth ? mouth.m_alertedEffects : null };
+            MonsterAI monster = HatiSpawner.HatiPrefab ? HatiSpawner.HatiPrefab.GetComponent<MonsterAI>() : null;
+            EffectList[] lists = new[] { monster ? monster.m_idleSound : null, monster ? monster.m_alertedEffects : null };
             foreach (EffectList list in lists)
                 if (list?.m_effectPrefabs != null)
                     foreach (EffectList.EffectData e in list.m_effectPrefabs)
@@ -271,18 +271,18 @@ namespace Hati
     /// </summary>
     internal class HowlVoiceFade : MonoBehaviour
     {
-        private readonly List<(AudioSource src, float fadeAt, float full)> _list = new List<(AudioSource, float, float)>();
+        private readonly List<(AudioSource src, float fadeAt, float full)> _layers = new List<(AudioSource, float, float)>();
         private float _t;
 
         internal void Add(AudioSource a, float fadeAt)
         {
-            if (a) _list.Add((a, fadeAt, a.volume));   // remembered once at birth, or the ramp compounds
+            if (a) _layers.Add((a, fadeAt, a.volume));   // remembered once at birth, or the ramp compounds
         }
 
         void Update()
         {
             _t += Time.deltaTime;
-            foreach ((AudioSource src, float fadeAt, float full) in _list)
+            foreach ((AudioSource src, float fadeAt, float full) in _layers)
                 if (src && _t > fadeAt)
                     src.volume = full * Mathf.Clamp01(1f - (_t - fadeAt) / 1.4f);
         }
@@ -543,15 +543,15 @@ namespace Hati
             _t += Time.deltaTime;
             if (_t > Life) { Destroy(gameObject); return; }
 
-            float k = Cfg.CameraShake.Value;
+            float setting = Cfg.CameraShake.Value;
             // A setting of zero or less skips the shake, but the object is still destroyed on time
             // because that check comes first.
-            if (k <= 0f || !GameCamera.instance) return;
+            if (setting <= 0f || !GameCamera.instance) return;
 
             // The shake ramps up over 0.12 s, holds until 1.1 s, then falls linearly to zero at
             // 2.8 s.
             float env = _t < 0.12f ? _t / 0.12f : (_t < 1.1f ? 1f : 1f - (_t - 1.1f) / (Life - 1.1f));
-            GameCamera.instance.AddShake(transform.position, 90f, Peak * k * env, true);
+            GameCamera.instance.AddShake(transform.position, 90f, Peak * setting * env, true);
         }
     }
 }

@@ -78,7 +78,7 @@ namespace Hati
     /// <summary>Drags a hand-placed light back to zero so a flash never ends as a floating lamp.</summary>
     internal class FlashFade : MonoBehaviour
     {
-        private Light _l;
+        private Light _light;
         private float _start, _t;
 
         internal float Seconds = 1f;
@@ -87,16 +87,16 @@ namespace Hati
         /// The starting intensity is captured on the first frame, so the light must be set before
         /// then.
         /// </summary>
-        void Start() { _l = GetComponent<Light>(); if (_l) _start = _l.intensity; }
+        void Start() { _light = GetComponent<Light>(); if (_light) _start = _light.intensity; }
 
         void Update()
         {
-            if (!_l) return;
+            if (!_light) return;
             _t += Time.deltaTime;
             float k = Mathf.Clamp01(_t / Mathf.Max(0.05f, Seconds));
             // The fall is quadratic: at half of Seconds 75% is left. k clamps at 1, so the light
             // holds at zero after that.
-            _l.intensity = _start * (1f - k * k);
+            _light.intensity = _start * (1f - k * k);
         }
     }
 }

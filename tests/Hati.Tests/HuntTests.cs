@@ -164,7 +164,7 @@ namespace Hati.Tests
                 Assert.Equal(hati.transform.position.x, ring.transform.position.x, 3);
 
                 Example.Host.Frames(HatiCombat.StompWind + 0.1f);
-                float blow = HatiCombat.PounceWind * hati.DamageMult * HatiController.BaseBite;
+                float blow = 0.8f * hati.DamageMult * HatiController.BaseBite;
                 Assert.Contains(taken, d => Mathf.Abs(d - blow) < 0.01f);
             }
             finally
