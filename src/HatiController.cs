@@ -193,9 +193,9 @@ namespace Hati
                 case WolfKind.Mana:
                     if (day < 0L) return !Clock.IsNight;
                     float f = Clock.DayFraction;
-                    long dom = Clock.DayOfFraction;
-                    bool half = dom == day && f >= 0.5f;
-                    bool dawn = dom == day + 1L && f < 0.25f;
+                    long today = Clock.DayOfFraction;
+                    bool half = today == day && f >= 0.5f;
+                    bool dawn = today == day + 1L && f < 0.25f;
                     return !half && !dawn;
                 default:
                     return !Clock.IsNight || (day >= 0L && Clock.NightId != day);
@@ -203,34 +203,34 @@ namespace Hati
         }
 
         // When the fight has to end, for this particular wolf and the day it came.
-        internal static double Deadline(WolfKind kind, long sd)
+        internal static double Deadline(WolfKind kind, long spawnDay)
         {
-            if (sd < 0L) return -1d;
-            if (kind == WolfKind.Skoll) return Clock.TimeAt(sd, 0.75f);
-            return Clock.TimeAt(sd + 1L, 0.25f);
+            if (spawnDay < 0L) return -1d;
+            if (kind == WolfKind.Skoll) return Clock.TimeAt(spawnDay, 0.75f);
+            return Clock.TimeAt(spawnDay + 1L, 0.25f);
         }
 
         // While he is fighting, the wolf may stay past his deadline for a bounded time.
-        internal static bool InOvertime(WolfKind kind, long sd, bool fighting)
+        internal static bool InOvertime(WolfKind kind, long spawnDay, bool fighting)
         {
             if (!fighting || Clock.Forced) return false;
-            double due = Deadline(kind, sd);
+            double due = Deadline(kind, spawnDay);
             return due >= 0d && Clock.Now < due + Cfg.OvertimeSeconds.Value;
         }
 
         private void OwnerUpdate(Phase phase)
         {
             if (_leaving || _character.IsDead()) return;
-            bool marked = Zdo.GetBool(K.Forced, false);
+            bool forced = Zdo.GetBool(K.Forced, false);
             bool fighting = phase == Phase.Hunt || phase == Phase.Howl || phase == Phase.Swallow;
             long huntStart = Zdo.GetLong(K.HuntStart, 0L);
-            bool chantRunning = fighting && huntStart > 0L
+            bool minHuntRunning = fighting && huntStart > 0L
                 && Clock.NowMs - huntStart < (long)(Cfg.MinHuntSeconds.Value * 1000f);
-            if (!marked && OutOfTime())
+            if (!forced && OutOfTime())
             {
                 long day = Zdo.GetLong(K.SpawnDay, -1L);
                 bool overtime = InOvertime(Wolf, day, fighting);
-                if (!chantRunning && !overtime) { Leave(true); return; }
+                if (!minHuntRunning && !overtime) { Leave(true); return; }
                 if (!_overtimeLogged)
                 {
                     _overtimeLogged = true;
@@ -242,12 +242,12 @@ namespace Hati
                             transform.position, 300f);
                     }
                     double due = Deadline(Wolf, day);
-                    float lastingOut = huntStart > 0L
+                    float minHuntLeft = huntStart > 0L
                         ? Cfg.MinHuntSeconds.Value - (Clock.NowMs - huntStart) / 1000f : 0f;
-                    float backOut = due >= 0d ? (float)(due + Cfg.OvertimeSeconds.Value - Clock.Now) : 0f;
+                    float overtimeLeft = due >= 0d ? (float)(due + Cfg.OvertimeSeconds.Value - Clock.Now) : 0f;
                     Log.Info((Skoll ? "Sköll" : Mana ? "Mánagarmr" : "Hati")
                         + " : l'heure de partir est passée, mais il se bat : prolongation (encore ~"
-                        + Mathf.Max(lastingOut, backOut).ToString("0") + " s au plus).");
+                        + Mathf.Max(minHuntLeft, overtimeLeft).ToString("0") + " s au plus).");
                 }
             }
             if (Bound)
@@ -316,11 +316,11 @@ namespace Hati
                 ZPackage w = new ZPackage();
                 w.Write(transform.position);
                 w.Write(radius);
-                ZRoutedRpc.instance.InvokeRoutedRPC(0L, "Hati_Warn", w);
+                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rpc.Warn, w);
             }
 
-            float extra = FarLimit(radius);
-            if ((dist > extra) || Time.time >= _watchMoveAt)
+            float farLimit = FarLimit(radius);
+            if ((dist > farLimit) || Time.time >= _watchMoveAt)
             {
                 if (dist > radius + 15f)
                 {
@@ -372,12 +372,12 @@ namespace Hati
         private void Provoke()
         {
             _provokeAt = -1f;
-            float now = Mathf.Min(100f, Zdo.GetFloat(K.AttackChance, 100f)
+            float chance = Mathf.Min(100f, Zdo.GetFloat(K.AttackChance, 100f)
                 + Cfg.AttackPerFlee.Value * Zdo.GetInt(K.Flees, 0));
             float roll = Random.value * 100f;
-            bool attack = _provokeForced || roll < now;
+            bool attack = _provokeForced || roll < chance;
             Log.Info("Veilleur provoqué : jet " + roll.ToString("0") + " pour "
-                + now.ToString("0") + " % -> " + (attack ? "il attaque" : "il se dérobe"));
+                + chance.ToString("0") + " % -> " + (attack ? "il attaque" : "il se dérobe"));
             _provokeForced = false;
             if (attack)
             {
@@ -399,7 +399,7 @@ namespace Hati
             ZPackage w = new ZPackage();
             w.Write(transform.position);
             w.Write(AggroRadius);
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "Hati_Warn", w);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rpc.Warn, w);
         }
 
         private void UpdateAway()
@@ -549,7 +549,7 @@ namespace Hati
                 w.Write(key);
                 w.Write(Vector3.zero);
                 w.Write(1e9f);
-                ZRoutedRpc.instance.InvokeRoutedRPC(to, "Hati_Msg", w);
+                ZRoutedRpc.instance.InvokeRoutedRPC(to, Rpc.Msg, w);
                 return;
             }
         }
@@ -655,7 +655,7 @@ namespace Hati
             w.Write(Cfg.ShockRadius.Value);
             w.Write(swallow);
             w.Write(Fire);
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "Hati_HowlStart", w);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rpc.HowlStart, w);
         }
 
         private void UpdateHowl(bool swallow)
@@ -686,7 +686,7 @@ namespace Hati
             w.Write(Cfg.FireRadius.Value);
             w.Write(swallow);
             w.Write(Fire);
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "Hati_Howl", w);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rpc.Howl, w);
 
             if (swallow)
                 HatiFx.Broadcast(Skoll ? "$hati_msg_skoll_eclipse" : "$hati_msg_eclipse",

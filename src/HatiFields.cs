@@ -34,7 +34,7 @@ internal static class HatiFields
         // FX pour tous
         var pkg = new ZPackage();
         pkg.Write(kind); pkg.Write(pos); pkg.Write(rIn); pkg.Write(rOut); pkg.Write(seconds);
-        ZRoutedRpc.instance.InvokeRoutedRPC(0L, "Hati_Field", pkg);
+        ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rpc.Field, pkg);
     }
 
     /// <summary>Cadence des zones de feu persistantes (Burning + Couronne).</summary>
@@ -52,8 +52,8 @@ internal static class HatiFields
             {
                 if (!p || p.IsDead()) continue;
                 Vector3 d = p.transform.position - f.Pos;
-                float rr = Geo.Flat(d).magnitude;
-                if (rr > f.ROut || rr < f.RIn || Mathf.Abs(d.y) > 3f) continue;
+                float dist = Geo.Flat(d).magnitude;
+                if (dist > f.ROut || dist < f.RIn || Mathf.Abs(d.y) > 3f) continue;
                 TrueHit(p, 0f, f.Damage);
             }
         }
@@ -75,7 +75,7 @@ internal static class HatiFields
         var pkg = new ZPackage();
         pkg.Write(frost);
         pkg.Write(fire);
-        ZRoutedRpc.instance.InvokeRoutedRPC(owner, "Hati_TrueHit", pkg);
+        ZRoutedRpc.instance.InvokeRoutedRPC(owner, Rpc.TrueHit, pkg);
     }
 
     internal static void RPC_TrueHit(long sender, ZPackage pkg)
@@ -100,8 +100,8 @@ internal static class HatiFields
         float rIn = pkg.ReadSingle(), rOut = pkg.ReadSingle(), seconds = pkg.ReadSingle();
         Player lp = Player.m_localPlayer;
         if (!lp || Vector3.Distance(lp.transform.position, pos) > 160f) return;
-        var go = new GameObject(kind == HatiFields.Lava ? "Hati_LavaCracks"
-                              : kind == HatiFields.Ring ? "Hati_FireRing" : "Hati_BurningGround");
+        var go = new GameObject(kind == Lava ? "Hati_LavaCracks"
+                              : kind == Ring ? "Hati_FireRing" : "Hati_BurningGround");
         go.transform.position = pos;
         var fx = go.AddComponent<FireFieldFx>();
         fx.Init(kind, rIn, rOut, seconds);

@@ -79,23 +79,23 @@ public class HatiRuntime : MonoBehaviour
 
     internal static void RegisterRpcs(ZRoutedRpc r)
     {
-        r.Register<ZPackage>("Hati_Report", RPC_Report);
-        r.Register<ZPackage>("Hati_Outcome", RPC_Outcome);
-        r.Register<ZPackage>("Hati_Admin", RPC_Admin);
-        r.Register<ZPackage>("Hati_Spawn", RPC_Spawn);
-        r.Register<ZPackage>("Hati_State", RPC_State);
-        r.Register<ZPackage>("Hati_Omen", RPC_Omen);
-        r.Register<ZPackage>("Hati_Reply", RPC_Reply);
-        r.Register<ZPackage>("Hati_Howl", HatiFx.RPC_Howl);
-        r.Register<ZPackage>("Hati_Msg", HatiFx.RPC_Msg);
-        r.Register<ZPackage>("Hati_Fx", HatiFx.RPC_Fx);
-        r.Register<ZPackage>("Hati_Tell", HatiFx.RPC_Tell);
-        r.Register<ZPackage>("Hati_Warn", HatiFx.RPC_Warn);
-        r.Register<ZPackage>("Hati_HowlStart", HatiFx.RPC_HowlStart);
-        r.Register<ZPackage>("Hati_Vanish", HatiVanish.RPC_Vanish);
-        r.Register<ZPackage>("Hati_Field", HatiFields.RPC_Field);
-        r.Register<ZPackage>("Hati_TrueHit", HatiFields.RPC_TrueHit);
-        r.Register<ZPackage>("Hati_Step", HatiStep.RPC_Step);
+        r.Register<ZPackage>(Rpc.Report, RPC_Report);
+        r.Register<ZPackage>(Rpc.Outcome, RPC_Outcome);
+        r.Register<ZPackage>(Rpc.Admin, RPC_Admin);
+        r.Register<ZPackage>(Rpc.Spawn, RPC_Spawn);
+        r.Register<ZPackage>(Rpc.State, RPC_State);
+        r.Register<ZPackage>(Rpc.Omen, RPC_Omen);
+        r.Register<ZPackage>(Rpc.Reply, RPC_Reply);
+        r.Register<ZPackage>(Rpc.Howl, HatiFx.RPC_Howl);
+        r.Register<ZPackage>(Rpc.Msg, HatiFx.RPC_Msg);
+        r.Register<ZPackage>(Rpc.Fx, HatiFx.RPC_Fx);
+        r.Register<ZPackage>(Rpc.Tell, HatiFx.RPC_Tell);
+        r.Register<ZPackage>(Rpc.Warn, HatiFx.RPC_Warn);
+        r.Register<ZPackage>(Rpc.HowlStart, HatiFx.RPC_HowlStart);
+        r.Register<ZPackage>(Rpc.Vanish, HatiVanish.RPC_Vanish);
+        r.Register<ZPackage>(Rpc.Field, HatiFields.RPC_Field);
+        r.Register<ZPackage>(Rpc.TrueHit, HatiFields.RPC_TrueHit);
+        r.Register<ZPackage>(Rpc.Step, HatiStep.RPC_Step);
     }
 
     private static bool IsServer => ZNet.instance && ZNet.instance.IsServer();
@@ -194,7 +194,7 @@ public class HatiRuntime : MonoBehaviour
             {
                 _howlOmens.RemoveAt(i);
                 var p = new ZPackage(); p.Write("howl");
-                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "Hati_Omen", p);
+                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rpc.Omen, p);
             }
     }
 
@@ -398,8 +398,7 @@ public class HatiRuntime : MonoBehaviour
         if (kind != WolfKind.Hati) { fake = false; watch = false; }
         if (!HatiSpawner.PrefabOf(kind))
         {
-            const string refusal = "prefab introuvable.";
-            _lastRefusal = refusal;
+            _lastRefusal = "prefab introuvable.";
             return false;
         }
         if (!fake)
@@ -407,8 +406,7 @@ public class HatiRuntime : MonoBehaviour
             // Un seul loup du monde à la fois, quel qu'il soit, même loin de son point d'apparition.
             if (AnyWolfAlive())
             {
-                const string busy = "un loup (Hati, Sköll ou Mánagarmr) est déjà dans le monde.";
-                _lastRefusal = busy;
+                _lastRefusal = "un loup (Hati, Sköll ou Mánagarmr) est déjà dans le monde.";
                 return false;
             }
         }
@@ -418,8 +416,7 @@ public class HatiRuntime : MonoBehaviour
             var cycle = Clock.CycleId;
             if (_state.LastSpawnCycle == cycle)
             {
-                const string cycleRefusal = "Hati est déjà venu cette nuit ; le prochain viendra à la tombée de la nuit (hati_unlock lève la limite).";
-                _lastRefusal = cycleRefusal;
+                _lastRefusal = "Hati est déjà venu cette nuit ; le prochain viendra à la tombée de la nuit (hati_unlock lève la limite).";
                 return false;
             }
             _state.LastSpawnCycle = cycle;
@@ -438,7 +435,7 @@ public class HatiRuntime : MonoBehaviour
         pkg.Write(AttackChance(_state.Veille));
         pkg.Write(PostDistance(_state.Veille));
         pkg.Write(mark ?? "");
-        ZRoutedRpc.instance.InvokeRoutedRPC(uid, "Hati_Spawn", pkg);
+        ZRoutedRpc.instance.InvokeRoutedRPC(uid, Rpc.Spawn, pkg);
         return true;
     }
 
@@ -604,7 +601,7 @@ public class HatiRuntime : MonoBehaviour
     private static void SendOmen(string key, long day, bool quiet, long target = ZRoutedRpc.Everybody)
     {
         var p = new ZPackage(); p.Write(key); p.Write(day); p.Write(quiet);
-        ZRoutedRpc.instance.InvokeRoutedRPC(target, "Hati_Omen", p);
+        ZRoutedRpc.instance.InvokeRoutedRPC(target, Rpc.Omen, p);
     }
 
     /// Un joueur qui se connecte en cours de journée reçoit en silence les présages déjà visibles.
@@ -714,7 +711,7 @@ public class HatiRuntime : MonoBehaviour
             var o = OnlinePlayers().FirstOrDefault(x => x.Name == name);
             if (o.Uid == 0) continue; // hors ligne : la prochaine nuit
             var p = new ZPackage(); p.Write("$hati_msg_scent"); p.Write(Vector3.zero); p.Write(1e9f);
-            ZRoutedRpc.instance.InvokeRoutedRPC(o.Uid, "Hati_Msg", p);
+            ZRoutedRpc.instance.InvokeRoutedRPC(o.Uid, Rpc.Msg, p);
         }
     }
 
@@ -743,7 +740,7 @@ public class HatiRuntime : MonoBehaviour
         pkg.Write(nightStart);
         pkg.Write(_watcherHere && _night >= 0);
         pkg.Write(announce); // arrivée réelle du Veilleur
-        ZRoutedRpc.instance.InvokeRoutedRPC(target != 0 ? target : ZRoutedRpc.Everybody, "Hati_State", pkg);
+        ZRoutedRpc.instance.InvokeRoutedRPC(target != 0 ? target : ZRoutedRpc.Everybody, Rpc.State, pkg);
     }
 
     private static List<Online> OnlinePlayers()
@@ -1011,7 +1008,7 @@ public class HatiRuntime : MonoBehaviour
 
         var p = new ZPackage();
         p.Write(reply);
-        ZRoutedRpc.instance.InvokeRoutedRPC(sender, "Hati_Reply", p);
+        ZRoutedRpc.instance.InvokeRoutedRPC(sender, Rpc.Reply, p);
     }
 
     private static string NameOf(long uid) =>
@@ -1092,10 +1089,10 @@ public class HatiRuntime : MonoBehaviour
         pkg.Write(Geo.InBase(player.transform.position));
         // Intérieur (donjon ou lieu fermé) : le joueur n'est pas une cible.
         pkg.Write(player.InInterior() || Geo.InInterior(player.transform.position));
-        ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "Hati_Report", pkg);
+        ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), Rpc.Report, pkg);
     }
 
-    internal static void SendOutcome(Outcome o, bool fake, int kind = 0, bool forced = false, string killer = "")
+    internal static void SendOutcome(Outcome o, bool fake, int kind = (int)WolfKind.Hati, bool forced = false, string killer = "")
     {
         var pkg = new ZPackage();
         pkg.Write((int)o);
@@ -1103,7 +1100,7 @@ public class HatiRuntime : MonoBehaviour
         pkg.Write(kind);
         pkg.Write(forced);
         pkg.Write(killer ?? "");
-        ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "Hati_Outcome", pkg);
+        ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), Rpc.Outcome, pkg);
     }
 
     internal static void SendAdmin(string cmd, int arg)
@@ -1111,7 +1108,7 @@ public class HatiRuntime : MonoBehaviour
         var pkg = new ZPackage();
         pkg.Write(cmd);
         pkg.Write(arg);
-        ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "Hati_Admin", pkg);
+        ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), Rpc.Admin, pkg);
     }
 
     // ------------------------------------------------------------------ serveur -> clients

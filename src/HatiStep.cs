@@ -310,7 +310,7 @@ namespace Hati
             pkg.Write(Duration);
             // Only the start and end are sent. Receivers draw smoke along a straight line, not
             // along the traced path.
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "Hati_Step", new object[] { pkg });
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rpc.Step, new object[] { pkg });
         }
 
         private static Sprite StepIcon()
@@ -531,7 +531,7 @@ namespace Hati
             pkg.Write(hc.transform.position);
             pkg.Write(hc.Kind);
             pkg.Write(hc.transform.lossyScale.x);
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "Hati_Vanish", new object[] { pkg });
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rpc.Vanish, new object[] { pkg });
         }
 
         internal static void RPC_Vanish(long sender, ZPackage pkg)

@@ -25,7 +25,7 @@ namespace Hati.Tests
             pkg.Write(Cfg.FireRadius.Value);
             pkg.Write(false);
             pkg.Write(hot);
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "Hati_Howl", pkg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rpc.Howl, pkg);
             Host.Frames(0.2f);
         }
 

@@ -24,7 +24,7 @@ namespace Hati.Tests
             w.Write(60f);
             w.Write(eclipse);
             w.Write(false);
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "Hati_Howl", w);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rpc.Howl, w);
         }
 
         private static Vector3 Ahead(float d) => Player.m_localPlayer.transform.position + new Vector3(d, 0f, 0f);
