@@ -40,11 +40,11 @@ public class BloodMoon : MonoBehaviour
         bool blood = HatiSky.BloodActive, eclipse = HatiSky.EclipseActive;
         int omen = OmenLevel();
         Camera cam = Camera.main!;
-        bool onWatch = FxDebug.Disc && Cfg.MoonDisc.Value
+        bool want = FxDebug.Disc && Cfg.MoonDisc.Value
             && (blood || eclipse || omen > 0) && Clock.IsNight && cam && MoonDir(out var dir)
             && dir.y > -0.05f;
         // A full fade in or out takes 2.5 seconds.
-        _fade = Mathf.MoveTowards(_fade, onWatch ? 1f : 0f, Time.deltaTime / 2.5f);
+        _fade = Mathf.MoveTowards(_fade, want ? 1f : 0f, Time.deltaTime / 2.5f);
         // Returning before Ensure means no objects are built until the moon first shows.
         if (_fade <= 0f) { if (_root && _root.activeSelf) _root.SetActive(false); return; }
         if (!cam || !MoonDir(out dir)) return;
@@ -149,9 +149,9 @@ public class BloodMoon : MonoBehaviour
                 // Alpha goes from 0 at the rim to 1 one texel inward (1/64 of the radius at 128
                 // px), which smooths the edge.
                 float edge = Mathf.Clamp01((1f - d) * n * 0.5f);
-                float sky = Mathf.PerlinNoise(x * 0.045f + 11f, y * 0.045f + 3f);
+                float patches = Mathf.PerlinNoise(x * 0.045f + 11f, y * 0.045f + 3f);
                 float craters = Mathf.PerlinNoise(x * 0.16f + 5f, y * 0.16f + 9f);
-                float gris = 0.62f + 0.30f * Mathf.SmoothStep(0.35f, 0.7f, sky) + 0.08f * craters;
+                float gris = 0.62f + 0.30f * Mathf.SmoothStep(0.35f, 0.7f, patches) + 0.08f * craters;
                 gris *= 1f - 0.25f * d * d;
                 discTex.SetPixel(x, y, new Color(gris, gris, gris, edge));
 

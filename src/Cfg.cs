@@ -51,7 +51,7 @@ namespace Hati
         public static ConfigEntry<float> Scale, SpeedMultiplier, EclipseAt;
         public static ConfigEntry<TreeMode> Trees;
 
-        // 2.1 - Le veilleur sur sa crête : mode d'apparition, rayons d'agression, chasse.
+        // Le veilleur sur sa crête : mode d'apparition, rayons d'agression, chasse.
         public static ConfigEntry<SpawnMode> Mode;
         public static ConfigEntry<float> AggroBase, AggroPerNight, AggroMax;
         public static ConfigEntry<float> PostFar, PostPerNight, PostNear;
@@ -71,7 +71,7 @@ namespace Hati
         public static ConfigEntry<bool> Moveset;
         public static ConfigEntry<int> MeleeBites;
 
-        // 2.1e - Meute : Harass (encercler, un assaillant a la fois qui s'eloigne au coup suivant) ou Swarm (ancienne IA).
+        // Meute : Harass (encercler, un assaillant a la fois qui s'eloigne au coup suivant) ou Swarm (ancienne IA).
         public static ConfigEntry<PackStyle> PackMode;
         public static ConfigEntry<int> PackStrikers;
         public static ConfigEntry<float> PackRing, PackCooldown, PackLeash, PackRunSpeed;
@@ -115,7 +115,7 @@ namespace Hati
         public static ConfigEntry<float> SetSpeedDay, SetSpeedNight;
         public static ConfigEntry<float> SetStaminaRegenNight;
         public static ConfigEntry<bool> StepEnabled;
-        public static ConfigEntry<UnityEngine.KeyCode> StepKey, StepKeyAlt;
+        public static ConfigEntry<KeyCode> StepKey, StepKeyAlt;
         public static ConfigEntry<float> StepDistance, StepCooldownDay, StepCooldownNight, StepStamina;
         public static ConfigEntry<float> StepInvulnAfter;
 
@@ -171,7 +171,7 @@ namespace Hati
             }
 
             // Reset sans conversion des virgules.
-            void Reset16(ConfigEntryBase h, params string[] olds)
+            void ResetKeepCommas(ConfigEntryBase h, params string[] olds)
             {
                 // Only spaces are removed here; commas stay significant, so the list "25,60" can
                 // never match the decimal "25.60".
@@ -808,22 +808,22 @@ namespace Hati
             if (ConfigRevision.Value < 16)
             {
                 // 1.3.3 : les anciens défauts des paliers sont effacés.
-                Reset16(TierHealth, "400,900,1800,3000,4500,6500,9000,12000,15000",
+                ResetKeepCommas(TierHealth, "400,900,1800,3000,4500,6500,9000,12000,15000",
                     "400,2500,5000,7500,10000,12500,25000,47000,58750",
                     "400,3750,7500,11250,15000,18750,37500,47000,58750",
                     "400,2500,4200,6400,8500,11000,15500,19000,21500");
-                Reset16(TierBite, "25,35,50,65,80,95,110,125,140", "25,60,95,120,150,165,190,220,250",
+                ResetKeepCommas(TierBite, "25,35,50,65,80,95,110,125,140", "25,60,95,120,150,165,190,220,250",
                     "25,68,95,132,147,155,185,217,225");
-                Reset16(TierPackCount, "1,2,2,3,3,3,4,4,4");
+                ResetKeepCommas(TierPackCount, "1,2,2,3,3,3,4,4,4");
                 ConfigRevision.Value = 16;
             }
             if (ConfigRevision.Value < 17)
             {
                 // 1.3.5 : les anciens défauts d'ArrivalAt (0,4) et de MinHuntSeconds (120)
                 // passent aux nouveaux.
-                if (System.Math.Abs(WatchStart.Value - 0.4f) < 0.001f)
+                if (Math.Abs(WatchStart.Value - 0.4f) < 0.001f)
                     WatchStart.BoxedValue = WatchStart.DefaultValue;
-                if (System.Math.Abs(MinHuntSeconds.Value - 120f) < 0.001f)
+                if (Math.Abs(MinHuntSeconds.Value - 120f) < 0.001f)
                     MinHuntSeconds.BoxedValue = MinHuntSeconds.DefaultValue;
                 ConfigRevision.Value = 17;
             }
@@ -845,7 +845,7 @@ namespace Hati
             // invariant culture, so the decimal mark must be a dot; a comma would split the number
             // into two tokens.
             _stances = (s.Split(',')
-                .Select(x => float.TryParse(x.Trim(), System.Globalization.NumberStyles.Float,
+                .Select(x => float.TryParse(x.Trim(), NumberStyles.Float,
                     CultureInfo.InvariantCulture, out float v) ? v : -1f)
                 .Where(v => v > 0f && v < 1f)
                 .OrderByDescending(v => v).ToArray());
@@ -863,10 +863,10 @@ namespace Hati
             if (v.Length == 0) return fallback;
             // The tier is clamped to the list: negative tiers read the first item and tiers past
             // the end read the last. For example, "1,2,2,3" gives 3 for tier 7 and 1 for tier -1.
-            int i = System.Math.Max(0, System.Math.Min(tier, v.Length - 1));
+            int i = Math.Max(0, Math.Min(tier, v.Length - 1));
             // An unparsable item returns the fallback, not a neighbouring value. With the
             // invariant culture, "1.25" reads as 1.25 whatever the machine's locale.
-            return float.TryParse(v[i], System.Globalization.NumberStyles.Float,
+            return float.TryParse(v[i], NumberStyles.Float,
                 CultureInfo.InvariantCulture, out float r) ? r : fallback;
         }
 

@@ -16,7 +16,7 @@ namespace Hati
         internal static long NowMs => (long)(Now * 1000d);
 
         /// <summary>Length of a game day in seconds; 0 while there is no EnvMan.</summary>
-        internal static double DayLength => EnvMan.instance ? (double)EnvMan.instance.m_dayLengthSec : 0d;
+        internal static double DayLength => EnvMan.instance ? EnvMan.instance.m_dayLengthSec : 0d;
 
         /// <summary>Time of day pinned by the game's debug setting.</summary>
         internal static bool Forced => EnvMan.instance && EnvMan.instance.m_debugTimeOfDay;

@@ -102,8 +102,7 @@ namespace Hati
 
             public override List<string> CommandOptionList()
             {
-                var o = new List<string>(Names) { "info", "tout", "rien" };
-                return o;
+                return new List<string>(Names) { "info", "tout", "rien" };
             }
 
             public override void Run(string[] args)

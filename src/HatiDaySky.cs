@@ -17,20 +17,20 @@ public class HatiDaySky : MonoBehaviour
     SpriteRenderer _sunHalo, _sunDisc, _sunCorona;
     SpriteRenderer _moonHalo, _moonDisc;
 
-    Color _disc = Color.white;
-    Color _halo = new Color(1, 1, 1, 0);
+    Color _discCol = Color.white;
+    Color _haloCol = new Color(1, 1, 1, 0);
     float _sunFade, _moonFade;
 
     void Update()
     {
         var cam = Camera.main;
         bool solar = !Clock.IsNight || HatiSky.SolarActive;   // still burning when it sets
-        bool red = HatiSky.SolarActive, redSun = HatiSky.RedSunActive, pale = HatiSky.PaleActive;
+        bool eclipse = HatiSky.SolarActive, redSun = HatiSky.RedSunActive, pale = HatiSky.PaleActive;
 
         // The sun surface needs one of the special skies and a bearing above the
         // horizon; the pale moon shows by day only
-        bool sunWant = FxDebug.Disc && Cfg.MoonDisc.Value && solar && (red || redSun || pale)
-            && cam && SunDir(red, out var sun) && sun.y > -0.05f;
+        bool sunWant = FxDebug.Disc && Cfg.MoonDisc.Value && solar && (eclipse || redSun || pale)
+            && cam && SunDir(eclipse, out var sun) && sun.y > -0.05f;
         bool moonWant = FxDebug.Disc && Cfg.MoonDisc.Value && pale && !Clock.IsNight && cam;
 
         // A full fade takes 2.5 s for the sun and 4 s for the moon.
@@ -46,7 +46,7 @@ public class HatiDaySky : MonoBehaviour
         }
         // The direction is fetched again because sunWant can be false while a surface is still
         // fading. If it fails, last frame's placement is kept.
-        if (!cam || !SunDir(red, out var dir)) return;
+        if (!cam || !SunDir(eclipse, out var dir)) return;
 
         Ensure();
 
@@ -70,7 +70,7 @@ public class HatiDaySky : MonoBehaviour
             // the corona "breathes" very slowly, like a watched flame
             float breathe = 0.93f + 0.07f * Mathf.Sin(Time.time * 0.8f);
             // The breathing ranges from 0.86 to 1.0, one cycle about every 7.9 s.
-            if (red)
+            if (eclipse)
             {
                 _sunDisc.color = new Color(0.02f, 0f, 0f, _sunFade);
                 _sunCorona.color = new Color(1f, 0.45f, 0.1f, 0.95f * _sunFade * breathe);
@@ -84,12 +84,12 @@ public class HatiDaySky : MonoBehaviour
                 // The colors ease toward their targets across frames instead of snapping when the
                 // red sun toggles.
                 float t = Time.deltaTime * 0.8f;
-                _disc = Color.Lerp(_disc, toDisc, t);
-                _halo = Color.Lerp(_halo, toHalo, t);
-                _sunDisc.color = new Color(_disc.r, _disc.g, _disc.b, _sunFade * (redSun ? 1f : 0.85f));
+                _discCol = Color.Lerp(_discCol, toDisc, t);
+                _haloCol = Color.Lerp(_haloCol, toHalo, t);
+                _sunDisc.color = new Color(_discCol.r, _discCol.g, _discCol.b, _sunFade * (redSun ? 1f : 0.85f));
                 // Zero alpha hides the corona outside the eclipse.
                 _sunCorona.color = new Color(1f, 0.5f, 0.2f, 0f);
-                _sunHalo.color = new Color(_halo.r, _halo.g, _halo.b, _halo.a * _sunFade * (redSun ? breathe : 1f));
+                _sunHalo.color = new Color(_haloCol.r, _haloCol.g, _haloCol.b, _haloCol.a * _sunFade * (redSun ? breathe : 1f));
                 _sunHalo.transform.localScale = Vector3.one * (redSun ? 7f : 4f);
             }
         }
@@ -102,8 +102,8 @@ public class HatiDaySky : MonoBehaviour
             if (away.sqrMagnitude < 1e-2f) away = Vector3.forward;
 
             // The moon sits about 27 degrees above the horizon, since atan(0.45 / 0.9) ≈ 26.6°.
-            Vector3 curved = (away.normalized * 0.9f + Vector3.up * 0.45f).normalized;
-            Place(_moonRoot, camPos, curved, dist, size);
+            Vector3 moonDir = (away.normalized * 0.9f + Vector3.up * 0.45f).normalized;
+            Place(_moonRoot, camPos, moonDir, dist, size);
             _moonDisc.color = new Color(0.88f, 0.9f, 0.96f, 0.7f * _moonFade);
             _moonHalo.color = new Color(0.85f, 0.9f, 1f, 0.15f * _moonFade);
         }
@@ -111,10 +111,10 @@ public class HatiDaySky : MonoBehaviour
 
     /// <summary>Which way to put the solar surface, taken from the moon's direction.
     /// During the eclipse a bearing below the horizon is flipped so the disc stays up.</summary>
-    static bool SunDir(bool solar, out Vector3 dir)
+    static bool SunDir(bool eclipse, out Vector3 dir)
     {
         if (!BloodMoon.MoonDir(out dir)) return false;
-        if (solar && dir.y < 0f) dir = -dir;
+        if (eclipse && dir.y < 0f) dir = -dir;
         return true;
     }
 

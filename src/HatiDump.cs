@@ -23,7 +23,7 @@ internal static class HatiDump
 {
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-    internal static void Write(GameObject prefab, List<UnityEngine.GameObject> attacks)
+    internal static void Write(GameObject prefab, List<GameObject> attacks)
     {
         if (!Cfg.DumpModel.Value || !prefab) return;
         try
@@ -31,7 +31,7 @@ internal static class HatiDump
             string dir = Path.Combine(Paths.ConfigPath, "Hati", "dump");
             Directory.CreateDirectory(dir);
             string stamp = Path.Combine(dir, "version.txt");
-            if (File.Exists(stamp) && File.ReadAllText(stamp).Trim() == "1.0.14") return;
+            if (File.Exists(stamp) && File.ReadAllText(stamp).Trim() == HatiPlugin.Version) return;
 
             var smr = prefab.GetComponentsInChildren<SkinnedMeshRenderer>(true)
                 .OrderByDescending(s => s.sharedMesh ? s.sharedMesh.vertexCount : 0).FirstOrDefault();
@@ -43,7 +43,7 @@ internal static class HatiDump
             }
 
             var sb = new StringBuilder(1 << 22);
-            sb.Append("{\"version\":\"").Append("1.0.14").Append("\",");
+            sb.Append("{\"version\":\"").Append(HatiPlugin.Version).Append("\",");
             sb.Append("\"prefabScale\":").Append(F(prefab.transform.localScale.x)).Append(',');
             Transform root = anim.transform;
 
@@ -62,9 +62,9 @@ internal static class HatiDump
                 Transform t = bones[i];
                 if (i > 0) sb.Append(',');
                 int p;
-                int pi = t.parent && index.TryGetValue(t.parent, out p) ? p : -1;
+                int parentIndex = t.parent && index.TryGetValue(t.parent, out p) ? p : -1;
                 sb.Append("{\"name\":\"").Append(Esc(t.name)).Append("\",\"path\":\"").Append(Esc(PathOf(t, root)))
-                  .Append("\",\"parent\":").Append(pi).Append(",\"lp\":").Append(V(t.localPosition))
+                  .Append("\",\"parent\":").Append(parentIndex).Append(",\"lp\":").Append(V(t.localPosition))
                   .Append(",\"lr\":").Append(Q(t.localRotation)).Append(",\"ls\":").Append(V(t.localScale)).Append('}');
             }
             sb.Append("],");
@@ -109,7 +109,7 @@ internal static class HatiDump
             // Attaques (nom d'animation = trigger correspondant de l'Animator)
             sb.Append("\"attacks\":[");
             bool first = true;
-            foreach (var a in attacks ?? new List<UnityEngine.GameObject>())
+            foreach (var a in attacks ?? new List<GameObject>())
             {
                 var att = a ? a.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_attack : null;
                 if (att == null) continue;
@@ -152,9 +152,9 @@ internal static class HatiDump
                     for (int i = 0; i < mirrorBones.Count; i++)
                     {
                         if (i > 0) sb.Append(',');
-                        Transform t2 = mirrorBones[i];
-                        Quaternion q = t2.localRotation;
-                        Vector3 p = t2.localPosition;
+                        Transform bone = mirrorBones[i];
+                        Quaternion q = bone.localRotation;
+                        Vector3 p = bone.localPosition;
                         sb.Append(F(q.x)).Append(',').Append(F(q.y)).Append(',').Append(F(q.z)).Append(',').Append(F(q.w))
                           .Append(',').Append(F(p.x)).Append(',').Append(F(p.y)).Append(',').Append(F(p.z));
                     }
@@ -178,7 +178,7 @@ internal static class HatiDump
 
             // Texture principale (copie via RenderTexture, 1024 px au plus)
             WriteTexture(mats.Length > 0 ? mats[0] : null, Path.Combine(dir, "wolf_fur.png"));
-            File.WriteAllText(stamp, "1.0.14");
+            File.WriteAllText(stamp, HatiPlugin.Version);
             Log.Info($"Extraction du loup : {bones.Count} os, {v.Length} sommets, {clipOut} animations -> {dir}");
         }
         catch (Exception e)

@@ -353,7 +353,7 @@ internal static class HatiItems
                 // Every piece receives the same status effect instance.
                 sh.m_setStatusEffect = SetEffect();
                 // Pas de modificateurs de dégâts hérités du modèle d'origine.
-                sh.m_damageModifiers = new System.Collections.Generic.List<HitData.DamageModPair>();
+                sh.m_damageModifiers = new List<HitData.DamageModPair>();
                 // Matériau d'armure teinté aux couleurs du tier.
                 if (sh.m_armorMaterial) sh.m_armorMaterial = TintedMaterial(sh.m_armorMaterial, d.Tint);
 
@@ -611,15 +611,15 @@ internal static class HatiItems
             Cfg.GleipnirRecipe, Cfg.GleipnirStation, 1), new Color(1.25f, 1.05f, 0.6f));
         // The Gleipnir clone becomes a consumable, so using it reaches HandleConsume.
         if (gl != null) { Name(gl, "$item_hati_gleipnir", "$item_hati_gleipnir_desc");
-            ItemDrop.ItemData.SharedData inte = gl.ItemDrop.m_itemData.m_shared;
-            inte.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
-            inte.m_maxStackSize = 5; inte.m_weight = 1f; Glow(gl.ItemPrefab, new Color(1f, 0.85f, 0.45f), 2.5f, 0.6f); }
+            ItemDrop.ItemData.SharedData sh = gl.ItemDrop.m_itemData.m_shared;
+            sh.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+            sh.m_maxStackSize = 5; sh.m_weight = 1f; Glow(gl.ItemPrefab, new Color(1f, 0.85f, 0.45f), 2.5f, 0.6f); }
         var sn = Clone(Sunstone, "Crystal", Recipe("$item_hati_sunstone", "$item_hati_sunstone_desc",
             Cfg.SunstoneRecipe, Cfg.SunstoneStation, 1), new Color(1.3f, 0.95f, 0.5f), 0.9f);
         if (sn != null) { Name(sn, "$item_hati_sunstone", "$item_hati_sunstone_desc");
-            ItemDrop.ItemData.SharedData inte = sn.ItemDrop.m_itemData.m_shared;
-            inte.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
-            inte.m_maxStackSize = 10; inte.m_weight = 0.5f; Glow(sn.ItemPrefab, new Color(1f, 0.78f, 0.4f), 4f, 1.2f); }
+            ItemDrop.ItemData.SharedData sh = sn.ItemDrop.m_itemData.m_shared;
+            sh.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+            sh.m_maxStackSize = 10; sh.m_weight = 0.5f; Glow(sn.ItemPrefab, new Color(1f, 0.78f, 0.4f), 4f, 1.2f); }
 
         // Consommable de repérage : statut temporaire avec message de début.
         var eyeSe = ScriptableObject.CreateInstance<SE_Stats>();
@@ -679,7 +679,7 @@ internal static class HatiItems
             // This replaces any damage modifiers inherited from the base cape with fire resistance
             // alone.
             ItemDrop.ItemData.SharedData ss = skollCape.ItemDrop.m_itemData.m_shared;
-            ss.m_damageModifiers = new System.Collections.Generic.List<HitData.DamageModPair> {
+            ss.m_damageModifiers = new List<HitData.DamageModPair> {
                 new() { m_type = HitData.DamageType.Fire, m_modifier = HitData.DamageModifier.Resistant } };
         }
 

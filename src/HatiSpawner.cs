@@ -48,8 +48,8 @@ namespace Hati
             }
             // The wolf faces the player on the flat plane. If the player stands exactly above the
             // point, the direction is zero and forward is used.
-            Vector3 back = Geo.Flat(p.transform.position - at);
-            Vector3 face = back.normalized;
+            Vector3 toPlayer = Geo.Flat(p.transform.position - at);
+            Vector3 face = toPlayer.normalized;
             GameObject go = Object.Instantiate(prefab, at, Quaternion.LookRotation(face == Vector3.zero ? Vector3.forward : face));
             HatiController h = go.GetComponent<HatiController>();
             if (!h) { Log.Error("Prefab Hati sans HatiController."); return false; }

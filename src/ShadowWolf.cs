@@ -56,7 +56,7 @@ public class ShadowWolf : MonoBehaviour
     /// <summary>Whether this wolf's master burns.</summary>
     internal bool Fire
     {
-        get { var a = Master; return a && a.Fire; }
+        get { var master = Master; return master && master.Fire; }
     }
 
     internal HatiController Master
@@ -345,8 +345,7 @@ internal static class Perimeter
         // A living current target is kept. Otherwise the closest player within 150 is used.
         if (!target || target.IsDead())
         {
-            float unused;
-            target = HatiController.ClosestPlayer(pos, 150f, out unused);
+            target = HatiController.ClosestPlayer(pos, 150f, out _);
         }
         // With no player around, the wolf goes back to the vanilla AI.
         if (!target) { Enable(ai, true); return; }
@@ -363,12 +362,12 @@ internal static class Perimeter
         // The target is inside a base: switch to the closest player who is outside one
         Player outside = null;
         // The best distance so far, starting at a 150 cap.
-        float badY = 150f;
+        float bestDist = 150f;
         foreach (var p in Player.GetAllPlayers())
         {
             if (!p || p.IsDead() || Geo.InBase(p.transform.position)) continue;
             float d = Vector3.Distance(p.transform.position, pos);
-            if (d < badY) { badY = d; outside = p; }
+            if (d < bestDist) { bestDist = d; outside = p; }
         }
         if (outside)
         {

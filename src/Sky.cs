@@ -261,7 +261,7 @@ namespace Hati
             List<string> names = new List<string>();
             try
             {
-                System.Collections.IEnumerable list = HarmonyLib.AccessTools.Field(typeof(MusicMan), "m_music")?.GetValue(MusicMan.instance) as System.Collections.IEnumerable;
+                System.Collections.IEnumerable list = AccessTools.Field(typeof(MusicMan), "m_music")?.GetValue(MusicMan.instance) as System.Collections.IEnumerable;
                 if (list != null) foreach (object it in list)
                     {
                         FieldInfo nameField = it?.GetType().GetField("m_name");

@@ -50,14 +50,14 @@ internal static class TorchUi
         {
             return;
         }
-        Transform old = slot.transform.Find(CrossName);
+        Transform cross = slot.transform.Find(CrossName);
         if (!locked)
         {
             // Opacity is restored only when the cross was visible, so repeated unlocked calls
             // leave the icon colour alone.
-            if (old && old.gameObject.activeSelf)
+            if (cross && cross.gameObject.activeSelf)
             {
-                old.gameObject.SetActive(false);
+                cross.gameObject.SetActive(false);
                 if (icon)
                 {
                     Color c = icon.color; c.a = 1f; icon.color = c; // remet l'icône à sa vraie opacité
@@ -65,15 +65,15 @@ internal static class TorchUi
             }
             return;
         }
-        if (!old)
+        if (!cross)
         {
-            old = CreateCross(slot.transform);
+            cross = CreateCross(slot.transform);
         }
-        if (!old.gameObject.activeSelf)
+        if (!cross.gameObject.activeSelf)
         {
-            old.gameObject.SetActive(true);
+            cross.gameObject.SetActive(true);
         }
-        old.SetAsLastSibling(); // toujours au-dessus de l'icône et de la sélection
+        cross.SetAsLastSibling(); // toujours au-dessus de l'icône et de la sélection
         if (icon)
         {
             Color c = icon.color; c.a = 0.45f; icon.color = c; // l'icône de la torche transparaît derrière la croix
