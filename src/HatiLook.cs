@@ -1232,18 +1232,17 @@ namespace Hati
                 }
                 case Move.Dash:
                 {
-                    float dashTime = HatiCombat.DashTime;
-                    if (t < dashTime)
+                    if (t < HatiCombat.DashTime)
                     {
                         // A sine rise and fall, peaking at 0.275 s.
-                        float k = Mathf.Sin(t / dashTime * Mathf.PI);
+                        float k = Mathf.Sin(t / HatiCombat.DashTime * Mathf.PI);
                         pitch = -12f * k;
                         hindPivot = true;
                         Legs(-30f * k, 15f * k, -30f * k, 30f * k, 10f * k);
                     }
-                    else if (t < dashTime + 0.25f)
+                    else if (t < HatiCombat.DashTime + 0.25f)
                     {
-                        float k = 1f - (t - dashTime) / 0.25f;
+                        float k = 1f - (t - HatiCombat.DashTime) / 0.25f;
                         drop = -0.09f * k;
                         Legs(10f * k, -15f * k, -10f * k, 20f * k, 0f);
                     }
@@ -1251,10 +1250,9 @@ namespace Hati
                 }
                 case Move.ShadowStep:
                 {
-                    float prep = HatiCombat.StepVanish;
                     // Sinks the model 1.3 units over 0.25 s, then brings it back over 0.45 s.
-                    if (t < prep) drop = -1.3f * Mathf.SmoothStep(0f, 1f, t / prep);
-                    else if (t < prep + 0.45f) drop = -1.3f * (1f - Mathf.SmoothStep(0f, 1f, (t - prep) / 0.45f));
+                    if (t < HatiCombat.StepVanish) drop = -1.3f * Mathf.SmoothStep(0f, 1f, t / HatiCombat.StepVanish);
+                    else if (t < HatiCombat.StepVanish + 0.45f) drop = -1.3f * (1f - Mathf.SmoothStep(0f, 1f, (t - HatiCombat.StepVanish) / 0.45f));
                     break;
                 }
             }
